@@ -31,7 +31,7 @@ internal static class Setup {
  /// <summary>
  /// The trailing separator rejects Root itself and sibling folders sharing its prefix.
  /// </summary>
- static void Child(string p){Require(Full(p).StartsWith(Full(Root)+"\\",StringComparison.OrdinalIgnoreCase),"OUTSIDE_INSTALL_ROOT");NoLinks(p);}
+ static void Child(string p){Require(Full(p).StartsWith(Full(Root)+Path.DirectorySeparatorChar,StringComparison.OrdinalIgnoreCase),"OUTSIDE_INSTALL_ROOT");NoLinks(p);}
  static string Hash(byte[] b){using(var sha=SHA256.Create()) return BitConverter.ToString(sha.ComputeHash(b)).Replace("-","").ToLowerInvariant();}
  static string HashFile(string p){using(var sha=SHA256.Create())using(var f=File.Open(p,FileMode.Open,FileAccess.Read,FileShare.Read)) return BitConverter.ToString(sha.ComputeHash(f)).Replace("-","").ToLowerInvariant();}
  /// <summary>
@@ -60,7 +60,7 @@ internal static class Setup {
  /// A matching process whose path cannot be read aborts the run rather than being assumed to run
  /// elsewhere.
  /// </summary>
- static bool RunningInside(string dir){foreach(var p in Process.GetProcessesByName("EngineeringEmployee"))using(p){try{var file=p.MainModule.FileName;if(Full(file).StartsWith(Full(dir)+"\\",StringComparison.OrdinalIgnoreCase))return true;}catch{throw new InvalidOperationException("PROCESS_STATE_UNAVAILABLE");}}return false;}
+ static bool RunningInside(string dir){foreach(var p in Process.GetProcessesByName("EngineeringEmployee"))using(p){try{var file=p.MainModule.FileName;if(Full(file).StartsWith(Full(dir)+Path.DirectorySeparatorChar,StringComparison.OrdinalIgnoreCase))return true;}catch{throw new InvalidOperationException("PROCESS_STATE_UNAVAILABLE");}}return false;}
  static void RemoveOwned(string dir){Child(dir);CheckInstalled(dir);Require(!RunningInside(dir),"OLD_VERSION_RUNNING");Directory.Delete(dir,true);}
  static void Inject(string phase){if(FailAt==phase)throw new IOException("ISOLATED_FAILURE: "+phase);}
  static dynamic Shell(){return Activator.CreateInstance(Type.GetTypeFromProgID("WScript.Shell"));}
@@ -71,7 +71,7 @@ internal static class Setup {
  static bool ProductTarget(string target){
   if(string.IsNullOrEmpty(target)||!string.Equals(Path.GetFileName(target),"EngineeringEmployee.exe",StringComparison.OrdinalIgnoreCase))return false;
   // The target counts as the product if it lies under Root or hashes to a pinned legacy build.
-  return Full(target).StartsWith(Full(Root)+"\\",StringComparison.OrdinalIgnoreCase)||KnownLegacy(target);
+  return Full(target).StartsWith(Full(Root)+Path.DirectorySeparatorChar,StringComparison.OrdinalIgnoreCase)||KnownLegacy(target);
  }
  static List<LinkPlan> PlanLinks(){
   var links=new HashSet<string>(StringComparer.OrdinalIgnoreCase);
@@ -195,6 +195,10 @@ internal static class Setup {
    throw;
   }
  }
+ /// <summary>
+ /// The user's SID; Mono has none (NotImplementedException), so the account name keys the user there.
+ /// </summary>
+ static string UserKey(){try{return WindowsIdentity.GetCurrent().User.Value;}catch(NotImplementedException){return "name-"+Environment.UserName;}}
  [STAThread] static int Main(string[] args){
   bool check=args.Contains("--check");Quiet=args.Contains("--quiet")||check;Source=AppDomain.CurrentDomain.BaseDirectory;
   Root=Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),"Programs","EngineeringCollaborationEmployee");
@@ -205,7 +209,7 @@ internal static class Setup {
    // Cancel returns 2, an error returns 1, and success returns 0.
    if(!Quiet && MessageBox.Show("将更新到固定安装位置，并沿用桌面“工程协同·员工端”入口。账号和连接设置不变。请先正常退出旧员工端。","工程协同 · 安装或更新 1.3.33",MessageBoxButtons.OKCancel,MessageBoxIcon.Information)!=DialogResult.OK)return 2;
    // The Local mutex keyed by user SID allows one setup per user per session.
-   var mutexName="Local\\EngineeringEmployeeSetup-"+WindowsIdentity.GetCurrent().User.Value;
+   var mutexName="Local\\EngineeringEmployeeSetup-"+UserKey();
    using(var m=new Mutex(false,mutexName)){Require(m.WaitOne(0),"INSTALL_ALREADY_RUNNING");try{Execute();}finally{m.ReleaseMutex();}}
    if(!Quiet)MessageBox.Show("更新完成。请使用原来的桌面快捷方式打开新版。","工程协同 · 员工端",MessageBoxButtons.OK,MessageBoxIcon.Information);
    return 0;
