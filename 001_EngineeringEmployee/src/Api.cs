@@ -119,7 +119,7 @@ public sealed class Api {
       if(ex is WebException)throw new Exception("连接中断。操作可能已经送达，请刷新业务记录后再决定是否重试。");
       throw;}}
   public async Task<object> Call(string path,object body=null){var bytes=await Bytes(path,body==null?"GET":"POST",body==null?null:Encoding.UTF8.GetBytes(Json.Serialize(body)));return Json.DeserializeObject(Encoding.UTF8.GetString(bytes));}
-  public void ClearSession(){LoadDiagnostics.ClearContext();Cookies=new CookieContainer();Csrf=null;}
+  public void ClearSession(){LoadDiagnostics.ClearContext();Cookies=new CookieContainer();Csrf=null;BusinessIdentity=null;}
   internal async Task<bool> LogoutForApplicationExit(CancellationToken token){
     try{var raw=await Bytes("/api/logout","POST",Encoding.UTF8.GetBytes("{}"),"application/json",null,false,token);
       var payload=Json.DeserializeObject(Encoding.UTF8.GetString(raw)) as Dictionary<string,object>;

@@ -77,7 +77,7 @@ namespace Engineering.Employee
         /// </summary>
         private static void Mutate(string origin, Action action)
         {
-            string sid = WindowsIdentity.GetCurrent().User.Value;
+            string sid = Engineering.ClientUi.ClientInstance.UserKey();
             string name = @"Local\Engineering.Employee.BusinessVault." + sid + "." + Hash(OriginTarget(origin));
             using (Mutex mutex = new Mutex(false, name))
             {

@@ -13,7 +13,33 @@ using System.Windows.Forms;
 namespace Engineering.Employee {
 	public partial class EmployeeForm : Form {
 		private sealed partial class cu {
+			public ct akv;
+
+			public cs akw;
+
+			public ListBox list;
+
+			public Task akx() {
+				dd machine = new dd { amt = this, ams = AsyncTaskMethodBuilder.Create(), amr = -1 };
+				machine.ams.Start(ref machine);
+				return machine.ams.Task;
+			}
+
 			internal sealed partial class cw {
+				public cu ali;
+
+				public ct alj;
+
+				public cs alk;
+
+				public Row x;
+
+				public Task alm(string note) {
+					dc machine = new dc { amo = this, note = note, amn = AsyncTaskMethodBuilder.Create(), amm = -1 };
+					machine.amn.Start(ref machine);
+					return machine.amn.Task;
+				}
+
 				[StructLayout(LayoutKind.Auto)]
 				internal struct dc : IAsyncStateMachine {
 					public int amm;
@@ -133,6 +159,16 @@ namespace Engineering.Employee {
 
 			}
 
+		}
+
+		private sealed class ct {
+			public ResponsiveForm f;
+		}
+
+		private sealed class cs {
+			public EmployeeForm akm;
+
+			public object value;
 		}
 
 		private sealed class cx {
@@ -468,7 +504,7 @@ namespace Engineering.Employee {
 						string query = "record=" + Uri.EscapeDataString(context.@record)
 							+ (context.version == "" ? "" : "&version=" + Uri.EscapeDataString(context.version))
 							+ (context.submission == "" ? "" : "&submission=" + Uri.EscapeDataString(context.submission));
-						waiter = apd.api.Call("/api/projects/" + context.projectId + "/diary-export-plan?" + query, null).GetAwaiter();
+						waiter = apd.api.Call("/api/projects/" + Uri.EscapeDataString(context.projectId) + "/diary-export-plan?" + query, null).GetAwaiter();
 						if(!waiter.IsCompleted) {
 							apb = 0;
 							awaiter = waiter;
@@ -633,6 +669,12 @@ namespace Engineering.Employee {
 			void IAsyncStateMachine.SetStateMachine(IAsyncStateMachine stateMachine) {
 				apc.SetStateMachine(stateMachine);
 			}
+		}
+
+		private Task ExportDiary(object diary, string version, string submission, Form owner) {
+			dm machine = new dm { apd = this, diary = diary, version = version, submission = submission, owner = owner, apc = AsyncTaskMethodBuilder.Create(), apb = -1 };
+			machine.apc.Start(ref machine);
+			return machine.apc.Task;
 		}
 
 		private sealed partial class dp {

@@ -7,6 +7,17 @@ using System.Windows.Forms;
 using Engineering.ClientUi;
 namespace Engineering.Employee {
  public partial class EmployeeForm:Form{
+  /// <summary>
+  /// The six sections of a diary: the title first, then the field names. 基本信息 holds plain text
+  /// fields only; 施工事项, 机械投入 and 人员班组 are tables.
+  /// </summary>
+  static readonly string[][] DiaryGroups={
+   new[]{"基本信息","天气","气温","施工部位","当日记录人","表头出勤人数","正文现场人数"},
+   new[]{"施工情况","施工内容","施工事项"},
+   new[]{"资源投入","人员班组","机械投入"},
+   new[]{"现场情况","质量情况","材料进场"},
+   new[]{"安全风险","危险源","安全隐患"},
+   new[]{"防范措施","安全措施","文明施工"}};
   async Task SubmitDiary(object diary){
    var handler=Members(new string[]{"client_review","client_accept"});
    var note=Notes();

@@ -184,7 +184,7 @@ public partial class EmployeeForm : Form {
             status.Text = "请先在设置中修改临时密码。";
             return;
         }
-        await RefreshProjects();
+        await LoadProjects();
     }
 
     Func<Task> PasswordChange(TextBox old, TextBox next) {

@@ -47,6 +47,26 @@ namespace Engineering.Employee {
             await SubmitText("库存单据核对", "核对意见（必填）；不代表付款。", action.SelectedIndex == 2 ? "确认核对通过" : "确认核对退回", note => SendWorkflow("receipt.check", new { document = Id(selected), passed = action.SelectedIndex == 2, note }));
         }
 
+        /// <summary>
+        /// Every source version the receipt holds, with its lines, then the handling history.
+        /// </summary>
+        private string ReceiptDescription(object receipt) {
+            var text = new System.Text.StringBuilder();
+            foreach (object version in Api.Arr(Api.Obj(receipt)["versions"])) {
+                object source = Api.Obj(version)["source"];
+                text.AppendLine("V" + Api.Str(version, "n") + " · " + Api.Str(source, "number") + " · " + ThreeModulePolicy.StockName(Api.Str(source, "type")) + " · " + Api.Str(source, "date") + " · " + ReadableDate(Api.Str(version, "at")));
+                foreach (object item in Values(Map(source), "items")) text.AppendLine("  " + Api.Str(item, "name") + " " + Api.Str(item, "spec") + " · " + ThreeModulePolicy.Quantity(item, "quantity") + " " + Api.Str(item, "unit"));
+            }
+            return text.AppendLine().AppendLine("状态：" + State(Api.Str(receipt, "status"))).Append(EventText(receipt)).ToString();
+        }
+
+        /// <summary>
+        /// The project's members holding the role.
+        /// </summary>
+        private static object[] EligibleMembers(object project, string role) {
+            return Values(Map(project), "members").Where(m => Values(Map(m), "roles").Select(Scalar).Contains(role)).ToArray();
+        }
+
         private async Task PublishAllocationSummaryAsync() {
             // Both roles are required; either one alone is refused.
             if (!HasRole("finance_publish") || !HasRole("allocation_view")) throw new Exception("发布需要独立的摘要发布与核算查看授权。");

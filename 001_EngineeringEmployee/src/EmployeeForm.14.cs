@@ -118,3 +118,28 @@ public partial class EmployeeForm{
 	}
 }
 }
+namespace Engineering.Employee{
+public partial class EmployeeForm{
+	/// <summary>
+	/// Collections whose records may be deleted, with the kind the host names them by.
+	/// </summary>
+	static readonly Dictionary<string,string> DeletionKinds=new Dictionary<string,string>{{"tasks","task"},{"diaries","diary"},{"templates","template"},{"documents","document"},{"acceptances","acceptance"},{"library","library"},{"people","person"},{"materials","material"}};
+	/// <summary>
+	/// A permission flag the host grants on the loaded project; a missing flag is false.
+	/// </summary>
+	bool can(string permission){object flags,value;return project!=null&&Map(project).TryGetValue("can",out flags)&&Map(flags).TryGetValue(permission,out value)&&value is bool&&(bool)value;}
+	/// <summary>
+	/// Only in a writable project: any record with deleteAny, one's own with deleteOwn.
+	/// </summary>
+	bool MayDeleteRecord(string collection,object record){return record!=null&&project!=null&&DeletionKinds.ContainsKey(collection)&&!ModuleReadOnly()&&(can("deleteAny")||AccountResponsible(record)&&can("deleteOwn"));}
+	/// <summary>
+	/// The connection, account, project and its revision at the moment the user chose to delete.
+	/// </summary>
+	DeletionBoundary CaptureDeletionBoundary(){return new DeletionBoundary(api,api.Profile==null?null:api.Profile.origin,api.Profile==null?null:api.Profile.certificateSha256,api.Csrf,signedInUser==null?null:Id(signedInUser),project==null?null:Id(project),project==null?null:Map(project)["revision"]);}
+	bool SameDeletionBoundary(DeletionBoundary boundary){return project!=null&&signedInUser!=null&&boundary.Matches(api,api.Profile==null?null:api.Profile.origin,api.Profile==null?null:api.Profile.certificateSha256,api.Csrf,Id(signedInUser),Id(project),Map(project)["revision"]);}
+	/// <summary>
+	/// A deep copy, so later list refreshes cannot change the record the user confirms.
+	/// </summary>
+	static object FreezeDeletionRecord(object record){return Api.Json.DeserializeObject(Api.Json.Serialize(record));}
+}
+}

@@ -14,7 +14,7 @@ namespace Engineering.Employee
 {
     public partial class EmployeeForm : Form
     {
-        private DataGridViewCellEventHandler RemoveOnClick(DataGridView grid, DataGridViewColumn column, string collection, object boundary, Func<DataGridViewRow, object> record)
+        private DataGridViewCellEventHandler RemoveOnClick(DataGridView grid, DataGridViewColumn column, string collection, DeletionBoundary boundary, Func<DataGridViewRow, object> record)
         {
             bool pending = false;
             return async (s, e) =>
@@ -75,7 +75,7 @@ namespace Engineering.Employee
                 string ext = Path.GetExtension(name).ToLowerInvariant(), extracted = null;
                 // Only these three extensions get text extraction. It runs off the UI thread, and
                 // all other files pass null.
-                if (new[] { ".docx", ".xlsx", ".pptx" }.Contains(ext)) extracted = await Task.Run(() => OfficeText(bytes, ext));
+                if (new[] { ".docx", ".xlsx", ".pptx" }.Contains(ext)) extracted = await Task.Run(() => OfficePreviewText.Read(bytes, ext));
                 if (!sameRead()) return;
                 PreviewOriginal(dialog, name, bytes, extracted);
             }
@@ -92,6 +92,23 @@ namespace Engineering.Employee
         private async void DownloadVersion(ListBox list, Form dialog)
         {
             await ReadOriginal(list, dialog, true);
+        }
+
+        /// <summary>
+        /// Shows verified bytes in an owned window: a picture, the extracted or plain text, or a note
+        /// to download instead. Nothing is written to disk.
+        /// </summary>
+        private void PreviewOriginal(Form owner, string name, byte[] bytes, string text)
+        {
+            string ext = Path.GetExtension(name).ToLowerInvariant();
+            Control view;
+            if (new[] { ".png", ".jpg", ".jpeg", ".gif", ".bmp" }.Contains(ext)) { using (var stream = new MemoryStream(bytes)) using (var image = System.Drawing.Image.FromStream(stream)) view = new PictureBox { Dock = DockStyle.Fill, SizeMode = PictureBoxSizeMode.Zoom, Image = new System.Drawing.Bitmap(image) }; }
+            else if (text != null || new[] { ".txt", ".csv", ".md", ".json" }.Contains(ext)) view = new TextBox { Dock = DockStyle.Fill, Multiline = true, ReadOnly = true, ScrollBars = ScrollBars.Both, Text = text ?? new System.Text.UTF8Encoding(false).GetString(bytes) };
+            else view = new Label { Dock = DockStyle.Fill, Padding = new Padding(24), Text = "此类原件不在客户端内预览；已核对大小与 SHA-256，请使用“下载原件”保存后用对应程序打开。" };
+            var window = new ResponsiveForm { Text = "原件预览 · " + name, Size = new System.Drawing.Size(900, 680), StartPosition = FormStartPosition.CenterParent, Font = Font, BackColor = System.Drawing.Color.White };
+            window.Controls.Add(view);
+            window.FormClosed += (s, e) => { var picture = view as PictureBox; if (picture != null && picture.Image != null) picture.Image.Dispose(); window.Dispose(); };
+            window.Show(owner);
         }
 
         private async Task ResetRecovery()

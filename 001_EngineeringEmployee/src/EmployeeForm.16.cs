@@ -87,6 +87,23 @@ namespace Engineering.Employee
                 dialog.ShowDialog(this);
             }
         }
+        // Filter codes and their labels are aligned by index; "all" matches any value.
+        static readonly string[] supplementaryDisciplines = { "all", "土建", "矿建", "机电", "通用" };
+        static readonly string[] supplementaryProfessions = { "全部专业", "土建", "矿建", "机电", "通用" };
+        static readonly string[] supplementaryStatusCodes = { "all", "draft", "review", "returned", "approved" };
+        static readonly string[] supplementaryStatuses = { "全部状态", "草稿", "待审核", "已退回", "已批准／登记" };
+        static readonly Dictionary<string, string> SupplementaryLabels = new Dictionary<string, string> { { "people", "人员安全档案" }, { "acceptances", "内部验收申请" } };
+        /// <summary>
+        /// The filter cache key combines origin, user, project and collection so that saved filters
+        /// never carry over between accounts or projects. Once 200 entries exist, the whole cache is
+        /// cleared rather than trimmed.
+        /// </summary>
+        SupplementaryFilters SupplementaryFiltersFor(string collection)
+        {
+            string cache = (api.Profile == null ? "" : api.Profile.origin) + "|" + Api.Str(signedInUser, "id") + "|" + Id(project) + "|" + collection;
+            if (!supplementaryFilters.ContainsKey(cache)) { if (supplementaryFilters.Count >= 200) supplementaryFilters.Clear(); supplementaryFilters[cache] = new SupplementaryFilters(); }
+            return supplementaryFilters[cache];
+        }
         private async Task ShowSupplementaryCollection(string collection, string pid, string actor)
         {
             // Returns without showing anything when the current project or user differs from the
@@ -94,9 +111,9 @@ namespace Engineering.Employee
             if (signedInUser == null || project == null || Id(project) != pid ||
                 Api.Str(signedInUser, "id") != actor) return;
             string title = SupplementaryLabels[collection];
-            // The "persons" collection switches the labels, filter options and fourth column to
+            // The "people" collection switches the labels, filter options and fourth column to
             // personnel fields.
-            bool personal = collection == "persons";
+            bool personal = collection == "people";
             using (var dialog = new ResponsiveForm { Text = title, Size = new Size(1040, 660), MinimumSize = new Size(800, 500), StartPosition = FormStartPosition.CenterParent, Font = Font })
             {
                 var filters = new TableLayoutPanel
@@ -124,11 +141,10 @@ namespace Engineering.Employee
                 filters.Controls.Add(new Label { Text = "当前状态", Dock = DockStyle.Fill }, 2, 0);
                 var query = new TextBox { Dock = DockStyle.Fill, Margin = new Padding(4) };
                 var disciplineChoice = Options(
-                    personal ? supplementaryProfessions : supplementaryDisciplines,
                     personal ? supplementaryProfessions : supplementaryDisciplines);
                 disciplineChoice.Dock = DockStyle.Fill;
                 disciplineChoice.Margin = new Padding(4);
-                var stateChoice = Options(supplementaryStatusCodes, supplementaryStatuses);
+                var stateChoice = Options(supplementaryStatuses);
                 stateChoice.Dock = DockStyle.Fill;
                 stateChoice.Margin = new Padding(4);
                 filters.Controls.Add(query, 0, 1);
@@ -248,7 +264,7 @@ namespace Engineering.Employee
                 {
                     if (grid.CurrentRow == null || grid.CurrentRow.Tag == null)
                         throw new Exception("请先新建或选择人员档案，再上传附件。");
-                    await UploadModuleRecord("person", grid.CurrentRow.Tag);
+                    await UploadAttachment("person", grid.CurrentRow.Tag);
                 }));
                 refill();
                 grid.CellDoubleClick += (sender, e) =>
@@ -312,7 +328,7 @@ namespace Engineering.Employee
                 new[] { "格式" }, new Control[] { format })) return;
             // Choices and visibleChoices are appended in step, so the shown index picks the
             // matching format code. For example, without fields, index 2 gives "json".
-            await ExportModule(collection, record, choices[format.SelectedIndex], "");
+            await Export(collection, record, choices[format.SelectedIndex], "");
         }
     }
 }

@@ -43,7 +43,7 @@ private async Task EditSupplementaryRecord(bool personal, object record) {
       // Every field is sent as its text, whatever type it had before.
       Dictionary<string, object> values = inputs.ToDictionary(x => x.Key, x => (object)x.Value.Text);
       // Name and discipline are fixed once created, so a save sends only the id and fields.
-      await SendGuardedProjectCommand(create ? "person.create" : "person.save", create ? (object)new { name = name.Text, discipline = discipline.Text, fields = values } : new { id = id, fields = values });
+      await SendProjectCommand(create ? "person.create" : "person.save", create ? (object)new { name = name.Text, discipline = discipline.Text, fields = values } : new { id = id, fields = values });
     });
     // Keeps the acceptance branch below from running for personal records.
     return;
@@ -63,12 +63,12 @@ private async Task EditSupplementaryRecord(bool personal, object record) {
       // Between 1 and 100 linked tasks are required.
       if (tasks.Length == 0 || tasks.Length > 100) throw new Exception("请关联1至100条已闭环事项。");
       if (string.IsNullOrWhiteSpace(title.Text) || string.IsNullOrWhiteSpace(note.Text)) throw new Exception("请填写名称和验收范围、依据及要求。");
-      await SendGuardedProjectCommand("acceptance.create", new { name = title.Text, level = level.Text, tasks = tasks, description = note.Text });
+      await SendProjectCommand("acceptance.create", new { name = title.Text, level = level.Text, tasks = tasks, description = note.Text });
     });
   } else {
     await SubmitFields("补充验收说明", "仅修改当前申请的验收范围和补充说明。", "保存／确认", new[]{"验收范围和补充说明"}, new Control[]{note}, async () => {
       guard();
-      await SendGuardedProjectCommand("acceptance.save", new { id = id, description = note.Text });
+      await SendProjectCommand("acceptance.save", new { id = id, description = note.Text });
     });
   }
 }
@@ -78,7 +78,7 @@ private async Task SubmitAcceptanceForReview(object record) {
   await SubmitFields("提交内部复核", "申请：" + Api.Str(record, "name") + "。将固定当前申请送内部复核，之后不能直接修改。", "确认提交内部复核", new string[0], new Control[0], async () => {
     // The guard runs again at confirmation, not only when the dialog opens.
     guard();
-    await SendGuardedProjectCommand("acceptance.submit", new { id = id });
+    await SendProjectCommand("acceptance.submit", new { id = id });
   });
 }
 }

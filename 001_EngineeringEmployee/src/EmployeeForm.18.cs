@@ -15,6 +15,14 @@ namespace Engineering.Employee {
    TextBox note = Notes();
    await SubmitFields("复核验收申请", "申请：" + Api.Str(record, "name") + "；必须由非申请人的内部复核人员办理。", "确认复核", new[] { "复核结果", "复核意见（必填）" }, new Control[] { result, note }, () => SubmitAcceptanceReview(guard, id, result, note), null);
   }
+  /// <summary>
+  /// Index 0 of the result is 通过. The scope guard runs again at submit time and a note is required.
+  /// </summary>
+  private Task SubmitAcceptanceReview(Action guard, string id, ComboBox result, TextBox note) {
+   guard();
+   if (String.IsNullOrWhiteSpace(note.Text)) throw new Exception("请填写复核意见。");
+   return SendProjectCommand("acceptance.review", new { id = id, pass = result.SelectedIndex == 0, note = note.Text });
+  }
   private async Task SubmitClientAcceptance(object record) {
    Action guard = SupplementaryScope();
    string id = Id(record);
@@ -128,7 +136,7 @@ namespace Engineering.Employee {
    ComboBox format = Options(new[] { "ZIP · 记录与原件", "CSV · 记录清单（非原件）", "JSON · 记录与原件实物" });
    if (!FormFields("按授权导出资料库范围", "仅导出本账号可见资料；本接口不按当前分类筛选 ZIP / CSV / JSON。单条及版本导出请进入详情。", new[] { "格式" }, new Control[] { format })) return;
    // The index follows the order of the options above.
-   await ExportModule("library", null, new[] { "zip", "csv", "json" }[format.SelectedIndex], "");
+   await Export("library", null, new[] { "zip", "csv", "json" }[format.SelectedIndex], "");
   }
  }
 }

@@ -83,6 +83,13 @@ namespace Engineering.Employee {
                 form.ShowDialog(this);
             }
         }
+        /// <summary>
+        /// An amount the host keeps in hundredths, shown in yuan with two decimals; a missing one as "—".
+        /// </summary>
+        private static string Yuan(System.Collections.Generic.Dictionary<string, object> totals, string key) {
+            object value;
+            return totals.TryGetValue(key, out value) && value != null ? (Convert.ToDecimal(value) / 100m).ToString("0.00") : "—";
+        }
         private async Task OpenReceiptReceivingOrPendingAsync(ListBox list, ResponsiveForm form) {
             try {
                 Row row = list.SelectedItem as Row;

@@ -46,21 +46,13 @@ public partial class EmployeeForm : Form {
             var actions = new FlowLayoutPanel { Dock = DockStyle.Top, Height = 62, AutoScroll = true };
             Action<string,Func<System.Threading.Tasks.Task>> add = (label,action) => { var b=new Button{Text=label,AutoSize=true}; b.Click += async (s,e)=>await Run(action); actions.Controls.Add(b); };
             // Editing actions exist only on the live view, never on history or submission views.
-            if (version == "" && submission == "") AddRecordDeletionButton(actions, "diaries", value, f);
-            // The latest detail is fetched before the dialog closes and the project reloads, then
-            // it is reopened with fresh data. History and submission views only close and reload.
-            add("选择导出", async()=>await ExportDiary(value, version, submission, f)); add("刷新日志与附件", async()=>{bool ok=version==""&&submission=="";object latest=null;if(ok){var d=new Dictionary<string,object>{{"projectId",Api.Str(project,"id")},{"diaryId",Api.Str(value,"id")}};ClientRequestBody(d);var r=await api.Call("diaryDetail",d);r.EnsureSuccess();latest=r.Data;}f.Close();await LoadProject();if(ok&&latest!=null)ShowDiaryDetail(latest);});
-            if (version == "" && submission == "" && DiaryCanEdit(value)) add("编辑日志", async()=>await EditDiary(value));
-            if (version == "" && submission == "" && DiaryCanEdit(value)) add("上传附件", async()=>{
-                    using (var file = new OpenFileDialog()) {
-                        if(file.ShowDialog(this)!=DialogResult.OK)return;
-                        byte[] contents = File.ReadAllBytes(file.FileName); var mime = MimeType(file.FileName);
-                        var d = new Dictionary<string, object>{{"projectId", Api.Str(project,"id")}};
-                        d["logId"]=Api.Str(value,"id");
-                        var result = await api.UploadContent(file.FileName, contents, mime, "diaries", d); result.EnsureSuccess(); await LoadProject();
-                    }
-                });
-            if (version == "" && submission == "" && (HasRole("manager")||HasRole("reviewer"))) add("甲方固定提交", async () => await SubmitDiaryClient(value));
+            if (version == "" && submission == "") { var deletion = new Button { Text = "删除日志", AutoSize = true }; actions.Controls.Add(deletion); AddRecordDeletionButton(deletion, "diaries", value, f); }
+            // The dialog closes and the project reloads; the live view then reopens with the diary
+            // found again by id. History and submission views only close and reload.
+            add("选择导出", async()=>await ExportDiary(value, version, submission, f)); add("刷新日志与附件", async()=>{bool ok=version==""&&submission=="";f.Close();await LoadProject();object latest=ok?Records("diaries").FirstOrDefault(x=>Id(x)==Id(value)):null;if(latest!=null)ShowDiaryDetail(latest);});
+            if (version == "" && submission == "" && DiaryCanEdit(value)) add("编辑日志", async()=>await DiaryForm(value));
+            if (version == "" && submission == "" && DiaryCanEdit(value)) add("上传附件", ()=>UploadFile("diary", value, false));
+            if (version == "" && submission == "" && (HasRole("manager")||HasRole("reviewer"))) add("甲方固定提交", async () => await SubmitDiary(value));
             body.Controls.Add(DiaryDisplayField("基本信息", Api.Str(project, "name") + " · " + DiaryTitle(diary) + "\n范围：" + (submission != "" ? "甲方固定提交" : version != "" ? "历史 V" + version : "当前内容，尚未固定提交") + "\n当日记录人：" + (Api.Str(fields, "当日记录人") == "" ? "未填写" : Api.Str(fields, "当日记录人")) + "\n创建账号：" + Api.Str(value, "creatorName")));
             // A warning appears only when both headcounts are filled and differ. They are compared
             // as text, so "12" and "12.0" count as different.
@@ -78,17 +70,17 @@ public partial class EmployeeForm : Form {
             var list = new ListBox { Width = 700, Height = 150, DisplayMember="Label" }; var categories = Options(new[]{"全部","图片","视频","文档","其他"}); categories.Width=220;
             // Only attachments already loaded in the main file list and linked to this diary
             // appear here. An empty or "全部" category shows all of them.
-            Action filterFiles=()=>{string category=Convert.ToString(categories.SelectedItem);list.Items.Clear();foreach(Row row in this.files.Items.OfType<Row>())if(eligible.Contains(Api.Str(row.Data,"id"))&&(category==""||category=="全部"||FileCategory(Map(row.Data))==category))list.Items.Add(new Row{Data=row.Data,Label=Api.Str(row.Data,"name")});};
+            Action filterFiles=()=>{string category=Convert.ToString(categories.SelectedItem);list.Items.Clear();foreach(Row row in this.files.Items.OfType<Row>())if(eligible.Contains(Api.Str(row.Data,"id"))&&(category==""||category=="全部"||DiaryCategory(Map(row.Data))==category))list.Items.Add(new Row{Data=row.Data,Label=Api.Str(row.Data,"name")});};
             categories.SelectedIndexChanged+=(_s,_e)=>filterFiles(); body.Controls.Add(categories); filterFiles();
             body.Controls.Add(DiaryDisplayField("本条日志附件", "只展示此版本关联原件，独立现场影像不自动加入。")); body.Controls.Add(list);
-            add("查看原件", async()=>{var r=list.SelectedItem as Row;if(r==null){status.Text="请选择附件。";return;}var opening=new Dictionary<string,object>{{"projectId",Api.Str(project,"id")},{"diaryId",Api.Str(value,"id")},{"fileId",Api.Str(r.Data,"id")}};var result=await api.Download("diaries","diaryFile",opening);result.EnsureSuccess();await OpenBytes(result);});
-            add("下载原件", async()=>{var r=list.SelectedItem as Row;if(r==null){status.Text="请选择附件。";return;}var save=new SaveFileDialog{Filter="所有文件|*.*",FileName=Api.Str(r.Data,"name")};if(save.ShowDialog(f)!=DialogResult.OK)return;var opening=new Dictionary<string,object>{{"projectId",Api.Str(project,"id")},{"diaryId",Api.Str(value,"id")},{"fileId",Api.Str(r.Data,"id")}};var result=await api.Download("diaries","diaryFile",opening);result.EnsureSuccess();File.WriteAllBytes(save.FileName,result.Bytes);status.Text="原件已保存。";});
-            // The id is dropped from the local set so the list updates without reloading the
-            // project.
-            if(version=="" && submission=="" && DiaryCanEdit(value)) add("移除关联", async()=>{var r=list.SelectedItem as Row;if(r==null){status.Text="请选择附件。";return;}var m=Map(r.Data);var s=new Dictionary<string,object>{{"scope","daily"},{"logId",Api.Str(value,"id")}};var patch=new Dictionary<string,object>();patch["remove"]=new object[]{Api.Str(m,"id")};s["filePatch"]=patch;await api.Send("diaries",s,"update");eligible.Remove(Api.Str(m,"id"));filterFiles();status.Text="已移除关联。";});
+            add("查看原件", ()=>{PreviewVersion(list,f);return System.Threading.Tasks.Task.FromResult(0);});
+            add("下载原件", ()=>{DownloadVersion(list,f);return System.Threading.Tasks.Task.FromResult(0);});
+            // Removing a link asks for a reason, then closes the detail once the host confirms.
+            var removal = new cu { akv = new ct { f = f }, akw = new cs { akm = this, value = value }, list = list };
+            if(version=="" && submission=="" && DiaryCanEdit(value)) add("移除关联", removal.akx);
             // The restore buttons are hidden for submission views but still shown inside a version
             // view.
-            foreach (var v in Values(Map(value), "versions")) { var ver=Api.Str(v,"n"); var button = new Button { Text = "查看 / 导出历史 V" + ver, AutoSize = true }; button.Click += async (s,e)=>await Run(()=>ExportDiary(value,ver,"",f)); body.Controls.Add(button); if (submission == "" && DiaryCanEdit(value)) { var restore = new Button { Text = "从 V"+ver+" 恢复当前内容", AutoSize=true }; restore.Click += async (s,e)=>{ if(MessageBox.Show(f,"恢复只替换当前内容，保留当前附件引用。继续？","从历史版本恢复",MessageBoxButtons.YesNo,MessageBoxIcon.Question)==DialogResult.Yes){ var p=new Dictionary<string,object>{{"projectId",Api.Str(project,"id")},{"diaryId",Api.Str(value,"id")},{"selectedVersion",ver}}; ClientRequestBody(p); await Run(()=>api.Send("diaries",p,"restoreVersion"));} }; body.Controls.Add(restore); } }
+            foreach (var v in Values(Map(value), "versions")) { var ver=Api.Str(v,"n"); var button = new Button { Text = "查看 / 导出历史 V" + ver, AutoSize = true }; var view = new cx { aln = removal, alo = removal.akv, alp = removal.akw, n = ver }; button.Click += view.alq; body.Controls.Add(button); if (submission == "" && DiaryCanEdit(value)) { var restore = new Button { Text = "从 V"+ver+" 恢复当前内容", AutoSize=true }; restore.Click += new cy { alr = view, als = removal, alt = removal.akv, alu = removal.akw, restore = restore }.alv; body.Controls.Add(restore); } }
             // Each child is set to the body width minus 42, but never below 500, and grids are 16
             // narrower. For example, a width of 900 gives 858 for fields and 842 for grids.
             // Children whose width is 0 are left alone.
@@ -108,19 +100,19 @@ public partial class EmployeeForm : Form {
     internal static EmployeeForm ForLocalHost(string origin) => new EmployeeForm(null, origin, true);
     public EmployeeForm(string settingsPath = null, string expectedOrigin = null) : this(settingsPath, expectedOrigin, false) {}
     private EmployeeForm(string settingsPath, string expectedOrigin, bool local) {
-        // Only local mode builds a new Api for the given origin. ExpectedOrigin is set in both
-        // modes.
-        localHost = local; if (local) api = new Api(expectedOrigin); api.ExpectedOrigin=expectedOrigin; if (settingsPath!=null) config=settingsPath;
+        // Local mode builds its Api for the given origin, remote mode a plain one. ExpectedOrigin
+        // is set in both modes.
+        localHost = local; api = local ? new Api(expectedOrigin) : new Api(); api.ExpectedOrigin=expectedOrigin; config=settingsPath??Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),"EngineeringEmployee","device-profile.dpapi");
         Text = "工程协同 · 员工端"; Size = new Size(1140, 760); MinimumSize = new Size(860, 580); Font = new Font("Microsoft YaHei UI", 10F);
         BackColor = Color.FromArgb(243, 246, 250); StartPosition = FormStartPosition.CenterScreen; Icon = Icon.ExtractAssociatedIcon(Application.ExecutablePath);
         BuildReferenceLayout(); InitializeEmployeeUpdates();
-        // A missing or unreadable connection file leaves a status message instead of failing
-        // construction.
-        try { if(!localHost){api.Profile=Api.BundledConnection(Path.Combine(AppDomain.CurrentDomain.BaseDirectory,"employee-connection.json"));status.Text="连接个人 VPN 后使用业务账号登录。主机："+api.Profile.origin;} }
+        // A device profile saved at enrolment is read back first; a missing or unreadable
+        // connection file leaves a status message instead of failing construction.
+        try { if(!localHost){api.Profile=File.Exists(config)?Api.Json.Deserialize<Connection>(Encoding.UTF8.GetString(ProtectedData.Unprotect(File.ReadAllBytes(config),null,DataProtectionScope.CurrentUser))):Api.BundledConnection(Path.Combine(AppDomain.CurrentDomain.BaseDirectory,"employee-connection.json"));status.Text="连接个人 VPN 后使用业务账号登录。主机："+api.Profile.origin;} }
         catch (Exception x) { status.Text="主机连接资料不可用："+x.Message; }
         // Cancelling the local sign-in closes the window, and any other failure closes it and
         // reports the error.
-        if (local) { Text="工程协同 · 本机业务"; status.Text="请使用业务账号登录；主机管理员权限不代替业务权限。"; Shown += async (s,e)=>{ try{ await SwitchAccount(); if(signedInUser!=null&&HasRole("manager",signedInUser)){status.Text="首次登录完成；新增的管理或审核权限将在辅助任务中打开。";OpenAdmin(new object[0]);}}catch(OperationCanceledException){Close();}catch(Exception x){CloseLoadCheck();Close();NoticeAppError(DisplayError(x));} }; }
+        if (local) { Text="工程协同 · 本机业务"; status.Text="请使用业务账号登录；主机管理员权限不代替业务权限。"; Shown += async (s,e)=>{ try{ await SwitchAccount(); if(signedInUser!=null&&HasRole("manager",signedInUser)){status.Text="首次登录完成；新增的管理或审核权限将在辅助任务中打开。";OpenAdmin();}}catch(OperationCanceledException){Close();}catch(Exception x){CloseLoadCheck();Close();NoticeAppError(DisplayError(x));} }; }
         FormClosed+=(s,e)=>{CloseLoadCheck();api.ClearSession();};
     }
     private void Add(string label, Func<System.Threading.Tasks.Task> action) { var b=new Button{Text=label,AutoSize=true,Height=30,FlatStyle=FlatStyle.Flat,BackColor=Color.White};b.Click+=async(s,e)=>await Run(action); bar.Controls.Add(b); }

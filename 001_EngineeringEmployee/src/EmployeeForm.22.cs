@@ -9,6 +9,9 @@ namespace Engineering.Employee {
     async System.Threading.Tasks.Task AddWarehouse() {
       await SubmitText("新增库房","按实际项目填写库房名称（最多 80 字）","确认创建库房",CreateWarehouse,null);
     }
+    System.Threading.Tasks.Task CreateWarehouse(string name) {
+      return SendProjectCommand("stock.warehouse.create", new { name });
+    }
     async System.Threading.Tasks.Task StockDialog(string defaultType, object returnSource, object initialMaterial) {
       RequireProject();
       if(!WarehouseWrite()) { throw new Exception("仅获授权库管可登记；当前账号或维护状态只读。"); }
@@ -34,7 +37,7 @@ namespace Engineering.Employee {
       // A return forces the warehouse to the source document's warehouse and locks it. It also
       // lists only materials that are returnable for the project. With no source available, the
       // grid is emptied and nothing can be chosen.
-      Action fill=()=>{ string t=types[type.SelectedIndex]; bool origin=t=="return"; sources.Enabled=origin; if(origin){ if(sources.Items.Count==0){ grid.Rows.Clear(); materialColumn.DataSource=new List<MaterialChoice>(); return; } string wid=Api.Str(currentSource(),"warehouse"); foreach(Row r in warehouse.Items) if(Id(r.Data)==wid) warehouse.SelectedItem=r; } warehouse.Enabled=!origin; string id=Id(Choice(warehouse)); grid.Rows.Clear(); var rows=new List<MaterialChoice>(); foreach(object m in Records("materials")) if(Api.Str(m,"warehouse")==id && (!origin || ThreeModulePolicy.ReturnableMaterial(Records("projectBalances"), EditorProject, m))) rows.Add(new MaterialChoice { Id=Id(m), Name=Api.Str(m,"name")+" · "+Api.Str(m,"spec")+" / "+Api.Str(m,"unit") }); materialColumn.DataSource=rows; };
+      Action fill=()=>{ string t=types[type.SelectedIndex]; bool origin=t=="return"; sources.Enabled=origin; if(origin){ if(sources.Items.Count==0){ grid.Rows.Clear(); materialColumn.DataSource=new List<MaterialChoice>(); return; } string wid=Api.Str(currentSource(),"warehouse"); foreach(Row r in warehouse.Items) if(Id(r.Data)==wid) warehouse.SelectedItem=r; } warehouse.Enabled=!origin; string id=Id(Choice(warehouse)); grid.Rows.Clear(); var rows=new List<MaterialChoice>(); foreach(object m in Records("materials")) if(Api.Str(m,"warehouse")==id && (!origin || ThreeModulePolicy.ReturnableMaterial(Records("stockDocuments"), currentSource(), m))) rows.Add(new MaterialChoice { Id=Id(m), Name=Api.Str(m,"name")+" · "+Api.Str(m,"spec")+" / "+Api.Str(m,"unit") }); materialColumn.DataSource=rows; };
       // Reverting the three selections re-raises SelectedIndexChanged, so the updating flag stops
       // that from prompting again or refilling. The prior indices move only after fill succeeds,
       // which makes a Cancel restore the last accepted scope.
@@ -58,7 +61,7 @@ namespace Engineering.Employee {
         if(rows.Count==0 || rows.Count>50) throw new Exception("请登记 1 至 50 行真实物资，未提交。"); if(string.IsNullOrWhiteSpace(handler.Text) || string.IsNullOrWhiteSpace(confirmer.Text)) throw new Exception("请填写登记人员和确认人员，未提交。"); var body=new Dictionary<string,object>{ {"warehouse",Id(Choice(warehouse))}, {"type",t}, {"date",date.Value.ToString("yyyy-MM-dd")}, {"handler",handler.Text}, {"confirmer",confirmer.Text}, {"task",Id(Choice(linkedTask))}, {"note",note.Text}, {"items",rows.ToArray()} }; if(t=="return") body["returnOf"]=Id(currentSource()); return body; };
       // Preview runs collect, so it fails on the same checks as submission.
       Func<string> preview=()=>{ var payload=Map(collect()); object[] rows=Api.Arr(payload["items"]); var detail=new System.Text.StringBuilder(); foreach(object r in rows){ object m=FindModuleRecord("materials",Api.Str(r,"material")); detail.AppendLine(ThreeModulePolicy.StockName(Scalar(payload["type"]))+" · "+Api.Str(m,"name")+" "+Api.Str(m,"spec")+" · "+Api.Str(r,"quantity")+" "+Api.Str(m,"unit")); } return "库房："+Api.Str(Choice(warehouse),"name")+"\r\n日期："+date.Value.ToString("yyyy-MM-dd")+"\r\n登记人员："+handler.Text+" / "+confirmer.Text+"\r\n实际操作账号："+(signedInUser==null?"":Api.Str(signedInUser,"name"))+"\r\n"+detail+"\r\n确认后按主机当前库存和退料剩余数量核验；更正须保留原单。"; };
-      await ModuleCommandEditor("四类登记 · 多行录入","切换范围会提示是否放弃本机明细。姓名仅为登记信息，不代表电子签章。保存失败或结果未确认时保留本机内容。",new[]{"登记方向","关联原领用单（退料必选）","库房","日期","入库 / 领取 / 退料人员","确认 / 发放 / 接收人员","事项关联（当前未实现，禁用）","物资明细","备注"},new Control[]{type,sources,warehouse,date,handler,confirmer,linkedTask,grid,note},"stock.create",collect,preview);
+      await Edit("四类登记 · 多行录入","切换范围会提示是否放弃本机明细。姓名仅为登记信息，不代表电子签章。保存失败或结果未确认时保留本机内容。","stock",new[]{"登记方向","关联原领用单（退料必选）","库房","日期","入库 / 领取 / 退料人员","确认 / 发放 / 接收人员","事项关联（当前未实现，禁用）","物资明细","备注"},new Control[]{type,sources,warehouse,date,handler,confirmer,linkedTask,grid,note},"stock.create",collect,preview);
     }
     async System.Threading.Tasks.Task<object> CallForSubmission(string path, object payload, Func<object,bool> confirmed) {
       // While a submission is active, the call goes through it together with the confirmation

@@ -4,10 +4,8 @@ using System.Drawing;
 using System.Threading.Tasks;
 using System.Windows.Forms;
 using Engineering.ClientUi;
-using Engineering.Business;
-using Engineering.NativeDocuments;
 namespace Engineering.Employee {
-    public class EmployeeForm : Form {
+    public partial class EmployeeForm : Form {
         async Task SendGuardedProjectCommand(string action, object payload, bool module, object expectedRevision) {
             RequireProject();
             var pid=Id(project);
@@ -15,13 +13,18 @@ namespace Engineering.Employee {
             var actorId=signedInUser==null?"":Id(signedInUser);
             // With no expected revision, the project's current revision is sent.
             var revision=expectedRevision??(Map(project)["revision"]);
+            // A dialog's own request id is reused, so a retry from the same dialog repeats it.
             await editorCommandLedger.Dispatch(actorId,pid,revision,action,payload,
-                async p=> await PostJson("api/workflows?projectId="+pid,p));
+                async p=> await CallForEditor("/api/projects/"+Uri.EscapeDataString(pid)+"/command",p),activeSubmission==null?null:activeSubmission.RequestId);
             // Only refresh failures are caught here, and by then the host has already confirmed.
             // Errors from Dispatch reach the caller instead.
             try { if(module) await ReloadModuleProject(pid,actorId); else await LoadProject(); status.Text="主机已确认保存，业务列表已刷新。"; }
             catch { status.Text="主机已确认保存，但刷新失败；请核对正式记录，不要重复提交。"; }
         }
+        /// <summary>
+        /// An action dialog; one that saves at once has only its message and buttons, so it is short.
+        /// </summary>
+        ResponsiveForm CreateDialog(string title,bool saveNow){return new ResponsiveForm{Text=title,ClientSize=new Size(760,saveNow?200:560),StartPosition=FormStartPosition.CenterParent,Font=Font,BackColor=canvas,Icon=Icon};}
         void ActionBox(string actionText,Control[] fields,Func<Task> submit,string confirmation=null) {
             string original=CaptureInputState(fields);UiSubmission transaction=new UiSubmission();
             var form=CreateDialog(actionText,saveNow:false);
@@ -55,12 +58,12 @@ namespace Engineering.Employee {
             form.Controls.Add(message);form.Controls.Add(cancel);
             form.AcceptButton=save;form.Controls.Add(save);form.ShowDialog();
         }
-        async void ShowTask()=>await Run(CreateTask);
-        async void ShowReview()=>await Run(ReviewTask);
-        async void ShowRoute()=>await Run(ReviewRoute);
-        async void ShowTransfer()=>await Run(TransferTask);
+        async void ShowCreateTask()=>await Run(NewTask);
+        async void ShowReview()=>await Run(Review);
+        async void ShowRoute()=>await Run(Route);
+        async void ShowTransfer()=>await Run(Transfer);
         async void DoSubmitClient()=>await Run(SubmitClient);
-        async void ShowInbox()=>await Run(ClientInbox);
+        async void ShowInbox()=>await Run(ClientFeedback);
         async Task SendWorkflow(string action,object payload)=>await SendGuardedProjectCommand(action,payload,false,null);
         async Task NewTask() {
             RequireProject(); TextBox title=new TextBox(),desc=Notes(); ComboBox kind=Options("工作任务","整改事项","资料事项"),dis=Options("土建","矿建","机电","通用"),owner=Members(new[]{"executor","manager"}); var route=Options("内部复检后选择甲方复核路径","内部复检后提交甲方验收","纯内部工作任务闭环");

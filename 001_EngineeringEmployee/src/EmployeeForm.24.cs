@@ -7,25 +7,29 @@ using System.Windows.Forms;
 
 namespace Engineering.Employee {
 public partial class EmployeeForm : Form {
+    /// <summary>
+    /// The record of the task selected in the task list.
+    /// </summary>
+    object CurrentTask(){ var row=tasks.SelectedItem as Row; if(row==null||project==null)throw new Exception("请先选择项目和事项。"); return row.Data; }
     async Task Review(){
         var t=CurrentTask();
         // pass is true only for the second option; the first sends work back.
         var result=Options(new[]{"退回施工方补充","内部复检通过"});
         var note=Notes();
-        await SubmitFields("内部复检",Api.Str(t,"title")+"\n须由非当前负责人的授权复检人员办理；通过不代表甲方验收。","确认提交复检结果",new[]{"复检结果","意见（必填）"},new Control[]{result,note},()=>Command("task.review",new Dictionary<string,object>{{"pass",result.SelectedIndex==1},{"note",note.Text}}),null);
+        await SubmitFields("内部复检",Api.Str(t,"title")+"\n须由非当前负责人的授权复检人员办理；通过不代表甲方验收。","确认提交复检结果",new[]{"复检结果","意见（必填）"},new Control[]{result,note},()=>RunTaskAction("task.review",new Dictionary<string,object>{{"pass",result.SelectedIndex==1},{"note",note.Text}}),null);
     }
     async Task Route(){
         var t=CurrentTask();
         // Index 0 requests client review first; index 1 goes straight to awaiting acceptance.
         var route=Options(new[]{"先提交甲方复核","不提交甲方复核，进入待甲方验收"});
         var note=Notes();
-        await SubmitFields("选择甲方复核路径",Api.Str(t,"title")+"\n两条路径最终都须甲方验收，不能跳过闭环条件。","确认设置甲方路径",new[]{"路径","原因（必填）"},new Control[]{route,note},()=>Command("task.inspection_route",new Dictionary<string,object>{{"submitReview",route.SelectedIndex==0},{"note",note.Text}}),null);
+        await SubmitFields("选择甲方复核路径",Api.Str(t,"title")+"\n两条路径最终都须甲方验收，不能跳过闭环条件。","确认设置甲方路径",new[]{"路径","原因（必填）"},new Control[]{route,note},()=>RunTaskAction("task.inspection_route",new Dictionary<string,object>{{"submitReview",route.SelectedIndex==0},{"note",note.Text}}),null);
     }
     async Task Transfer(){
         var t=CurrentTask();
         var owner=Members(new[]{"executor","manager"});
         var note=Notes();
-        await SubmitFields("施工方负责人转接",Api.Str(t,"title")+"\n原处理记录与历史保留；不改变甲方办理人。","确认转接负责人",new[]{"新负责人","原因（必填）"},new Control[]{owner,note},()=>Command("task.transfer",new Dictionary<string,object>{{"owner",Person(owner)},{"note",note.Text}}),null);
+        await SubmitFields("施工方负责人转接",Api.Str(t,"title")+"\n原处理记录与历史保留；不改变甲方办理人。","确认转接负责人",new[]{"新负责人","原因（必填）"},new Control[]{owner,note},()=>RunTaskAction("task.transfer",new Dictionary<string,object>{{"owner",Person(owner)},{"note",note.Text}}),null);
     }
     async Task SubmitClient()
     {

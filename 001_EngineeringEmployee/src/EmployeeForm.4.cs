@@ -21,9 +21,36 @@ namespace Engineering.Employee
 {
     public partial class EmployeeForm : Form
     {
-        private async Task EditModuleFields(string collection, object record) {
-            await EditFields("修正物资名称","同一规格若有不同叫法，可保留历史名称并作为交易检索别名。编辑不会改变既有关联。", new[]{ ThreeModulePolicy.FieldLabel("materials","name")}, new Control[]{NameInput(record)},
-                delegate{return Call("ledger.edit",new Dictionary<string,object>{{"collection",collection},{"id",Id(record)},{"name",((TextBox)EditFields1[0]).Text}});});
+        /// <summary>
+        /// The library or template editor: a new record takes its name, discipline and purpose or
+        /// catalogue place; an existing one edits its fields (a template's draft fields).
+        /// </summary>
+        private Task EditModuleFields(string collection, object record) {
+            RequireProject();
+            bool creating=record==null; var source=collection=="templates"&&!creating&&Map(record).ContainsKey("draft")?Map(Map(record)["draft"]):Map(record);
+            var editor=new RecordEditor{ owner=this,collection=collection,record=record,creating=creating,prefix=collection=="templates"?"template":"library",pid=Id(project),user=ModuleUser(),revision=Map(project)["revision"] };
+            editor.form=new ResponsiveForm{ Text=creating?(collection=="templates"?"新建模板草稿":"新增专业资料记录"):"继续填写 · "+Api.Str(record,"name"),Size=new Size(860,690),MinimumSize=new Size(700,520),StartPosition=FormStartPosition.CenterParent,Font=Font,BackColor=canvas };
+            editor.name=new TextBox{ Text=creating?"":Api.Str(record,"name"),MaxLength=160,ReadOnly=!creating }; editor.discipline=Options("土建","矿建","机电","通用"); editor.purpose=new TextBox{ MaxLength=2000 };
+            var tree=LibraryTree(); editor.createDomain=Options(tree.Keys.ToArray()); editor.createGroup=Options(); editor.createCategory=Options();
+            var cascade=new RecordEditorCascade{ editor=editor }; cascade.categories=editor.FillCategories; cascade.groups=cascade.FillGroups;
+            if(creating&&collection=="library"){ if(tree.Count==0) throw new Exception("主机未提供可用分类，未创建。"); editor.createDomain.SelectedIndexChanged+=cascade.DomainChanged; editor.createGroup.SelectedIndexChanged+=cascade.GroupChanged; cascade.FillGroups(); }
+            editor.grid=new DataGridView{ Height=300,AllowUserToAddRows=true,AllowUserToDeleteRows=true,AutoSizeColumnsMode=DataGridViewAutoSizeColumnsMode.Fill,BackgroundColor=Color.White }; editor.grid.Columns.Add("key","字段名称"); editor.grid.Columns.Add("value","填写内容");
+            foreach(var pair in Map(source.ContainsKey("fields")?source["fields"]:null)) editor.grid.Rows.Add(pair.Key,Scalar(pair.Value));
+            editor.message=new Label{ AutoSize=true,MaximumSize=new Size(760,0),ForeColor=muted }; editor.save=new Button{ Text="保存并关闭",AutoSize=true,MinimumSize=new Size(130,40),BackColor=blue,ForeColor=Color.White,FlatStyle=FlatStyle.Flat };
+            var cancel=new Button{ Text="取消",AutoSize=true,MinimumSize=new Size(90,40) }; cancel.Click+=editor.CloseForm; editor.save.Click+=editor.SaveClicked;
+            var layout=new TableLayoutPanel{ Dock=DockStyle.Fill,ColumnCount=1,AutoScroll=true,Padding=new Padding(20) };
+            var inputs=new List<KeyValuePair<string,Control>>();
+            if(creating){ inputs.Add(new KeyValuePair<string,Control>(collection=="templates"?"模板名称":"资料名称",editor.name)); inputs.Add(new KeyValuePair<string,Control>("专业",editor.discipline));
+                if(collection=="library"){ inputs.Add(new KeyValuePair<string,Control>("资料库",editor.createDomain)); inputs.Add(new KeyValuePair<string,Control>("业务组",editor.createGroup)); inputs.Add(new KeyValuePair<string,Control>("分类",editor.createCategory)); }
+                if(collection=="templates") inputs.Add(new KeyValuePair<string,Control>("模板用途",editor.purpose)); }
+            inputs.Add(new KeyValuePair<string,Control>("结构化填写内容（最多 30 个字段）",editor.grid));
+            foreach(var input in inputs){ layout.Controls.Add(new Label{ Text=input.Key,AutoSize=true,Margin=new Padding(0,10,0,4) }); input.Value.Width=760; layout.Controls.Add(input.Value); }
+            layout.Controls.Add(editor.message);
+            var buttons=new FlowLayoutPanel{ Dock=DockStyle.Bottom,Height=58,Padding=new Padding(12) }; buttons.Controls.Add(editor.save); buttons.Controls.Add(cancel);
+            editor.form.Controls.Add(layout); editor.form.Controls.Add(buttons);
+            editor.dirty=new UnsavedCloseGuard(editor.CaptureState,editor.AskUnsaved,editor.SaveFromPrompt); editor.form.FormClosing+=editor.GuardClosing;
+            using(editor.form) editor.form.ShowDialog(this);
+            return Task.FromResult(0);
         }
 
         private void RenderWarehouseUi() {
@@ -91,15 +118,15 @@ namespace Engineering.Employee
                 grid.Rows[row].Tag=stock;
             }
             // Row deletion is wired only in the material view.
-            if(stockView=="material") AddRecordListDeletion(grid,"materials",null);
+            if(stockView=="material") AddRecordDeletionColumn(grid,"materials",r=>r.Tag,false);
             // A negative RowIndex is the header row, so it is ignored.
             grid.CellDoubleClick+=delegate(object sender,DataGridViewCellEventArgs e){ if(e.RowIndex<0)return; if(stockView=="material") ShowModuleMaterial(grid.Rows[e.RowIndex].Tag); else ShowModuleDetail("stockDocuments",grid.Rows[e.RowIndex].Tag); };
             var exports=new FlowLayoutPanel{ Dock=DockStyle.Bottom, Height=50, AutoScroll=true };
-            exports.Controls.Add(ModuleButton("导出当前筛选 CSV",ExportStockView,false,ModuleCanExport()));
-            exports.Controls.Add(ModuleButton("授权单据与原件 ZIP",delegate{return ExportModule("stockDocuments",null,"zip","");},false,ModuleCanExport()));
+            exports.Controls.Add(ModuleButton("导出当前筛选 CSV",ExportStock,false,ModuleCanExport()));
+            exports.Controls.Add(ModuleButton("授权单据与原件 ZIP",delegate{return Export("stockDocuments",null,"zip","");},false,ModuleCanExport()));
             exports.Controls.Add(ModuleButton("建立物资档案",CreateModuleMaterial,false,WarehouseWrite()));
             // Only finance roles get the receipt button, and it is disabled in read-only mode.
-            if(HasRole("finance_entry")||HasRole("finance")||HasRole("budgeter")||HasRole("cashier")||HasRole("finance_review")) exports.Controls.Add(ModuleButton("财务接收与核对",ReceiptWork,false,!ModuleReadOnly()));
+            if(HasRole("finance_entry")||HasRole("finance")||HasRole("budgeter")||HasRole("cashier")||HasRole("finance_review")) exports.Controls.Add(ModuleButton("财务接收与核对",FinanceReceiptActionAsync,false,!ModuleReadOnly()));
             surface.Controls.Add(grid.Rows.Count==0?ModuleEmpty(stockQuery!=""||stockWarehouse!="all"?"筛选无结果。请调整条件或重置查询。":"暂无获授权库存或单据。物资建档为零库存；请通过真实登记单据记录数量。"):grid);
             // Docking runs in reverse add order. The grid is added first so it fills whatever the
             // later docked panels leave, and commands is added after filters so it sits above
@@ -117,7 +144,7 @@ namespace Engineering.Employee
                 grid.CellDoubleClick+=delegate(object sender,DataGridViewCellEventArgs e){ if(e.RowIndex>=0) ShowModuleDetail("stockDocuments",grid.Rows[e.RowIndex].Tag); };
                 var actions=new FlowLayoutPanel{ Dock=DockStyle.Bottom, Height=55 };
                 foreach(var type in new[]{"in","out","labor"}){string captured=type;actions.Controls.Add(ModuleButton("登记"+ThreeModulePolicy.StockName(type),delegate{return RegisterStock(captured,null,material);},false,WarehouseWrite()));}
-                AddRecordDeletionButton(actions,"materials",material,detail);
+                var deletion=new Button{Text="删除物资档案",AutoSize=true};actions.Controls.Add(deletion);AddRecordDeletionButton(deletion,"materials",material,detail);
                 detail.Controls.Add(grid.Rows.Count==0?ModuleEmpty("当前物资暂无流水。参考表数量不会自动计入库存。"):grid);
                 detail.Controls.Add(actions);detail.Controls.Add(ModuleHint(Api.Str(material,"name")+" · "+Api.Str(material,"spec")+" · "+Api.Str(material,"unit")+"\r\n当前库存："+ThreeModulePolicy.Quantity(material,"balance")+"；双击流水查看单据原件与历史。",false));detail.ShowDialog(this);
             }
@@ -142,8 +169,7 @@ namespace Engineering.Employee
             // Creating a material record needs write access and either the ledger or the manager
             // role.
             if (ModuleReadOnly() || (!HasRole("ledger") && !HasRole("manager"))) { MessageBox.Show(this,"物资账档案需要账簿权限。"); return; }
-            await SubmitFields("建立物资档案或退料原行","用于长期使用工器具溯源或当前登记口径。此操作只创建档案，不会增减库存；需要关联原领用单时不走此路径。",
-                "建立档案",new[]{"档案类型"},new[]{WarehouseKindBox()}, () => Call("ledger.create",new Dictionary<string,object>{{"id",Convert.ToString(EditFields1[0].Tag)}}));
+            await AddMaterial();
         }
 
         private void ModuleWarehouseSettings()
@@ -156,13 +182,9 @@ namespace Engineering.Employee
                 foreach(var wh in Records("warehouses")){var rows=Records("materials").Where(r=>Api.Str(r,"warehouse")==Id(wh)).ToArray();var row=grid.Rows.Add(Api.Str(wh,"name"),Map(wh).ContainsKey("active")&&Convert.ToBoolean(Map(wh)["active"])?"启用":"停用",rows.Length,rows.Any(m=>Convert.ToDecimal(Map(m)["balance"])!=0)?"有库存，不可停用":"余额为零");grid.Rows[row].Tag=wh;}
                 bool canEdit=!ModuleReadOnly()&&(HasRole("warehouse")||HasRole("manager"));
                 var actions=new FlowLayoutPanel{ Dock=DockStyle.Bottom, Height=110 };
-                actions.Controls.Add(ModuleDialogButton(window,"新增库房",delegate{return SubmitFields("新增库房","库房是账本对象，不是物资工种或类别。新增后可用于登记，但不产生库存。",
-                    "保存库房",new[]{"库房名称"},new[]{new TextBox{Tag="install.ledgerWarehouse"}},() => Call("ledger.save",new Dictionary<string,object>{{"kind","warehouse"}}));},true,canEdit,true));
-                actions.Controls.Add(ModuleDialogButton(window,"调整名称",async delegate{if(grid.SelectedRows.Count!=1)throw new Exception("请选择一个库房。");var row=grid.SelectedRows[0];await SubmitFields("调整库房名称","更名只改变显示，不改变历史关系。",
-                    "保存名称",new[]{"库房名称"},new[]{new TextBox{Text=Api.Str(row.Tag,"name"),Tag="install.ledgerWarehouse"}},() => Call("ledger.save",new Dictionary<string,object>{{"kind","warehouse"},{"id",Id(row.Tag)}}));},false,canEdit,true));
-                // Combo index 0 is 正常 and 1 is 停用. A missing "active" value counts as 1, so it
-                // preselects 正常. A value of 0 or less preselects 停用.
-                actions.Controls.Add(ModuleDialogButton(window,"停用 / 重新启用",async delegate{if(grid.SelectedRows.Count!=1)throw new Exception("请选择一个库房。");var row=grid.SelectedRows[0];await SubmitFields(ModuleTitle("warehouses"),PlainModuleHint("warehouses","state",true),"确认",new[]{ThreeModulePolicy.FieldLabel("warehouses","state")},new[]{FormCombo("正常","停用",Convert.ToDecimal(Map(row.Tag)["active"]==null?1:Map(row.Tag)["active"])<=0?1:0,null)},delegate{return SaveDocument("warehouse",Id(row.Tag),delegate(StationForm form){form.Set("name",Api.Str(row.Tag,"name"));form.Amount("active",((ComboBox)EditFields1[0]).SelectedIndex);});});},false,canEdit,true));
+                actions.Controls.Add(ModuleDialogButton(window,"新增库房",AddWarehouse,true,canEdit,true));
+                actions.Controls.Add(ModuleDialogButton(window,"调整名称",delegate{if(grid.SelectedRows.Count!=1)throw new Exception("请选择一个库房。");return RenameWarehouse(grid);},false,canEdit,true));
+                actions.Controls.Add(ModuleDialogButton(window,"停用 / 重新启用",delegate{if(grid.SelectedRows.Count!=1)throw new Exception("请选择一个库房。");return SetWarehouseActive(grid);},false,canEdit,true));
                 window.Controls.Add(grid.Rows.Count == 0 ? ModuleEmpty("当前没有库房。新建库房不会产生库存。") : grid); window.Controls.Add(actions);
                 window.Controls.Add(ModuleHint("有库存库房不得停用；保留历史单据。导出 CSV 使用已应用的库房、方向、日期、查询条件；单据原件 ZIP 按授权范围。",false));
                 window.ShowDialog(this);
@@ -173,52 +195,16 @@ namespace Engineering.Employee
         {
             // Registering stock needs write access and either the warehouse or the manager role.
             if (ModuleReadOnly() || (!HasRole("warehouse") && !HasRole("manager"))) { MessageBox.Show(this,"登记物资账需要库房或主任权限。"); return; }
-            ShowStockListForm(defaultType,returnSource,initialMaterial);
+            await StockDialog(defaultType,returnSource,initialMaterial);
         }
 
+        /// <summary>
+        /// An editor's active submission carries the call, with its confirmation callback;
+        /// otherwise the API is called directly.
+        /// </summary>
         private Task<object> CallForEditor(string path,object payload,Func<object,bool> confirmed = null)
         {
-            var activeEditor=BusyOverlay.Start(this,"正在提交…");
-            // When SubmitFields has already set activeSubmission, the call reuses that transaction
-            // so retry and retire act on the same request id. Otherwise it creates a transaction
-            // that lives only for this call.
-            var hadActiveSubmission=activeSubmission!=null;
-            if(!hadActiveSubmission)activeSubmission=new UiSubmission();
-            var transaction=activeSubmission;
-            var request=new { method="POST", path, json=new JavaScriptSerializer().Serialize(payload) };
-            // LongRunning gives the blocking SendAndReceive its own thread rather than a pool
-            // thread. The UI thread stays free while the busy overlay is shown.
-            var receive=Task<ControllerResponse>.Factory.StartNew(
-                () => Controller.SendAndReceive(CommandOptions,Encoding.UTF8.GetBytes(new JavaScriptSerializer().Serialize(request)),loopback:true,transaction:transaction),
-                CancellationToken.None,TaskCreationOptions.LongRunning,TaskScheduler.Default);
-            async Task<object> wait() {
-                try{
-                var response=await receive;
-                if(response.Ok){var data=new JavaScriptSerializer().DeserializeObject(response.Text);if(hadActiveSubmission)((IDictionary<string,object>)data)["_submissionDone"]=false;return data;}
-                // For an Unknown outcome, the caller's confirmed callback may accept
-                // response.Value as the result instead of raising an error.
-                if(response.State==SubmissionState.Unknown && confirmed!=null){if(confirmed(response.Value))return response.Value;}
-                var resume=request.json;
-                if(response.State==SubmissionState.Rejected && response.Text.StartsWith("托管服务准备有效期已过"))
-                    resume=new JavaScriptSerializer().Serialize(new Dictionary<string,object>{{"_serviceResume",new Dictionary<string,object>{{"a",request.method},{"p",request.path},{"j",request.json}}}});
-                // Outcomes other than Rejected carry the submission identity and the resume
-                // payload appended as JSON to the message. A plain rejection shows only the host
-                // text.
-                if(response.State!=SubmissionState.Rejected)throw new Exception(response.Text+"\r\n\r\n{"+new JavaScriptSerializer().Serialize(new{_xclientSubmission=new{a=transaction.Id,h=transaction.Authority,p=transaction.Proof,requestId=transaction.RequestId,idempotencyKey=transaction.IdempotencyKey},_resume=resume})+"}");
-                throw new Exception(response.Text);
-                }finally{
-                if(@activeEditor!=null)@activeEditor.Dispose();
-                // Clear the field only if it still holds this transaction, so a submission started
-                // in the meantime is not dropped.
-                if(@activeSubmission==transaction)activeSubmission=null;
-            }}
-            return wait();
-        }
-        private async Task SendGuardedProjectCommand(string action,object payload,bool module,object expectedRevision=null)
-        {
-            // expectedDocumentRevision is always sent, even when it is null.
-            await CallForEditor("project/command",new Dictionary<string,object>{
-                {"action",action},{"payload",payload},{"expectedDocumentRevision",expectedRevision}});
+            return CallForSubmission(path,payload,confirmed);
         }
 
         private Engineering.ClientUi.UnsavedChoice EditorCloseChoice(Form owner,string actionText){
@@ -248,16 +234,18 @@ namespace Engineering.Employee
                 var save=new Button{ Text=actionText,AutoSize=true,MinimumSize=new Size(125,40),BackColor=blue,ForeColor=Color.White,FlatStyle=FlatStyle.Flat };var cancel=new Button{ Text="取消 / 关闭",AutoSize=true,MinimumSize=new Size(105,40) };footer.Controls.Add(save); footer.Controls.Add(cancel); cancel.Click+=delegate{window.Close();};
                 // One transaction serves the whole dialog, so every retry from this window reuses
                 // the same request identity.
-                var original=CaptureInputState(fields); var transaction=new UiSubmission();
+                var original=CaptureInputState(fields); var sent=original; var transaction=new UiSubmission();
                 save.Click+=async delegate{ if(activeSubmission!=null)return;try{
-                    // The save proceeds only when the transaction's RetryNeeded flag matches
-                    // whether the fields still equal the snapshot taken when the dialog opened. A
-                    // mismatch raises UnsafeRetryException, and that retires this submission.
-                    if(transaction.RetryNeeded!=InputState.Same(original,CaptureInputState(fields)))throw new ClientUi.UnsafeRetryException("填写内容已改变；旧提交已被终止，不能用另一请求编号重复提交。请复查后重新提交。");
+                    // A retry after a sent, refused attempt must carry exactly what was sent, under the
+                    // same request id. Changed content raises UnsafeRetryException, and that retires
+                    // this submission.
+                    if(transaction.RetryNeeded&&!InputState.Same(sent,CaptureInputState(fields)))throw new ClientUi.UnsafeRetryException("填写内容已改变；旧提交已被终止，不能用另一请求编号重复提交。请复查后重新提交。");
                     if(confirmation!=null && MessageBox.Show(this,confirmation,"确认提交",MessageBoxButtons.OKCancel,MessageBoxIcon.Information)!=DialogResult.OK) return;
-                    message.Text="";save.Enabled=cancel.Enabled=false;activeSubmission=transaction;
-                    await submit();window.Close();
-                }catch(ClientUi.UnsafeRetryException){try{transaction.Retire();if(CommandOptions!=null)await Controller.RetireSubmission(CommandOptions,transaction);message.Text=ClientUi.UiText.Friendly(new ClientUi.UnsafeRetryException("请复查后重新提交。"))+"\r\n点取消关闭或返回列表；旧编号不能再次使用。";}catch(ClientUi.UnsafeRetryException unsafeRetire){message.Text=ClientUi.UiText.Friendly(unsafeRetire)+"\r\n请重启客户端后复查主机状态；点取消回到列表前不得按新内容重复提交。";}save.Enabled=false;cancel.Enabled=true;window.DialogResult=DialogResult.None;}catch(Exception error){message.Text=ClientUi.UiText.Friendly(error);save.Enabled=cancel.Enabled=true;window.DialogResult=DialogResult.None;}if(activeSubmission==transaction)activeSubmission=null;};
+                    message.Text="";save.Enabled=cancel.Enabled=false;activeSubmission=transaction;sent=CaptureInputState(fields);
+                    await transaction.Execute(submit);
+                    if(transaction.LastError==null){window.Close();}
+                    else{message.Text=(transaction.Unknown?"结果未确认；禁止重复提交，请核对主机记录。\r\n":transaction.Acknowledged?"主机已确认操作，但后续处理未完成；本次不会再发送。\r\n":"未保存，填写内容已保留。\r\n")+ClientUi.UiText.Friendly(transaction.LastError);save.Enabled=!transaction.Unknown&&!transaction.Acknowledged;cancel.Enabled=true;window.DialogResult=DialogResult.None;}
+                }catch(ClientUi.UnsafeRetryException){try{transaction.Retire();message.Text=ClientUi.UiText.Friendly(new ClientUi.UnsafeRetryException("请复查后重新提交。"))+"\r\n点取消关闭或返回列表；旧编号不能再次使用。";}catch(ClientUi.UnsafeRetryException unsafeRetire){message.Text=ClientUi.UiText.Friendly(unsafeRetire)+"\r\n请重启客户端后复查主机状态；点取消回到列表前不得按新内容重复提交。";}save.Enabled=false;cancel.Enabled=true;window.DialogResult=DialogResult.None;}catch(Exception error){message.Text=ClientUi.UiText.Friendly(error);save.Enabled=cancel.Enabled=true;window.DialogResult=DialogResult.None;}if(activeSubmission==transaction)activeSubmission=null;};
                 // Closing is blocked while any submission is active. For the Save choice, the
                 // close is cancelled and the save button clicked, because the save handler closes
                 // the window itself on success.

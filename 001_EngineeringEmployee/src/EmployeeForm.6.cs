@@ -41,7 +41,7 @@ namespace Engineering.Employee
                     // grid. It stays null when no row is selected.
                     if (grid.SelectedRows.Count > 0) selectedAccount = grid.SelectedRows[0].Tag;
                     ResponsiveForm modal = dialog as ResponsiveForm;
-                    if (modal != null) modal.ResultCode = DialogResult.OK;
+                    if (modal != null) modal.DialogResult = DialogResult.OK;
                     dialog.Close();
                 };
                 actions.Controls.Add(b);
@@ -66,7 +66,7 @@ namespace Engineering.Employee
                 await ToggleManagedAccount(selectedAccount);
                 return;
             } else if (selected != null && selected == "创建项目") {
-                await SubmitText("创建项目", "实际项目名称（不会自动授予成员或财务权限）", "确认创建项目", ApplyCreateProject, null);
+                await SubmitText("创建项目", "实际项目名称（不会自动授予成员或财务权限）", "确认创建项目", CreateProject, null);
             } else if (selected != null && selected == "创建账号") {
                 TextBox rosterName = new TextBox();
                 TextBox username = new TextBox();
@@ -80,14 +80,7 @@ namespace Engineering.Employee
                         // The login needs at least 3 characters after trimming, and the name must
                         // not be empty.
                         if (login.Length < 3 || name.Length == 0) throw new Exception("请填写登录名和姓名。");
-                        object body = await api.Call("/api/admin", new Args(
-                            "account.create", login, name, unit.Text.Trim(), "0", "0", "0"));
-                        // An empty URL falls back to a note telling the user to set the account up
-                        // on site.
-                        string personalWebRoot = Api.Str(Api.Obj(body)["personalQuery"], "url");
-                        MessageBox.Show("账号已创建 / 临时密码：" + Api.Str(body, "temporaryPassword") +
-                            (personalWebRoot.Length == 0 ? "\r\n个人入口：请按现场设定账号/项目。" : "\r\n个人入口：" + personalWebRoot) +
-                            "\r\n该账号默认不属于任何项目；业务操作须先经项目经理或项目管理员授权。", "账号已创建", MessageBoxButtons.OK, MessageBoxIcon.Information);
+                        await new NewAccountInput { context = new AccountDialogData { data = data, owner = this }, name = rosterName, username = username, unit = unit }.CreateAccount();
                     }, null);
             } else if (selected != null) {
                 // The data is fetched again because the first response may be stale after the
@@ -115,60 +108,29 @@ namespace Engineering.Employee
                     roles.Items.Add(new Row {Data = roleId, Label = labelsById.ContainsKey(roleId) ? labelsById[roleId] : roleId});
                 }
                 Label roleStatus = new Label { AutoSize = true, MaximumSize = new Size(680, 0) };
-                string[] loadedRoles = new string[0];
-                Action load = delegate {
-                    Row u = personCombo.SelectedItem as Row; Row p = projectCombo.SelectedItem as Row;
-                    HashSet<string> current = new HashSet<string>();
-                    object previous = u == null || p == null ? null :
-                        JsonMap.GetPath(data, "projectRolesByProject/" + Api.Str(p.Data, "id") + "/" + Api.Str(u.Data, "id"));
-                    object priorRoles = previous == null ? null : Api.Obj(previous)["roles"];
-                    loadedRoles = MemberRolePreset.LoadedRoles(priorRoles);
-                    foreach (string roleId in loadedRoles) current.Add(roleId);
-                    for (int i = 0; i < roles.Items.Count; i++) roles.SetItemChecked(i, current.Contains(Api.Str(((Row)roles.Items[i]).Data, "id")));
-                    string projectId = Api.Str(p == null ? null : p.Data, "id");
-                    // Without a membership record, an inactive account ("0") is reported as
-                    // "ended". The last argument is true when the chosen project is not the one
-                    // currently open.
-                    roleStatus.Text = MemberRolePreset.StatusMessage(priorRoles,
-                        previous != null && Api.Obj(previous).ContainsKey("status") ? Api.Str(previous, "status") : (u != null && Api.Str(u.Data, "active") == "0" ? "ended" : ""),
-                        projectId.Length > 0 && projectId != Api.Str(this.project, "id"));
-                };
+                // The editor reloads the saved roles of the chosen project and person from the
+                // memberships, and sends them back as the expected roles with the new set.
+                var editor = new MemberRoleEditor { context = new AccountDialogData { data = data, owner = this }, ps = projectCombo, us = personCombo, roles = roles, roleStatus = roleStatus };
+                editor.load = editor.LoadRoles;
                 // The handlers are attached before the preselection below, so setting SelectedItem
                 // already runs load(). The explicit load() afterwards covers the case where
                 // nothing matched.
-                projectCombo.SelectedIndexChanged += delegate { load(); };
-                personCombo.SelectedIndexChanged += delegate { load(); };
+                projectCombo.SelectedIndexChanged += editor.OnProjectChanged;
+                personCombo.SelectedIndexChanged += editor.OnUserChanged;
                 string selectedUserId = selectedAccount == null ? "" : Api.Str(selectedAccount, "id");
                 string currentProjectId = project == null ? "" : Api.Str(project, "id");
                 string preferredProjectId = MemberRolePreset.InitialProject(data, selectedUserId, currentProjectId);
                 foreach (Row item in personCombo.Items) if (Api.Str(item.Data, "id") == selectedUserId) { personCombo.SelectedItem = item; break; }
                 foreach (Row item in projectCombo.Items) if (Api.Str(item.Data, "id") == preferredProjectId) { projectCombo.SelectedItem = item; break; }
-                load();
+                editor.load();
                 await SubmitFields("设置项目成员角色", "请明确选择项目及人员。提交将替换该成员现有角色；甲乙方身份不得混用，财务操作须另获授权。",
                     "确认设置成员角色", new string[] { "项目", "人员", "项目成员角色（已保存角色自动勾选）", "当前状态" }, new Control[] {
                         projectCombo, personCombo, roles, roleStatus
-                    },
-                    async delegate {
-                        Row p = projectCombo.SelectedItem as Row; Row u = personCombo.SelectedItem as Row;
-                        if (p == null || u == null) throw new Exception("请明确选择项目和人员。");
-                        // The call below always reads desired[0] to desired[3], so this array
-                        // needs at least four elements. Each checked role id is appended to the
-                        // last element, preceded by a newline.
-                        string[] desired = MemberRolePreset.DesiredRoles(roles.CheckedItems.Count);
-                        foreach (Row roleRow in roles.CheckedItems) desired[desired.Length - 1] += "\n" + Api.Str(roleRow.Data, "id");
-                        // The check runs before the confirmation, so a role set that changed since
-                        // loading is rejected without asking. loadedRoles is refreshed on every
-                        // load().
-                        if (!MemberRolePreset.Matches(loadedRoles, desired)) throw new Exception("项目角色在加载后已变化，请刷新后核对再提交。");
-                        if (!await ConfirmDangerous("成员角色变更", "将替换“" + u.Label + "”在项目“" + p.Label + "”中的角色集合。不会授予财务权限。", "确认替换")) return;
-                        string outcome = Api.Obj(await api.Call("/api/admin", new Args("member.roles", Api.Str(p.Data, "id"), Api.Str(u.Data, "id"), desired[0], desired[1], desired[2], desired[3]))) ["outcome"] as string;
-                        // The message is not shown for a "shared" outcome.
-                        if (outcome != "shared") MessageBox.Show("项目角色已保存。", "已完成", MessageBoxButtons.OK, MessageBoxIcon.Information);
-                    }, null);
+                    }, editor.SaveRoles, null);
             } else return;
             // A refresh failure does not rethrow. The status text warns the user not to repeat a
             // create or configure step that has already been sent.
-            try { await RefreshProjects(); } catch { status.Text = "已返回账号管理流程；列表刷新失败，请核对，不重复创建或配置。"; }
+            try { await LoadProjects(); } catch { status.Text = "已返回账号管理流程；列表刷新失败，请核对，不重复创建或配置。"; }
             }
             finally { if (dialog != null) ((IDisposable)dialog).Dispose(); }
         }

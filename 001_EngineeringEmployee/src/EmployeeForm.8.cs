@@ -62,7 +62,7 @@ var note=Notes();
 if(!FormFields("审核资料副本","不能审核本人提交的版本。",new[]{"结果","意见"},result,note))return;
 await SendWorkflow("document.review",new{id=Id(item),pass=result.SelectedIndex==1,note=note.Text});
 }else if(action.SelectedIndex==4){
-await UploadRecord(type,item,false);
+await UploadFile(type,item,false);
 }else if(action.SelectedIndex==5){
 if(type!="document")throw new Exception("只有归档资料副本使用此修订入口。");
 var reason=Input("修订资料","修订原因",false);

@@ -35,7 +35,7 @@ namespace Engineering.Employee
             if (operation.SelectedIndex == 6)
             {
                 var selected = PickRecord("stockDocuments", "选择库存单据");
-                if (selected != null) await UploadRecord("stock", selected, false);
+                if (selected != null) await UploadFile("stock", selected, false);
                 return;
             }
             // Only actions 1, 2, 4 and 5 reach this point.
@@ -102,5 +102,16 @@ namespace Engineering.Employee
             // This array must stay in the same order as the mode options.
             await SendWorkflow("stock.create", new { warehouse, type = new[] { "in", "out", "labor" }[mode.SelectedIndex], date = date.Value.ToString("yyyy-MM-dd"), handler = person.Text, confirmer = keeper.Text, sourceOrDestination = source.Text, task = Id(Choice(related)), note = detailNotes.Text, items = lines });
         }
+    }
+}
+namespace Engineering.Employee
+{
+    /// <summary>
+    /// One material offered in a stock grid's picker: the record id and its shown name.
+    /// </summary>
+    public sealed class MaterialChoice
+    {
+        public string Id { get; set; }
+        public string Name { get; set; }
     }
 }

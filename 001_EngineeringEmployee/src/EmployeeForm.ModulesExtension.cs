@@ -11,7 +11,7 @@ namespace Engineering.Employee {
     public partial class EmployeeForm : Form {
         void RenderDocumentsUi() {
             pageIntro.Text = "任务资料与模板库分区；副本独立保存，内部归档不等于甲方验收。";
-            pageActions.Controls.Add(ModuleButton("调用已发布模板", DocumentCopyWizard, true, !ModuleReadOnly() && Records("tasks").Any(t => ThreeModulePolicy.CanCreateDocument(t, ModuleUser(), ModuleRoles()))));
+            pageActions.Controls.Add(ModuleButton("调用已发布模板", CreateFromPublishedTemplate, true, !ModuleReadOnly() && Records("tasks").Any(t => ThreeModulePolicy.CanCreateDocument(t, ModuleUser(), ModuleRoles()))));
             if (HasRole("template_admin") && !ModuleReadOnly()) pageActions.Controls.Add(ModuleButton("新建模板", () => EditModuleFields("templates", null), false, true));
             var card = ModuleSurface();
             var tabs = new FlowLayoutPanel { Dock = DockStyle.Top, Height = 52 };
@@ -53,7 +53,7 @@ namespace Engineering.Employee {
                 // row.
                 grid.Rows[i].Tag = row;
             }
-            AddRecordListDeletion(grid, documentTab, null);
+            AddRecordDeletionColumn(grid, documentTab, r => r.Tag, false);
             grid.CellDoubleClick += (s, e) => { if (e.RowIndex >= 0) ShowModuleDetail(documentTab, grid.Rows[e.RowIndex].Tag); };
             split.Panel1.Controls.Add(grid.Rows.Count == 0 ? ModuleEmpty(documentQuery == "" ? "暂无获授权资料或模板。" : "筛选无结果，请调整条件。") : (Control)grid);
             var preview = new FlowLayoutPanel { Dock = DockStyle.Fill, FlowDirection = FlowDirection.TopDown, WrapContents = false, AutoScroll = true, BackColor = Color.FromArgb(246, 249, 253), Padding = new Padding(12) };
@@ -116,6 +116,70 @@ namespace Engineering.Employee {
             foreach (object file in Values(Map(project), "files")) if (currentIds.Contains(Id(file))) files.Items.Add(new Row { Data = file, Label = Api.Str(file, "name") + " · " + Api.Str(file, "size") + " 字节" });
             files.AccessibleName = "当前内容及保留历史版本的原件";
             return files;
+        }
+
+        /// <summary>
+        /// An owned window on one record: its deletion, the caller's actions, the content, the originals
+        /// with preview and download, versions and history. The caller's text replaces the content card.
+        /// </summary>
+        void ShowRecordDetail(string collection, object record, Action<FlowLayoutPanel, Form> actions, string text) {
+            if (record == null) return;
+            string title = Api.Str(record, "name") != "" ? Api.Str(record, "name") : Api.Str(record, "title") != "" ? Api.Str(record, "title") : Api.Str(record, "number");
+            var window = new ResponsiveForm { Text = "记录详情 · " + title, Size = new Size(900, 680), MinimumSize = new Size(700, 500), StartPosition = FormStartPosition.CenterParent, Font = Font, BackColor = canvas, Icon = Icon };
+            var toolbar = new FlowLayoutPanel { Dock = DockStyle.Top, AutoSize = true, Padding = new Padding(8) };
+            if (MayDeleteRecord(collection, record)) { var deletion = new Button { Text = "删除记录", AutoSize = true, MinimumSize = new Size(98, 38) }; toolbar.Controls.Add(deletion); AddRecordDeletionButton(deletion, collection, record, window); }
+            if (actions != null) actions(toolbar, window);
+            var tabs = new TabControl { Dock = DockStyle.Fill };
+            var content = ModuleTab("内容"); content.Controls.Add(ModuleTextCard(title, text ?? RecordText(record))); content.Controls[0].Dock = DockStyle.Fill;
+            var originals = ModuleTab("原件"); var files = ModuleFiles(record); files.Name = "attachmentSheet";
+            var fileActions = new FlowLayoutPanel { Dock = DockStyle.Bottom, AutoSize = true };
+            fileActions.Controls.Add(ModuleDialogButton(window, "预览原件", () => ReadOriginal(files, window, false)));
+            fileActions.Controls.Add(ModuleDialogButton(window, "下载原件", () => ReadOriginal(files, window, true)));
+            originals.Controls.Add(files); originals.Controls.Add(fileActions);
+            var versions = ModuleTab("版本"); versions.Controls.Add(ModuleTextCard("历史版本", VersionsText(record))); versions.Controls[0].Dock = DockStyle.Fill;
+            var history = ModuleTab("操作记录"); history.Controls.Add(ModuleTextCard("操作记录", EventText(record))); history.Controls[0].Dock = DockStyle.Fill;
+            tabs.TabPages.AddRange(new[] { content, originals, versions, history });
+            window.Controls.Add(tabs); window.Controls.Add(toolbar);
+            window.FormClosed += (s, e) => window.Dispose();
+            window.Show(this);
+        }
+
+        /// <summary>
+        /// The record's own name, state, owner, description and fields.
+        /// </summary>
+        string RecordText(object record) {
+            var text = new StringBuilder();
+            foreach (var key in new[] { "title", "name", "number", "date", "discipline", "level" }) if (Api.Str(record, key) != "") text.AppendLine(Api.Str(record, key));
+            if (Api.Str(record, "status") != "") text.AppendLine("状态：" + State(Api.Str(record, "status")));
+            if (Api.Str(record, "owner") != "") text.AppendLine("负责人：" + MemberName(Api.Str(record, "owner")));
+            if (Api.Str(record, "creatorName") != "") text.AppendLine("记录人：" + Api.Str(record, "creatorName"));
+            if (Api.Str(record, "description") != "") text.AppendLine(Api.Str(record, "description"));
+            if (Map(record).ContainsKey("fields")) text.AppendLine().Append(FieldsText(Map(record)["fields"]));
+            return text.ToString();
+        }
+
+        /// <summary>
+        /// A library item, document, template or stock document, with the actions its collection and the
+        /// account's roles allow.
+        /// </summary>
+        void ShowModuleDetail(string collection, object record) {
+            RequireProject();
+            string user = ModuleUser(); var roles = ModuleRoles(); bool writable = !ModuleReadOnly();
+            object task = collection == "documents" ? FindModuleRecord("tasks", Api.Str(record, "task")) : null;
+            ShowRecordDetail(collection, record, (bar, window) => {
+                Action<string, Func<Task>> add = (label, action) => bar.Controls.Add(ModuleDialogButton(window, label, action, false, true, true));
+                if (collection == "library" && LibraryWrite(record)) { add("编辑内容", () => EditModuleFields("library", record)); add("调整分类", () => MatchLibraryForm(record)); add("上传原件", () => UploadAttachment("library", record)); }
+                if (collection == "documents" && writable && ThreeModulePolicy.CanEditDocument(record, task, user, roles)) { add("编辑内容", () => EditLedger("documents", record)); add("上传原件", () => UploadAttachment("document", record)); add("提交审核", () => SubmitForApproval(record)); }
+                if (collection == "documents" && writable && ThreeModulePolicy.CanReviewDocument(record, task, user, roles)) { add("审核通过", () => ReviewDocument(record, true)); add("审核退回", () => ReviewDocument(record, false)); }
+                if (collection == "documents" && writable && Api.Str(record, "status") == "archived" && ThreeModulePolicy.Handles(task, user, roles)) add("发起修订", () => ReviseDocument(record));
+                if (collection == "templates" && writable && HasRole("template_admin")) { add("编辑草稿", () => EditModuleFields("templates", record)); add("上传原件", () => UploadAttachment("template", record)); add("发布模板", () => Publish(record)); if (ThreeModulePolicy.Published(record)) add("停用模板", () => Disable(record)); }
+                if (collection == "stockDocuments" && WarehouseWrite() && Api.Str(record, "reversedBy") == "" && Api.Str(record, "reversalOf") == "") { add("整单冲销", () => ReverseStockRecord(record)); if (Api.Str(record, "type") == "out" || Api.Str(record, "type") == "labor") add("登记退料", () => RegisterStock("return", record)); add("提交财务接收", () => SubmitReceipt(record)); add("上传原件", () => UploadAttachment("stock", record)); }
+                if (ModuleCanExport()) bar.Controls.Add(ModuleDialogButton(window, "导出本记录", () => ExportSupplementaryRecord(collection, record)));
+                if (ModuleCanExport() && Values(Map(record), "versions").Length > 0) bar.Controls.Add(ModuleDialogButton(window, "导出历史版本", () => {
+                    var version = Options(Values(Map(record), "versions").Select(v => Api.Str(v, "n")).ToArray()); var format = Options("zip", "json", "docx");
+                    return FormFields("导出历史版本", "按所选固定版本导出本记录。", new[] { "版本", "格式" }, version, format) ? Export(collection, record, format.Text, version.Text) : Task.FromResult(0);
+                }));
+            }, collection == "stockDocuments" ? RecordText(record) + "\r\n" + StockRelations(record) : null);
         }
     }
 }

@@ -25,13 +25,43 @@ namespace Engineering.Employee
             // fixed exception text directly. Any other disposition sends nothing.
             if (choice == FormParts.Disposition.Submit)
             {
-                await SubmitAcceptanceToClient(record);
+                await SubmitClientAcceptance(record);
                 return;
             }
             if (choice == FormParts.Disposition.ExplicitException)
             {
                 await SendModuleCommand(actionName, new { id = Id(record), supplementNote = ThreeModulePolicy.SupplementaryExceptionText });
             }
+        }
+
+        /// <summary>
+        /// The internal review result recorded on the acceptance: "pass", "return", or "" before any.
+        /// </summary>
+        private string AcceptanceReview(object record)
+        {
+            return Api.Str(record, "review");
+        }
+
+        /// <summary>
+        /// An acceptance without an uploaded supplement file is handled as an exception.
+        /// </summary>
+        private static bool HasSupplementaryException(string file)
+        {
+            return string.IsNullOrEmpty(file);
+        }
+
+        /// <summary>
+        /// One answer typed by the user; null when cancelled.
+        /// </summary>
+        private Task<string> TextValue(string title, string prompt, bool multiline = false)
+        {
+            var box = multiline ? Notes() : new TextBox { MaxLength = 2000 };
+            return Task.FromResult(FormFields(title, prompt, new[] { prompt }, box) ? box.Text : null);
+        }
+
+        private static class AcceptanceStatus
+        {
+            internal const string ApprovedForFormalIssue = "approved_for_formal_issue";
         }
 
         private async Task SubmitAcceptanceToClient(object record)
@@ -202,67 +232,10 @@ namespace Engineering.Employee
             }
         }
 
-        private async Task ReloadModuleProject(string pid, string user)
-        {
-            var detail = await Api.JsonAsync(HttpMethod.Get, "/api/workbench/projects/" + Uri.EscapeDataString(pid), null);
-            // The check runs before assigning project, so a stale detail never replaces the
-            // current one.
-            CheckModuleReadContext(pid, user, detail);
-            project = detail;
-            files.Items.Clear();
-            foreach (object f in Values(Map(project), "files")) files.Items.Add(new Row(f));
-            // Reselects the row whose id matches pid; if none matches, the selection is cleared.
-            Row keep = null;
-            foreach (Row r in projects.Items)
-            {
-                if (r.Id == pid) keep = r;
-            }
-            projects.SelectedItem = keep;
-            RenderReferencePage();
-        }
 
-        private async Task SendModuleCommand(string action, object payload)
+        private Task SendModuleCommand(string action, object payload)
         {
-            if (!await Api.EnsureMutation()) throw new Exception("登录状态不可管理，本次操作未提交。");
-            Row pr = projects.SelectedItem as Row;
-            if (pr == null) throw new Exception("请选择一个工程项目。");
-            string user = ModuleUser();
-            CheckModuleReadContext(pr.Id, user);
-            // Each call gets a new commandId. expectedVersion is the version of the project as
-            // last loaded, so the command is tied to that snapshot.
-            await Api.JsonAsync(HttpMethod.Post, "/api/workbench/command", new { commandId = Guid.NewGuid().ToString("N"), projectId = pr.Id, actor = user, action, payload, expectedVersion = Api.Num(Map(project).ContainsKey("version") ? Map(project)["version"] : null) });
-            // If this reload fails, the command has already been posted; ModuleStateText warns the
-            // user to check the result rather than resubmit.
-            await ReloadModuleProject(pr.Id, user);
-        }
-
-        private async Task UploadModuleRecord(string kind, object record)
-        {
-            Row pr = projects.SelectedItem as Row;
-            if (pr == null) throw new Exception("请选择一个工程项目。");
-            string user = ModuleUser();
-            CheckModuleReadContext(pr.Id, user);
-            string tmp = Path.Combine(Path.GetTempPath(), "ep3d-" + DateTimeOffset.Now.ToUnixTimeSeconds() + "-" + SafeFile(Api.Str(record, "name")));
-            File.WriteAllText(tmp, ModuleRecordReport(kind, record), System.Text.Encoding.UTF8);
-            // The upload goes through RequestTextAsync, so the CSRF token is refreshed just before
-            // it.
-            await Api.RefreshCsrf();
-            // The attachment is always stored as "本机核对报告.html", whatever the record is named.
-            var r = await Api.RequestTextAsync(HttpMethod.Post, "/api/workbench/upload?projectId=" + Uri.EscapeDataString(pr.Id) + "&fileName=" + Uri.EscapeDataString("本机核对报告.html") + "&uploader=" + Uri.EscapeDataString(user), tmp, "text/html", true);
-            File.Delete(tmp);
-            if (!r.Ok) throw new Exception("附件未保存：" + Api.ErrText(r.Text) + "\r\n未生成新的业务记录；请核对附件后重新上传。");
-            // Strips a leading byte order mark before the JSON is parsed.
-            object file = Api.Json((r.Text ?? "").TrimStart('\uFEFF'));
-            CheckModuleReadContext(pr.Id, user, file);
-            // Copies the record so the caller's map is not changed; only uploadFile is replaced
-            // with the new attachment id.
-            var payload = new Dictionary<string, object>(Map(record));
-            payload["uploadFile"] = Api.Str(file, "id");
-            // The command name is built from kind, e.g. "library" gives "library_create". On
-            // failure the attachment stays saved, and the message says so to prevent a duplicate
-            // upload.
-            try { await SendModuleCommand(kind + "_create", payload); }
-            catch (Exception ex) { throw new Exception("附件已保存，但业务记录没有新增：" + ex.Message + "\r\n附件仍保留在文件列表；请先核对，再用原附件重试，不要重复保存附件。"); }
+            return SendProjectCommand(action, payload);
         }
 
         private Label ModuleHint(string text, bool warning = false)
@@ -472,7 +445,7 @@ namespace Engineering.Employee
             grid.Columns[0].MinimumWidth = 140; grid.Columns[1].MinimumWidth = 70; grid.Columns[2].MinimumWidth = 170; grid.Columns[3].MinimumWidth = 90; grid.Columns[4].MinimumWidth = 60;
             grid.SelectionMode = DataGridViewSelectionMode.FullRowSelect;
             grid.MultiSelect = false;
-            AddRecordListDeletion(grid, "library", null);
+            AddRecordDeletionColumn(grid, "library", r => r.Tag, false);
             grid.CellDoubleClick += delegate(object s, DataGridViewCellEventArgs e) { if (e.RowIndex >= 0) ShowModuleDetail("library", grid.Rows[e.RowIndex].Tag); };
             // An empty grid is replaced by a label, worded differently for no records at all
             // versus everything filtered out. With no grid shown, the view button throws "select a
@@ -480,7 +453,7 @@ namespace Engineering.Employee
             split.Panel2.Controls.Add(grid.Rows.Count == 0 ? ModuleEmpty(Records("library").Length == 0 ? "暂无获授权资料。使用新增资料记录或联系项目管理员。" : "筛选无结果，请调整资料库、分类、专业或查询词。") : grid);
             var actions = new FlowLayoutPanel { Dock = DockStyle.Bottom, AutoSize = true, AutoSizeMode = AutoSizeMode.GrowAndShrink, WrapContents = true };
             actions.Controls.Add(ModuleButton("查看所选资料 / 附件", delegate { if (grid.CurrentRow == null || grid.CurrentRow.Tag == null) throw new Exception("请先选择一条资料记录。"); ShowModuleDetail("library", grid.CurrentRow.Tag); return Task.FromResult(0); }));
-            actions.Controls.Add(ModuleButton("按授权导出记录范围", ExportLibraryRange, false, ModuleCanExport()));
+            actions.Controls.Add(ModuleButton("按授权导出记录范围", ExportLibrary, false, ModuleCanExport()));
             actions.Controls.Add(new Label { Text = "选中资料后查看附件；范围导出按当前授权。", AutoSize = true, ForeColor = muted, Padding = new Padding(6, 12, 0, 0) });
             // Docking is applied in reverse order of adding. The split, added first, fills what
             // the bottom actions, the hint and the filter bar leave, and the filter bar, added

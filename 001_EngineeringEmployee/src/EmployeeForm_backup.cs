@@ -17,11 +17,11 @@ namespace Engineering.Employee {
     if(!FormFields("选择单据类型","只可办理当前账号获授权的单据。",new[]{"类型"},item))return;kind=kinds[item.SelectedIndex];}
    else{rec=PickRecord("finance","选择财务单据");if(rec==null)return;kind=Api.Str(rec,"kind");}
    if(file.SelectedIndex==2){await SendWorkflow("finance.submit",new{id=Id(rec)});return;}
-   if(file.SelectedIndex==3){var pass=Options("退回","通过");var note=Notes();await SubmitFields("财务复核","不能审核本人提交的单据。", "确认提交财务复核",new[]{"结果","意见"},new Control[]{pass,note},null);return;}
-   if(file.SelectedIndex==4){await UploadRecord("finance",rec,false);return;}
+   if(file.SelectedIndex==3){var pass=Options("退回","通过");var note=Notes();await SubmitFields("财务复核","不能审核本人提交的单据。", "确认提交财务复核",new[]{"结果","意见"},new Control[]{pass,note},()=>SendWorkflow("finance.review",new{id=Id(rec),pass=pass.SelectedIndex==1,note=note.Text}));return;}
+   if(file.SelectedIndex==4){await UploadFile("finance",rec,false);return;}
    if(file.SelectedIndex==5){await SubmitText("预算修订","调整原因；原主机规则与授权继续核验。","确认发起预算修订",t=>SendWorkflow("finance.request",new{requestId=Id(rec),reason=t}),null);return;}
    var original=rec==null?new Dictionary<string,object>():Api.Obj(Api.Obj(rec)["draft"]);var fields=new Dictionary<string,Control>();var labels=new List<string>();var controls=new List<Control>();
-   Action<string,string,bool> add=(k,label,dec)=>{var c=Field(k,dec);if(original.ContainsKey(k))c.Text=Convert.ToString(original[k]);labels.Add(label);controls.Add(c);};
+   Action<string,string,bool> add=(k,label,dec)=>{var c=Field(k,dec);if(original.ContainsKey(k))c.Text=dec?(Convert.ToDecimal(original[k])/100m).ToString("0.00"):Convert.ToString(original[k]);fields[k]=c;labels.Add(label);controls.Add(c);};
    add("name","单据名称",false);
    // A saved date is applied only if it parses and is not after today, since setting Value past
    // MaxDate throws.
@@ -31,18 +31,25 @@ namespace Engineering.Employee {
    // Only "in" selects income and only "advance" selects prepayment; any other stored value falls
    // back to index 0.
    dir.SelectedIndex=original.ContainsKey("direction")&&Convert.ToString(original["direction"])=="in"?1:0;mode.SelectedIndex=original.ContainsKey("mode")&&Convert.ToString(original["mode"])=="advance"?1:0;
-   // Labels and controls are added in pairs, so their indexes stay aligned.
+   // Amounts are stored in hundredths of a yuan and edited in yuan.
    if(kind=="budget"||kind=="contract"||kind=="expense"){labels.Add("专业");controls.Add(discipline);}if(kind=="contract"||kind=="settlement"||kind=="expense"){labels.Add("成本分类");controls.Add(category);}if(kind=="contract"||kind=="cash"){labels.Add("收支方向");controls.Add(dir);}if(kind=="request"||kind=="cash"){labels.Add("业务模式");controls.Add(mode);}
    if(kind=="contract"||kind=="expense")add("party","合同对方 / 收款方",false);if(Array.IndexOf(new[]{"contract","settlement","expense","cash","invoice"},kind)>=0)add("ref","合同 / 来源 / 流水 / 发票编号",false);if(kind=="contract")add("advanceLimit","预收预付限额（元）",true);if(kind=="settlement"){add("retention","质保金（元）",true);add("offset","预付款抵扣（元）",true);}
    ComboBox source=null;if(Array.IndexOf(new[]{"change","settlement","release","request","cash","invoice","reversal"},kind)>=0){source=RecordChoices("finance",r=>Api.Obj(r)["approved"]!=null);if(original.ContainsKey("source")) foreach(var c in source.Items) if(Id(((Row)c).Data)==Convert.ToString(original["source"])) source.SelectedItem=c;labels.Add("已批准来源单据（主机核验类型及余额）");controls.Add(source);}
    if(kind=="expense"||kind=="settlement")add("overReason","超预算说明（超出时必填）",false);add("note","业务说明 / 原因",false);
-   if(await SubmitFields("填写财务单据","金额最多两位小数；来源、额度、重复编号和权限以主机校验结果为准。","确认保存财务单据",labels.ToArray(),controls.ToArray(),null))return;
+   // A new entry is created with its kind; a draft is saved under its id. Only the inputs this kind shows are sent.
+   Func<Dictionary<string,object>> collect=()=>{var values=fields.ToDictionary(p=>p.Key,p=>(object)p.Value.Text.Trim());values["date"]=date.Value.ToString("yyyy-MM-dd");if(controls.Contains(discipline))values["discipline"]=discipline.Text;if(controls.Contains(category))values["category"]=category.Text;if(controls.Contains(dir))values["direction"]=dir.SelectedIndex==1?"in":"out";if(controls.Contains(mode))values["mode"]=mode.SelectedIndex==1?"advance":"settle";if(source!=null)values["source"]=Id(Choice(source));return values;};
+   if(await SubmitFields("填写财务单据","金额最多两位小数；来源、额度、重复编号和权限以主机校验结果为准。","确认保存财务单据",labels.ToArray(),controls.ToArray(),()=>rec==null?SendWorkflow("ledger.create",new{kind,fields=collect()}):SendWorkflow("ledger.save",new{id=Id(rec),fields=collect()})))return;
   }
 
   /// <summary>
   /// Runs as async void, so every failure is caught here and only marks the cell; nothing is
   /// rethrown to the caller.
   /// </summary>
+  /// <summary>
+  /// An input of one finance field; an amount (dec) takes yuan with at most two decimals.
+  /// </summary>
+  TextBox Field(string key,bool dec){return new TextBox{Name=key,MaxLength=dec?16:2000,TextAlign=dec?HorizontalAlignment.Right:HorizontalAlignment.Left};}
+
   async void LoadPhoto(DataGridView grid, DataGridViewRow row, object file)
   {
    try

@@ -32,7 +32,7 @@ namespace Engineering.Employee { public partial class EmployeeForm : Form {
     /// A 64-character hash is compared before writing, so a mismatch leaves the chosen path
     /// untouched.
     /// </summary>
-    async Task Save() { Row row=files.SelectedItem as Row; if(row==null || project==null)throw new Exception("请选择原件。"); using(var d=new SaveFileDialog{FileName=Path.GetFileName(Api.Str(row.Data,"name")),OverwritePrompt=true}){ if(d.ShowDialog(this)!=DialogResult.OK)return; var b=await api.Bytes("/api/projects/"+Api.Str(project,"id")+"/files/"+Api.Str(row.Data,"id"),"GET",null,"application/json",null);string expect=Api.Str(row.Data,"hash");if(expect.Length==64&&Api.Hash(b)!=expect)throw new Exception("原件校验失败，未写入所选位置。");File.WriteAllBytes(d.FileName,b);status.Text="下载完成，共 "+b.Length+" 字节。"; } }
+    async Task SaveSelectedOriginal() { Row row=files.SelectedItem as Row; if(row==null || project==null)throw new Exception("请选择原件。"); using(var d=new SaveFileDialog{FileName=Path.GetFileName(Api.Str(row.Data,"name")),OverwritePrompt=true}){ if(d.ShowDialog(this)!=DialogResult.OK)return; var b=await api.Bytes("/api/projects/"+Api.Str(project,"id")+"/files/"+Api.Str(row.Data,"id"),"GET",null,"application/json",null);string expect=Api.Str(row.Data,"hash");if(expect.Length==64&&Api.Hash(b)!=expect)throw new Exception("原件校验失败，未写入所选位置。");File.WriteAllBytes(d.FileName,b);status.Text="下载完成，共 "+b.Length+" 字节。"; } }
     /// <summary>
     /// Returns false while another exit is running or a child window is open, so the close cannot
     /// re-enter. Cancel becomes a null choice, and Run's result decides: the window stays open

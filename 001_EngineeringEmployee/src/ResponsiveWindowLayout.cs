@@ -43,10 +43,14 @@ namespace Engineering.Employee
                     };
             form.SizeChanged += (s, e) => Queue();
             form.FontChanged += (s, e) => Queue();
-            form.DpiChanged += (s, e) => Queue();
+            // Mono's WinForms has no DpiChanged (TypeLoadException); there a DPI change needs no relayout.
+            try { WatchDpi(form); } catch (TypeLoadException) { }
             // Clearing the maps releases every tracked control once the form goes away.
             form.Disposed += (s, e) => { attached.Clear(); originalHeights.Clear(); orientations.Clear(); };
         }
+
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        private void WatchDpi(Form form) { form.DpiChanged += (s, e) => Queue(); }
 
         private void Attach(Control control)
         {

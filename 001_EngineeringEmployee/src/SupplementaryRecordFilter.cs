@@ -9,6 +9,13 @@ namespace Engineering.Employee
     /// any), then the trimmed-by-caller query must match against the concatenated
     /// searchable text when one is given.
     /// </summary>
+    /// <summary>
+    /// One list's filter state, kept per account, project and collection; "all" matches any value.
+    /// </summary>
+    internal sealed class SupplementaryFilters
+    {
+        internal string Query = "", Discipline = "all", Status = "all";
+    }
     internal static class SupplementaryRecordFilter
     {
         internal static bool Matches(

@@ -11,6 +11,17 @@ namespace Engineering.Employee {
 /// Rules for document permissions, stock search and quantity display. Rows are JSON dictionaries
 /// read through Text.
 /// </summary>
+/// <summary>
+/// Limits of one structured field: a name of 1 to 80 characters and a value of at most 20000.
+/// </summary>
+public static class Acceptance {
+ public static void Field(string key,object value){
+  if(string.IsNullOrEmpty(key)||key.Length>80||Convert.ToString(value??"",CultureInfo.InvariantCulture).Length>20000)throw new Exception("字段名称为空、过长或内容超过 20000 字。未提交。");
+ }
+}
+public static class FormParts {
+ public enum Disposition { None, Submit, ExplicitException }
+}
 public static class ThreeModulePolicy {
  public static string Text(object value,string key){
   // A missing row, a missing key and a null value all read as "", so callers compare against ""
@@ -70,6 +81,21 @@ public static class ThreeModulePolicy {
   decimal value=Convert.ToDecimal(values[key],CultureInfo.InvariantCulture)/1000m;
   return value.ToString("0.###",CultureInfo.InvariantCulture);
  }
+ /// <summary>
+ /// What may still be returned of a material against an issue document: its quantity there less every
+ /// return already recorded against it that is not itself reversed, in units (stored thousandths / 1000).
+ /// </summary>
+ public static decimal ReturnBalance(object[] documents,object source,object material){
+  if(source==null||material==null)return 0m;
+  string sourceId=Text(source,"id"),materialId=Text(material,"id");
+  decimal returned=documents.Where(d=>Text(d,"type")=="return"&&Text(d,"returnOf")==sourceId&&Text(d,"reversedBy")=="").Sum(d=>Lines(d,materialId));
+  return (Lines(source,materialId)-returned)/1000m;
+ }
+ public static bool ReturnableMaterial(object[] documents,object source,object material){return ReturnBalance(documents,source,material)>0m;}
+ static decimal Lines(object document,string material){
+  var row=document as Dictionary<string,object>;
+  return (row!=null&&row.ContainsKey("items")?Api.Arr(row["items"]):new object[0]).Where(i=>Text(i,"material")==material).Sum(i=>Convert.ToDecimal(Text(i,"quantity")==""?"0":Text(i,"quantity"),CultureInfo.InvariantCulture));
+ }
  public static string ExportName(string value,string format){
   string name=value??"";
   // Example: "a/b." becomes "a_b", and format "print" gives "a_b.html". The name is cut to 120
@@ -86,6 +112,19 @@ public static class ThreeModulePolicy {
   return expectedProject!="" && expectedUser!="" && expectedProject==currentProject && expectedUser==currentUser &&
    expectedProject==selectedProject && (returnedProject==null || expectedProject==returnedProject);
  }
+ /// <summary>
+ /// The command an acceptance status button sends: "submit_for_review" submits it, any other status
+ /// is sent as its own acceptance action, whoever renders it.
+ /// </summary>
+ public static string RenderedStatusAction(string status,bool templateAdmin){
+  return "acceptance."+(status=="submit_for_review"?"submit":status);
+ }
+ /// <summary>
+ /// Without a supplement file an acceptance goes on only with the explicit exception text.
+ /// </summary>
+ public static FormParts.Disposition SupplementaryAcceptanceDisposition(bool exception){return exception?FormParts.Disposition.ExplicitException:FormParts.Disposition.Submit;}
+ public static bool ShouldRequestSupplement(bool exception){return exception;}
+ public const string SupplementaryExceptionText="未上传补充材料：按例外说明继续办理，补充材料须在最终验收前补齐。";
  public static bool ValidQuantity(string value){
   decimal amount;
   // Allows up to 7 integer digits and 3 decimals, matching the thousandths storage. "0.000" fails

@@ -107,14 +107,14 @@ internal sealed class UiPendingJournal{
  }
  void Write(PendingEnvelope value){
   // A newly created directory does not inherit permissions; only the current user and SYSTEM get
-  // access.
-  var parent=Path.GetDirectoryName(file);if(!Directory.Exists(parent)){var acl=new DirectorySecurity();acl.SetAccessRuleProtection(true,false);var user=WindowsIdentity.GetCurrent().User;acl.SetOwner(user);acl.AddAccessRule(new FileSystemAccessRule(user,FileSystemRights.FullControl,InheritanceFlags.ContainerInherit|InheritanceFlags.ObjectInherit,PropagationFlags.None,AccessControlType.Allow));acl.AddAccessRule(new FileSystemAccessRule(new SecurityIdentifier(WellKnownSidType.LocalSystemSid,null),FileSystemRights.FullControl,InheritanceFlags.ContainerInherit|InheritanceFlags.ObjectInherit,PropagationFlags.None,AccessControlType.Allow));Directory.CreateDirectory(parent,acl);}
+  // access. Where the platform has no account SID (Mono) it is a plain folder in the user's profile.
+  var parent=Path.GetDirectoryName(file);if(!Directory.Exists(parent)){var acl=new DirectorySecurity();acl.SetAccessRuleProtection(true,false);SecurityIdentifier user;try{user=WindowsIdentity.GetCurrent().User;}catch(NotImplementedException){Directory.CreateDirectory(parent);user=null;}if(user!=null){acl.SetOwner(user);acl.AddAccessRule(new FileSystemAccessRule(user,FileSystemRights.FullControl,InheritanceFlags.ContainerInherit|InheritanceFlags.ObjectInherit,PropagationFlags.None,AccessControlType.Allow));acl.AddAccessRule(new FileSystemAccessRule(new SecurityIdentifier(WellKnownSidType.LocalSystemSid,null),FileSystemRights.FullControl,InheritanceFlags.ContainerInherit|InheritanceFlags.ObjectInherit,PropagationFlags.None,AccessControlType.Allow));Directory.CreateDirectory(parent,acl);}}
   // The data is written to a uniquely named temp file and flushed to disk. It then replaces the
   // journal as a whole, so the journal is never rewritten in place.
   var raw=protect(Encoding.UTF8.GetBytes(Api.Json.Serialize(value)));var temp=file+"."+Guid.NewGuid().ToString("N")+".pending";using(var f=new FileStream(temp,FileMode.CreateNew,FileAccess.Write,FileShare.None)){f.Write(raw,0,raw.Length);f.Flush(true);}if(File.Exists(file))File.Replace(temp,file,null);else File.Move(temp,file);
  }
  void Exclusive(Action action){
-  string name="Local\\EngineeringEmployeePending-"+WindowsIdentity.GetCurrent().User.Value;
+  string name="Local\\EngineeringEmployeePending-"+Engineering.ClientUi.ClientInstance.UserKey();
   // The mutex is per user SID within the session. WaitOne(0) does not wait, so a concurrent
   // registration fails at once. An abandoned mutex counts as acquired.
   using(var mutex=new Mutex(false,name)){bool owned=false;try{try{owned=mutex.WaitOne(0);}catch(AbandonedMutexException){owned=true;}if(!owned)throw new Exception("另一项本机提交正在登记，请等待完成；本次尚未发送。");action();}finally{if(owned)mutex.ReleaseMutex();}}

@@ -17,13 +17,26 @@ sealed class UiSubmission {
  internal bool Acknowledged{get;private set;}
  internal bool Unknown{get;private set;}
  internal Exception LastError{get;private set;}
+ /// <summary>
+ /// One request id serves every attempt of this submission, so a retry repeats it.
+ /// </summary>
+ internal readonly string RequestId=Guid.NewGuid().ToString("N");
+ /// <summary>
+ /// Set once an attempt was sent and definitely refused: a retry must resend the same content.
+ /// </summary>
+ internal bool RetryNeeded{get;private set;}
+ bool retired;
+ /// <summary>
+ /// Ends this submission: its request id is never sent again.
+ /// </summary>
+ internal void Retire(){retired=true;}
 
  /// <summary>
  /// Runs at most once. After a pending, unknown or acknowledged outcome, later calls do nothing.
  /// Only a definite failure allows a retry.
  /// </summary>
  internal async Task Execute(Func<Task> action){
-  if(Pending || Unknown || Acknowledged)return;
+  if(Pending || Unknown || Acknowledged || retired)return;
   Pending=true;Sent=false;LastError=null;
   try{await action();}
   catch(UiOutcomeUnknown exception){Unknown=true;LastError=exception;}
@@ -33,6 +46,7 @@ sealed class UiSubmission {
    // The outcome is unknown only once the request was sent and the error is not an ApiFailure, is
    // flagged unknown, or is 5xx.
    Unknown=!Acknowledged && Sent && (failure==null || failure.OutcomeUnknown || failure.StatusCode>=500);
+   RetryNeeded=RetryNeeded || (Sent && !Unknown && !Acknowledged);
    LastError=exception;
   }
   finally{Pending=false;}
@@ -73,13 +87,13 @@ sealed class UiCommandLedger {
   }
  }
  internal async Task<object> Dispatch(string user,string project,object revision,string action,object payload,
-  Func<object,Task<object>> send){
+  Func<object,Task<object>> send,string requestId=null){
   // The key leaves out the revision and the view adds it, so the same command may be sent again on
   // a different revision.
   string key=Api.Json.Serialize(new {user,project,action,payload});string view=Api.Json.Serialize(new {key,revision});
   if(uncertain.ContainsKey(key))throw new UiOutcomeUnknown();
   if(confirmedViews.Contains(view))throw new UiKnownSaved();
-  var command=new {revision,action,payload,requestId=Guid.NewGuid().ToString("N")};
+  var command=new {revision,action,payload,requestId=requestId??Guid.NewGuid().ToString("N")};
   // Registered before sending, so an identical command dispatched meanwhile is refused.
   uncertain.Add(key,command);
   try{

@@ -51,6 +51,22 @@ sealed class UnsavedCloseGuard {
  }
 }
 
+// 提交内容与先前发送的不同，旧提交编号终止，不以新编号重发。
+sealed class UnsafeRetryException : Exception {
+ internal UnsafeRetryException(string message):base(message){}
+}
+
+static class UiText {
+ /// <summary>
+ /// The message a person can act on: the innermost cause, and a plain note for a cancelled wait.
+ /// </summary>
+ internal static string Friendly(Exception error){
+  while((error is AggregateException || error is System.Reflection.TargetInvocationException) && error.InnerException!=null)error=error.InnerException;
+  if(error is OperationCanceledException)return "操作已取消，未确认的内容请刷新后核对。";
+  return string.IsNullOrWhiteSpace(error.Message)?"操作未完成。":error.Message;
+ }
+}
+
 static class ClientDialogs {
  internal static CloseChoice Close(IWin32Window owner,string title,string exitHint){
   using(var form=New(title)){

@@ -121,8 +121,7 @@ namespace Engineering.ClientUi {
                 try {
                     // With one server instance, only one caller connects at a time. The loop makes
                     // a new server after each connection.
-                    using (pipe = new NamedPipeServerStream(pipeName, PipeDirection.InOut, 1, PipeTransmissionMode.Byte,
-                        PipeOptions.Asynchronous, 256, 256, ClientInstance.UserSecurity())) {
+                    using (pipe = ClientInstance.Server(pipeName)) {
                         await pipe.WaitForConnectionAsync();
                         // The acknowledgement byte is written only after the window is confirmed
                         // back on screen. TryShow reports success only when it receives that byte.
@@ -156,8 +155,22 @@ namespace Engineering.ClientUi {
         /// The user SID and session id keep copies from other users or sessions apart, and
         /// "Local\\" scopes the mutex to this session.
         /// </summary>
-        internal ClientInstance(string product) { string sid = WindowsIdentity.GetCurrent().User.Value + "-" + Process.GetCurrentProcess().SessionId; PipeName = "EngineeringClientShow-" + product + "-" + sid;
-            bool created; mutex = new Mutex(true, "Local\\EngineeringClient-" + product + "-" + sid, out created); Owned = created; }
+        internal ClientInstance(string product) { string sid = UserKey() + "-" + Process.GetCurrentProcess().SessionId; PipeName = "EngineeringClientShow-" + product + "-" + sid;
+            bool created; mutex = new Mutex(true, "Local\\EngineeringClient-" + product + "-" + sid, out created);
+            // Mono's named mutexes are not shared between processes; there a first window that
+            // answers on the pipe owns the instance.
+            Owned = created && !(Type.GetType("Mono.Runtime") != null && TryShow(PipeName)); }
+        /// <summary>
+        /// The user's SID; Mono has none (NotImplementedException), so the account name keys the user there.
+        /// </summary>
+        internal static string UserKey() { try { return WindowsIdentity.GetCurrent().User.Value; } catch (NotImplementedException) { return "name-" + Environment.UserName; } }
+        /// <summary>
+        /// The show pipe, closed to other users; where the platform has no pipe ACL (Mono), a plain one.
+        /// </summary>
+        internal static NamedPipeServerStream Server(string name) {
+            try { return new NamedPipeServerStream(name, PipeDirection.InOut, 1, PipeTransmissionMode.Byte, PipeOptions.Asynchronous, 256, 256, UserSecurity()); }
+            catch (Exception error) when (error is NotImplementedException || error is PlatformNotSupportedException) { return new NamedPipeServerStream(name, PipeDirection.InOut, 1, PipeTransmissionMode.Byte, PipeOptions.Asynchronous, 256, 256); }
+        }
         /// <summary>
         /// Inherited rules are dropped, so only the current user can read or write the pipe.
         /// </summary>
