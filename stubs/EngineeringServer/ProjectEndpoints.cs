@@ -49,5 +49,8 @@ static class ProjectEndpoints {
             ["name"] = state.Users.FirstOrDefault(u => u.Id == m.Id)?.Name ?? "",
             ["unit"] = m.Unit,
             ["roles"] = new JsonArray(m.Roles.Select(r => (JsonNode)r).ToArray()) }).ToArray()),
+        ["catalogs"] = project.Catalogs.DeepClone(),
+        // Deletion: a manager may delete any record, other non-client members their own.
+        ["can"] = new JsonObject { ["deleteAny"] = project.RolesOf(user.Id).Contains("manager"), ["deleteOwn"] = project.RolesOf(user.Id).Any(r => !r.StartsWith("client_")) },
         ["data"] = project.Data.DeepClone() };
 }

@@ -30,6 +30,11 @@ sealed class Project {
     public JsonArray Files = new();
     public JsonObject Authorization = new() { ["enabled"] = false };
     public JsonObject Data = EmptyData();
+    /// <summary>The library's catalogue: domain → group → categories.</summary>
+    public JsonObject Catalogs = new() { ["libraryTree"] = new JsonObject {
+        ["专业资料"] = new JsonObject { ["方法与流程"] = new JsonArray("施工方法", "工艺流程"), ["方案审批与交底"] = new JsonArray("专项方案", "技术交底"), ["过程资料"] = new JsonArray("检验批", "隐蔽验收") },
+        ["工程组织"] = new JsonObject { ["合同与签证"] = new JsonArray("合同", "签证") },
+        ["现场影像资料"] = new JsonObject { ["现场影像"] = new JsonArray("照片或视频") } } };
     public Dictionary<string, Answer> Requests = new();
 
     public List<string> RolesOf(string userId) => Members.FirstOrDefault(m => m.Id == userId)?.Roles ?? new();
@@ -66,6 +71,8 @@ sealed class ServerState {
     public List<Device> Devices = new();
     public List<Invite> Invites = new();
     string file = "";
+    /// <summary>The folder of the state file; stored originals and other host files live under it.</summary>
+    public string Folder => Path.GetDirectoryName(file)!;
 
     static readonly JsonSerializerOptions Options = new(JsonSerializerDefaults.Web) { WriteIndented = true, IncludeFields = true, Encoder = System.Text.Encodings.Web.JavaScriptEncoder.UnsafeRelaxedJsonEscaping };
 
