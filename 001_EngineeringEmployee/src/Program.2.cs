@@ -7,8 +7,9 @@ using System.Windows.Forms;
 namespace Engineering.Employee { public partial class EmployeeForm : Form {
     /// <summary>
     /// Password boxes are cleared and disposed whether the submit succeeds, fails or is cancelled.
+    /// A temporary password that must be changed goes through PasswordChange (/api/password).
     /// </summary>
-    async Task ChangePassword() { TextBox old=new TextBox{UseSystemPasswordChar=true}; TextBox next=new TextBox{UseSystemPasswordChar=true}; try{await SubmitFields("修改业务密码","只修改业务密码，不修改个人 VPN 凭据；成功后请重新登录。","确认修改业务密码",new[]{"当前业务密码","新业务密码（按主机密码规则）"},new Control[]{ old, next },async ()=> await api.Call("/api/change-business-password",new Dictionary<string,string>{{"current",old.Text},{"next",next.Text}}),null);}finally{old.Clear();next.Clear();old.Dispose();next.Dispose();} }
+    async Task ChangePassword() { TextBox old=new TextBox{UseSystemPasswordChar=true}; TextBox next=new TextBox{UseSystemPasswordChar=true}; try{await SubmitFields("修改业务密码","只修改业务密码，不修改个人 VPN 凭据；成功后请重新登录。","确认修改业务密码",new[]{"当前业务密码","新业务密码（按主机密码规则）"},new Control[]{ old, next },signedInUser!=null&&Convert.ToBoolean(Api.Obj(signedInUser)["mustChange"])?PasswordChange(old,next):async ()=> await CallForEditor("/api/change-business-password",new Dictionary<string,string>{{"current",old.Text},{"next",next.Text}}),null);}finally{old.Clear();next.Clear();old.Dispose();next.Dispose();} }
     /// <summary>
     /// A 401 from logout counts as already signed out. Any other failure propagates before the
     /// local identity or saved password is touched.
