@@ -1,8 +1,8 @@
 // Stand-in for the engineering collaboration host server, for local runs and tests.
 // Remote mode: the self-signed HTTPS certificate, the connection and invite files for the client,
 // device enrolment with a one-time invite, and the device signature on requests that carry
-// X-Engineering-Device. An enrolled device stays "pending" (only /device/ paths) until the host
-// approves it with --approve-device ID.
+// X-Engineering-Device (every /api/ request in remote mode). An enrolled device stays "pending"
+// (only /device/ paths) until the host approves it with --approve-device ID.
 using System.Net;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
@@ -44,11 +44,13 @@ static class DeviceEndpoints {
     /// Checks a request carrying X-Engineering-Device as the client's Api.Sign builds it: HMAC-SHA256
     /// keyed with the bytes of the hex secret over "engineering-device-v1", id, time, nonce, method,
     /// path with query, and the body's SHA-256, joined by newlines. The time must lie within five
-    /// minutes of the host's, and a nonce is accepted once.
+    /// minutes of the host's, and a nonce is accepted once. In remote mode (HTTPS) every /api/
+    /// request must come from an enrolled device.
     /// </summary>
-    public static async Task Verify(HttpContext context, ServerState state) {
+    public static async Task Verify(HttpContext context, ServerState state, bool https) {
         var headers = context.Request.Headers;
         string id = headers["X-Engineering-Device"].ToString();
+        if (id == "" && https && context.Request.Path.StartsWithSegments("/api")) throw new Refusal(403, "DEVICE_REQUIRED", "此电脑尚未登记，请先导入管理员提供的个人邀请。");
         if (id == "") return;
         var body = await Http.Body(context);
         string time = headers["X-Engineering-Time"].ToString(), nonce = headers["X-Engineering-Nonce"].ToString();
