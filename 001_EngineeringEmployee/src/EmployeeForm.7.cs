@@ -105,6 +105,7 @@ namespace Engineering.Employee
       {
         SameTransferActor(actor);
         RequireManagedOrdinaryAccount(target);
+        if (confirm != username) throw new Exception("确认文字不匹配。");
         await CallForEditor("/api/admin", new { action = "user.delete", id, confirm, expectedDigest = Api.Str(preview, "expectedDigest") });
         MessageBox.Show(this, "登录账号已移除，历史身份、责任移交及审计保留。", "账号已删除");
       });

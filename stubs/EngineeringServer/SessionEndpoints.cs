@@ -18,6 +18,7 @@ static class SessionEndpoints {
             lock (state) {
                 var user = state.UserNamed(username);
                 if (user == null || !Secrets.VerifyPassword(password, user.PasswordHash)) throw new Refusal(401, "LOGIN_FAILED", "账号或密码不正确。");
+                if (!user.Active) throw new Refusal(403, "ACCOUNT_DISABLED", "账号已停用，请联系业务管理员。");
                 if (context.Items["device"] is Device device && device.Username != user.Username) throw new Refusal(403, "DEVICE_ACCOUNT", "此设备登记绑定另一个业务账号。");
                 var session = new Session { Token = Secrets.NewToken(), UserId = user.Id, Csrf = Secrets.NewToken() };
                 open[session.Token] = session;
@@ -107,6 +108,10 @@ static class SessionEndpoints {
         if (next.Length < 12 || next.Length > 128 || next == user.Username) throw new Refusal(400, "PASSWORD_RULE", "新密码须为 12 至 128 个字符，且不能与账号相同。");
         user.PasswordHash = Secrets.HashPassword(next);
         user.MustChange = false;
+        EndSessions(user);
+    }
+
+    public static void EndSessions(User user) {
         foreach (var token in open.Where(s => s.Value.UserId == user.Id).Select(s => s.Key).ToList()) open.Remove(token);
     }
 }

@@ -1,5 +1,5 @@
 // Stand-in for the engineering collaboration host server, for local runs and tests.
-// The state: accounts, projects, devices and invites, kept in one JSON file that is rewritten
+// The state: accounts, projects, devices, invites and account transfers, kept in one JSON file that is rewritten
 // (through a temporary file) after every change. Passwords are stored only as PBKDF2 hashes,
 // recovery credentials and invite tokens only as SHA-256 hashes.
 using System.Security.Cryptography;
@@ -7,14 +7,18 @@ using System.Text.Json;
 using System.Text.Json.Nodes;
 
 sealed class User {
-    public string Id = "", Username = "", Name = "", PasswordHash = "";
-    public bool Admin, MustChange;
+    public string Id = "", Username = "", Name = "", PasswordHash = "", Unit = "";
+    public bool Admin, MustChange, Active = true;
+    /// <summary>Raised by every administrative change of the account; previews carry it in their digest.</summary>
+    public long Version;
     public string? RecoveryHash;
 }
 
 sealed class Member {
     public string Id = "", Unit = "";
     public List<string> Roles = new();
+    /// <summary>When the membership began (Unix milliseconds).</summary>
+    public long Since = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
 }
 
 /// <summary>The first answer to a command, returned again when its requestId comes back.</summary>
@@ -70,6 +74,7 @@ sealed class ServerState {
     public List<Project> Projects = new();
     public List<Device> Devices = new();
     public List<Invite> Invites = new();
+    public List<Transfer> Transfers = new();
     string file = "";
     /// <summary>The folder of the state file; stored originals and other host files live under it.</summary>
     public string Folder => Path.GetDirectoryName(file)!;
