@@ -22,7 +22,7 @@ namespace Engineering.Employee {
                 object[] versions = Api.Arr(Api.Obj(item)["versions"]);
                 // The label comes from the last entry in "versions", so every receipt needs at
                 // least one version.
-                combo.Items.Add(new Row { Data = item, Label = Api.Str(Api.Obj(versions[versions.Length - 1])["source"], "number") + " · " + Api.Str(item, "status") });
+                combo.Items.Add(new Row { Data = item, Label = Api.Str(Api.Obj(versions[versions.Length - 1])["source"], "number") + " · " + State(Api.Str(item, "status")) });
             }
             // Throws before any dialog when there is nothing to act on.
             if (combo.Items.Count == 0) throw new Exception("尚无项目端提交的库存单据。");

@@ -25,7 +25,7 @@ namespace Engineering.Employee {
                     Padding = new Padding(12),
                     Text = "项目部 → 土建／机电／矿建 → 短期小项目。仅显示当前账号有权查看的层级，金额由主机计算。"
                 };
-                SplitContainer split = new SplitContainer { Dock = DockStyle.Fill, SplitterDistance = 270 };
+                SplitContainer split = new SplitContainer { Dock = DockStyle.Fill, Size = new Size(880, 550), SplitterDistance = 270 };
                 ListBox list = new ListBox { Dock = DockStyle.Fill };
                 TextBox details = new TextBox { Dock = DockStyle.Fill, Multiline = true, ReadOnly = true, ScrollBars = ScrollBars.Vertical, BackColor = Color.White };
                 split.Panel1.Controls.Add(list);
@@ -76,7 +76,7 @@ namespace Engineering.Employee {
                             var t = Map(c.ContainsKey("totals") ? c["totals"] : null);
                             sb.AppendLine(Api.Str(c, "name") + "：预算 " + Yuan(t, "budget") + " 元；支出 " + Yuan(t, "spending") + " 元");
                         }
-                        sb.AppendLine("\r\n截至 " + Api.Str(s, "asOf") + "。分摊趋势不等于现金收付。");
+                        sb.AppendLine("\r\n截至 " + ReadableDate(Api.Str(s, "asOf")) + "。分摊趋势不等于现金收付。");
                         details.Text = sb.ToString();
                     } catch (Exception ex) { details.Text = "读取未完成：" + ex.Message; } finally { list.Enabled = true; }
                 };

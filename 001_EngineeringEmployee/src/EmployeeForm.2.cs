@@ -127,7 +127,7 @@ public partial class EmployeeForm : Form {
     /// <summary>
     /// Unknown status codes are returned unchanged.
     /// </summary>
-    public static string State(string s) { var d = new Dictionary<string,string>{{"posted","已登记"},{"submitted","已提交"},{"received","已接收"},{"checked","已核对"},{"returned","已退回"},{"source-changed","来源已更正"},{"pending","待处理"},{"working","处理中"},{"internal_review","待内部复核"},{"client_ready","待甲方办理"},{"client_review","甲方办理中"},{"closed","已闭环"}}; return d.ContainsKey(s)?d[s]:s; }
+    public static string State(string s) { var d = new Dictionary<string,string>{{"posted","已登记"},{"submitted","已提交"},{"received","已接收"},{"checked","已核对"},{"returned","已退回"},{"source-changed","来源已更正"},{"pending","待处理"},{"working","处理中"},{"internal_review","待内部复核"},{"client_ready","待甲方办理"},{"client_review","甲方办理中"},{"closed","已闭环"},{"draft","草稿"},{"approved","已批准"}}; return d.ContainsKey(s)?d[s]:s; }
     private void ShowTask() { var r=tasks.SelectedItem as Row; if(r==null)return; var m=Api.Obj(r.Data); var sb=new StringBuilder(Api.Str(r.Data,"title")+"\r\n状态："+State(Api.Str(r.Data,"status"))+"\r\n期限："+Api.Str(r.Data,"due")+"\r\n\r\n"+Api.Str(r.Data,"description")+"\r\n\r\n处理记录\r\n"); if(m.ContainsKey("comments"))foreach(object c in Api.Arr(m["comments"]))sb.AppendLine(Api.Str(c,"at")+"  "+Api.Str(c,"name")+"\r\n"+Api.Str(c,"text")); if(m.ContainsKey("history")){sb.AppendLine("\r\n操作历史");foreach(object h in Api.Arr(m["history"]))sb.AppendLine(Api.Str(h,"at")+"  "+Api.Str(h,"action")+"  "+Api.Str(h,"note"));} details.Text=sb.ToString(); }
 }
 }

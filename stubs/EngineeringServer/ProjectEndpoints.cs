@@ -52,5 +52,5 @@ static class ProjectEndpoints {
         ["catalogs"] = project.Catalogs.DeepClone(),
         // Deletion: a manager may delete any record, other non-client members their own.
         ["can"] = new JsonObject { ["deleteAny"] = project.RolesOf(user.Id).Contains("manager"), ["deleteOwn"] = project.RolesOf(user.Id).Any(r => !r.StartsWith("client_")) },
-        ["data"] = project.Data.DeepClone() };
+        ["data"] = FinanceEndpoints.Visible(project, user) };
 }

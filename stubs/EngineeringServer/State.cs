@@ -41,9 +41,10 @@ sealed class Project {
 
     static JsonObject EmptyData() {
         var data = new JsonObject();
-        foreach (var name in new[] { "tasks", "diaries", "library", "documents", "submissions", "people", "acceptances", "warehouses", "materials", "stockDocuments", "financeReceipts", "financePublications", "allocationLedger" })
+        foreach (var name in new[] { "tasks", "diaries", "library", "documents", "submissions", "people", "acceptances", "warehouses", "materials", "stockDocuments", "financeReceipts", "financePublications" })
             data[name] = new JsonArray();
         data["finance"] = new JsonObject { ["entries"] = new JsonArray() };
+        data["allocationLedger"] = new JsonObject { ["reports"] = new JsonArray() };
         return data;
     }
 }
@@ -105,7 +106,7 @@ sealed class ServerState {
         var zhang = Add("zhang", "张工", false);
         var li = Add("li", "李工", false);
         state.Projects.Add(new Project { Id = Secrets.NewId(), Name = "城东综合楼工程", Members = {
-            new Member { Id = zhang.Id, Unit = "施工单位", Roles = { "manager", "reviewer", "safety", "warehouse", "ledger", "template_admin" } },
+            new Member { Id = zhang.Id, Unit = "施工单位", Roles = { "manager", "reviewer", "safety", "warehouse", "ledger", "template_admin", "finance_summary" } },
             new Member { Id = li.Id, Unit = "施工单位", Roles = { "executor", "finance_entry", "finance", "budgeter", "cashier", "finance_publish", "allocation_view" } } } });
         state.Projects.Add(new Project { Id = Secrets.NewId(), Name = "河西泵站改造工程", Members = {
             new Member { Id = li.Id, Unit = "施工单位", Roles = { "manager", "executor", "reviewer", "warehouse", "ledger", "finance_entry" } },
