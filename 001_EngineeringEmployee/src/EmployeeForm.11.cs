@@ -61,8 +61,11 @@ namespace Engineering.Employee {
        // Extra keys found in stored rows become extra columns; defaults of 3 plus one extra key
        // give 4 columns.
        var cols=defaults.Concat(list.SelectMany(x=>Map(x).Keys)).Distinct().ToArray();
-       var grid=new DataGridView{Width=800,Height=200,AllowUserToAddRows=true,AutoSizeColumnsMode=DataGridViewAutoSizeColumnsMode.AllCells};
+       // Columns go in before the sizing mode: Mono sizes each added column over the new-row
+       // placeholder, which still lacks that cell.
+       var grid=new DataGridView{Width=800,Height=200,AllowUserToAddRows=true};
        foreach(var c in cols)grid.Columns.Add(c,c);
+       grid.AutoSizeColumnsMode=DataGridViewAutoSizeColumnsMode.AllCells;
        foreach(var row in list)grid.Rows.Add(cols.Select(k=>Map(row).ContainsKey(k)?Scalar(Map(row)[k]):"").ToArray());
        grids[field]=grid;panel.Controls.Add(grid);continue;
       }

@@ -44,7 +44,9 @@ public partial class EmployeeForm : Form {
         using (var f = new ResponsiveForm { Text = DiaryTitle(diary) + (version == "" ? "" : " · V" + version), Size = new Size(970, 760), MinimumSize = new Size(700,560), Font = Font, BackColor = canvas, StartPosition = FormStartPosition.CenterParent, Icon = Icon }) {
             var body = new FlowLayoutPanel { Dock = DockStyle.Fill, AutoScroll = true, FlowDirection=FlowDirection.TopDown, WrapContents=false, Padding=new Padding(16) };
             var actions = new FlowLayoutPanel { Dock = DockStyle.Top, Height = 62, AutoScroll = true };
-            Action<string,Func<System.Threading.Tasks.Task>> add = (label,action) => { var b=new Button{Text=label,AutoSize=true}; b.Click += async (s,e)=>await Run(action); actions.Controls.Add(b); };
+            // The buttons run through ButtonAction, not Run: a detail opened from a page button sits
+            // inside that button's Run, which would drop them.
+            Action<string,Func<System.Threading.Tasks.Task>> add = (label,action) => { var b=new Button{Text=label,AutoSize=true}; b.Click += async (s,e)=>await ButtonAction(b,f,action); actions.Controls.Add(b); };
             // Editing actions exist only on the live view, never on history or submission views.
             if (version == "" && submission == "") { var deletion = new Button { Text = "删除日志", AutoSize = true }; actions.Controls.Add(deletion); AddRecordDeletionButton(deletion, "diaries", value, f); }
             // The dialog closes and the project reloads; the live view then reopens with the diary
