@@ -34,7 +34,8 @@ public sealed class Host : IDisposable {
  /// </summary>
  public Api SignIn(string username,string password){
   var api=(Api)Activator.CreateInstance(typeof(Api),BindingFlags.NonPublic|BindingFlags.Instance,null,new object[]{Origin},null);
-  var result=api.Call("/api/login",new{username,password}).Result;api.Csrf=Api.Str(result,"csrf");api.BusinessIdentity=username;
+  // Off this thread: once a window exists here, its context would wait for this very thread.
+  var result=Task.Run(()=>api.Call("/api/login",new{username,password})).Result;api.Csrf=Api.Str(result,"csrf");api.BusinessIdentity=username;
   api.PendingStoragePath=Path.Combine(Folder,"pending-"+username+".dpapi");return api;
  }
  public void Dispose(){try{process.Kill();process.WaitForExit(5000);}catch{}try{Directory.Delete(Folder,true);}catch{}}

@@ -51,12 +51,12 @@ namespace Engineering.Employee
                         // ends the timer. Awaiting the winning logout rethrows its fault into the
                         // catch.
                         Task delay = Task.Delay(waitMs, timeout.Token);
-                        // ConfigureAwait(false) lets the clear callbacks run on a pool thread
-                        // after a remote wait. Without a session they run on the caller's thread.
-                        Task winner = await Task.WhenAny(logout, delay).ConfigureAwait(false);
+                        // Both waits resume on the caller's context, so the clear callbacks that
+                        // touch the window run on the UI thread after a remote wait too.
+                        Task winner = await Task.WhenAny(logout, delay);
                         if (winner == logout)
                         {
-                            result.RemoteLogoutConfirmed = await logout.ConfigureAwait(false);
+                            result.RemoteLogoutConfirmed = await logout;
                             if (!result.RemoteLogoutConfirmed) result.FailureCode = "REMOTE_LOGOUT_UNCONFIRMED";
                         }
                         else

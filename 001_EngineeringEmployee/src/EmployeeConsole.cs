@@ -121,7 +121,7 @@ namespace Engineering.Employee
         }
         private static async Task<string> Fetch(CancellationToken cancellation)
         {
-            HttpWebRequest request = (HttpWebRequest)WebRequest.Create("https://dalbera.cn/downloads/manifest.json");
+            HttpWebRequest request = (HttpWebRequest)WebRequest.Create(UpdateOffer.ManifestUrl);
             request.Method = "GET";
             // Redirects are not followed, so a 3xx reply fails the status test below like any
             // other non-200 reply.

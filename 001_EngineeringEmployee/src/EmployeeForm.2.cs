@@ -106,6 +106,8 @@ public partial class EmployeeForm : Form {
         Text = "工程协同 · 员工端"; Size = new Size(1140, 760); MinimumSize = new Size(860, 580); Font = new Font("Microsoft YaHei UI", 10F);
         BackColor = Color.FromArgb(243, 246, 250); StartPosition = FormStartPosition.CenterScreen; Icon = Icon.ExtractAssociatedIcon(Application.ExecutablePath);
         BuildReferenceLayout(); InitializeEmployeeUpdates();
+        // The tray listens for a second start from its first Shown, before any sign-in dialog.
+        if (InstancePipe != null) employeeTray = new Engineering.ClientUi.ClientTray(this, "员工端", InstancePipe, () => busy || OwnedForms.Length > 0, ConfirmExit, s => status.Text = s, "直接退出会注销本机业务会话；收起到托盘后双击图标可恢复。");
         // A device profile saved at enrolment is read back first; a missing or unreadable
         // connection file leaves a status message instead of failing construction.
         try { if(!localHost){api.Profile=File.Exists(config)?Api.Json.Deserialize<Connection>(Encoding.UTF8.GetString(ProtectedData.Unprotect(File.ReadAllBytes(config),null,DataProtectionScope.CurrentUser))):Api.BundledConnection(Path.Combine(AppDomain.CurrentDomain.BaseDirectory,"employee-connection.json"));status.Text="连接个人 VPN 后使用业务账号登录。主机："+api.Profile.origin;} }

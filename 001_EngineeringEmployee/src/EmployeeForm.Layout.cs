@@ -55,6 +55,9 @@ public partial class EmployeeForm : Form {
   currentPage="项目看板";ApplySubsystem();
   AttachResponsiveLayout(sidebar,main,top);
   Resize+=(s,e)=>{if(WindowState==FormWindowState.Minimized)LoadDiagnostics.Background();};
+  // Mono keeps a closed message box among its owner's OwnedForms; dropping closed ones when idle lets
+  // the open-editor checks (switch, exit, tray, update banner) see only windows still shown.
+  EventHandler prune=(s,e)=>{foreach(var owned in OwnedForms)if(!owned.Visible)RemoveOwnedForm(owned);};Application.Idle+=prune;FormClosed+=(s,e)=>Application.Idle-=prune;
   RenderReferencePage();
   ResumeLayout();
  }

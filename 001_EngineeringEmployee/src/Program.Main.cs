@@ -10,14 +10,17 @@ public partial class EmployeeForm : Form {
  /// window connects to the host named in employee-connection.json beside the exe. A second start
  /// for the same user brings the first window forward and ends.
  /// </summary>
+ /// <summary>
+ /// The pipe of the owned single instance; a window built while it is set builds its tray on it.
+ /// </summary>
+ static string InstancePipe;
  [STAThread] static int Main(string[] args){
   if(args.Length>0&&(args[0]=="--pending-state"||args[0]=="--pending-state-isolation"))return UiPendingJournal.Diagnostic(args);
   Application.EnableVisualStyles();Application.SetCompatibleTextRenderingDefault(false);
   using(var instance=new ClientInstance("EngineeringEmployee")){
    if(!instance.Owned){ClientInstance.TryShow(instance.PipeName);return 0;}
-   var form=args.Length==1?ForLocalHost(args[0]):new EmployeeForm();
-   form.employeeTray=new ClientTray(form,"员工端",instance.PipeName,()=>form.busy||form.OwnedForms.Length>0,form.ConfirmExit,s=>form.status.Text=s,"直接退出会注销本机业务会话；收起到托盘后双击图标可恢复。");
-   Application.Run(form);
+   InstancePipe=instance.PipeName;
+   Application.Run(args.Length==1?ForLocalHost(args[0]):new EmployeeForm());
    return 0;
   }
  }

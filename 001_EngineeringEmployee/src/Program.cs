@@ -19,21 +19,21 @@ void ShowConnectionSettings(Control anchor) {
 if (this.connectionMenu != null) this.connectionMenu.Dispose();
 var menu=new ContextMenuStrip(); this.connectionMenu=menu;
 // Private network settings are offered only when the app is not running on the local host.
-if (!this.localHost) menu.Items.Add("私人网络设置", null, async (s,e)=>await this.OpenPrivateNetworkSettings());
-if (this.signedInUser==null) menu.Items.Add("登录", null, async (s,e)=>await this.Login());
+if (!this.localHost) Item(menu, "私人网络设置", this.OpenPrivateNetworkSettings);
+if (this.signedInUser==null) Item(menu, "登录", this.Login);
 else {
 menu.Items.Add("当前账号："+Api.Str(this.signedInUser,"username")).Enabled=false;
-menu.Items.Add("切换账号", null, async (s,e)=>await this.Login());
-menu.Items.Add("修改密码", null, async (s,e)=>await this.ChangePassword());
-menu.Items.Add("退出账号", null, async (s,e)=>await this.LogoutSession());
+Item(menu, "切换账号", this.SwitchAccount);
+Item(menu, "修改密码", this.ChangePassword);
+Item(menu, "退出账号", this.LogoutSession);
 }
 // Break-glass recovery exists only on the local host. A signed-out user gets the reset entry, and
 // a signed-in admin gets the update entry.
 if (this.localHost) {
-if (this.signedInUser==null) menu.Items.Add("业务管理员忘记密码", null, async (s,e)=>await this.RecoverAccount());
-else if (BusinessAdminAccess.Allowed(this.signedInUser)) menu.Items.Add("保管业务恢复凭据", null, async (s,e)=>await this.ResetRecovery());
+if (this.signedInUser==null) Item(menu, "业务管理员忘记密码", this.RecoverAccount);
+else if (BusinessAdminAccess.Allowed(this.signedInUser)) Item(menu, "保管业务恢复凭据", this.ResetRecovery);
 }
-menu.Items.Add("待核对操作（防重复提交）", null, async (s,e)=>await this.ReviewPendingOperations());
+Item(menu, "待核对操作（防重复提交）", this.ReviewPendingOperations);
 menu.Show(anchor, new Point(0,0));
 }
 /// <summary>

@@ -65,8 +65,13 @@ sealed class UpdateOffer {
   object value;return row.TryGetValue(key,out value) && value is string?(string)value:"";
  }
  internal string Key {get{return Version+":"+Sha256;}}
- internal string DownloadUrl {get{return "https://updates.example/downloads/"+File;}}
- internal const string ManifestUrl="https://updates.example/downloads/manifest.json";
+ internal string DownloadUrl {get{return DownloadBase+File;}}
+ internal static string ManifestUrl {get{return DownloadBase+"manifest.json";}}
+ /// <summary>
+ /// The downloads folder; the ENGINEERING_UPDATE_BASE environment variable points it elsewhere
+ /// (for example http://127.0.0.1:5080/downloads/ for the stand-in host).
+ /// </summary>
+ static string DownloadBase {get{return Environment.GetEnvironmentVariable("ENGINEERING_UPDATE_BASE")??"https://updates.example/downloads/";}}
 
  internal static bool Deferred(UpdateOffer offer,string key,long until,long now){
   // A deferral counts only for the same version and hash, and at most 12 hours (43,200,000 ms)
