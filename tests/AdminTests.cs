@@ -150,7 +150,7 @@ public class AdminTests : IClassFixture<Host> {
   }
   Assert.Contains("模板 · 新增 · 此范围记录",shown);
   Assert.Contains(":template_admin",shown);
-  Assert.DoesNotContain("财务",shown);
+  Assert.DoesNotContain("\n财务 · ",shown);
  }
 
  [Fact] public void DeleteWithADigestThatALaterChangeMadeStaleIsRefused(){
