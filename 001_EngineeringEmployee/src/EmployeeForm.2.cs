@@ -116,9 +116,13 @@ public partial class EmployeeForm : Form {
         catch (Exception x) { status.Text="主机连接资料不可用："+x.Message; }
         // Cancelling the local sign-in closes the window, and any other failure closes it and
         // reports the error.
-        if (local) { Text="工程协同 · 本机业务"; status.Text="请使用业务账号登录；主机管理员权限不代替业务权限。"; Shown += async (s,e)=>{ try{ await SwitchAccount(); if(signedInUser==null)Close(); else if(HasRole("manager",signedInUser)){status.Text="首次登录完成；新增的管理或审核权限将在辅助任务中打开。";OpenAdmin();}}catch(OperationCanceledException){Close();}catch(Exception x){CloseLoadCheck();Close();NoticeAppError(DisplayError(x));} }; }
+        if (local) { Text="工程协同 · 本机业务"; status.Text="请使用业务账号登录；主机管理员权限不代替业务权限。"; Shown += async (s,e)=>{ try{ await SwitchAccount(); if(signedInUser==null)await CloseAfterStart(); else if(HasRole("manager",signedInUser)){status.Text="首次登录完成；新增的管理或审核权限将在辅助任务中打开。";OpenAdmin();}}catch(OperationCanceledException){await CloseAfterStart();}catch(Exception x){CloseLoadCheck();await CloseAfterStart();NoticeAppError(DisplayError(x));} }; }
         FormClosed+=(s,e)=>{CloseLoadCheck();api.ClearSession();};
     }
+    /// <summary>
+    /// The tray lets the window close only through a confirmed exit, which asks nothing without a session.
+    /// </summary>
+    private System.Threading.Tasks.Task CloseAfterStart() { if (employeeTray == null) { Close(); return System.Threading.Tasks.Task.FromResult(0); } return employeeTray.Request(Engineering.ClientUi.CloseChoice.Exit); }
     private void Add(string label, Func<System.Threading.Tasks.Task> action) { var b=new Button{Text=label,AutoSize=true,Height=30,FlatStyle=FlatStyle.Flat,BackColor=Color.White};b.Click+=async(s,e)=>await Run(action); bar.Controls.Add(b); }
     /// <summary>
     /// The profile is encrypted with DPAPI for the current Windows user, so only that user on this
