@@ -34,7 +34,7 @@ public partial class EmployeeForm{
 		foreach(var raw in Api.Arr(payload["records"])){
 			// One unknown kind rejects the whole list rather than hiding that record.
 			var kind=Api.Str(raw,"kind");string label;if(!labels.TryGetValue(kind,out label))throw new Exception("恢复列表包含当前版本不支持的记录类型，请更新后再操作。");
-			choices.Items.Add(new Row{Data=raw,Label=label+" · "+Api.Str(raw,"name")+" · "+Api.Str(raw,"deletedAt")});
+			choices.Items.Add(new Row{Data=raw,Label=label+" · "+Api.Str(raw,"name")+" · "+ReadableDate(Api.Str(raw,"deletedAt"))});
 		}
 		if(choices.Items.Count==0){MessageBox.Show(this,"当前项目没有你可以恢复的已删除记录。","恢复已删除记录",MessageBoxButtons.OK,MessageBoxIcon.Information);return;}
 		choices.SelectedIndex=choices.Items.Count-1;
@@ -42,7 +42,7 @@ public partial class EmployeeForm{
 		if(!SameDeletionBoundary(boundary))throw new Exception("原会话或项目版本已变化，请重新读取恢复列表。");
 		var selected=((Row)choices.SelectedItem).Data;
 		var restoreKind=Api.Str(selected,"kind");var deletionId=Api.Str(selected,"deletionId");var note=Notes();
-		await SubmitFields("恢复记录","记录："+Api.Str(selected,"name")+"\n删除时间："+Api.Str(selected,"deletedAt")+"\n删除人："+Api.Str(selected,"actorName")+"\n删除原因："+Api.Str(selected,"reason"),"确认恢复选中记录",new[]{"恢复原因（必填）"},new Control[]{note},async delegate{
+		await SubmitFields("恢复记录","记录："+Api.Str(selected,"name")+"\n删除时间："+ReadableDate(Api.Str(selected,"deletedAt"))+"\n删除人："+Api.Str(selected,"actorName")+"\n删除原因："+Api.Str(selected,"reason"),"确认恢复选中记录",new[]{"恢复原因（必填）"},new Control[]{note},async delegate{
 			if(!SameDeletionBoundary(boundary))throw new Exception("原会话、账号、服务、项目或版本已变化，本次未发送。请回到原账号和项目重新打开列表。");
 			if(string.IsNullOrWhiteSpace(note.Text))throw new Exception("请填写恢复原因。");
 			await SendGuardedProjectCommand("record.restore",new{kind=restoreKind,deletionId=deletionId,note=note.Text},false,listRevision);

@@ -3,19 +3,19 @@ using System;
 namespace Engineering.Employee
 {
     /// <summary>
-    /// Pure filter for a row of the library/safety/cost list grids. Kept free of
-    /// WinForms state so the matching contract is exercised without a host: both
-    /// conditions must hold (discipline and status by exact equality, "all" matches
-    /// any), then the trimmed-by-caller query must match against the concatenated
-    /// searchable text when one is given.
-    /// </summary>
-    /// <summary>
     /// One list's filter state, kept per account, project and collection; "all" matches any value.
     /// </summary>
     internal sealed class SupplementaryFilters
     {
         internal string Query = "", Discipline = "all", Status = "all";
     }
+    /// <summary>
+    /// Pure filter for a row of the library/safety/cost list grids. Kept free of
+    /// WinForms state so the matching contract is exercised without a host: both
+    /// conditions must hold (discipline and status by exact equality, "all" matches
+    /// any), then the trimmed-by-caller query must match against the concatenated
+    /// searchable text when one is given.
+    /// </summary>
     internal static class SupplementaryRecordFilter
     {
         internal static bool Matches(

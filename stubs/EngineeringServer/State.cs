@@ -36,6 +36,8 @@ sealed class Project {
         ["工程组织"] = new JsonObject { ["合同与签证"] = new JsonArray("合同", "签证") },
         ["现场影像资料"] = new JsonObject { ["现场影像"] = new JsonArray("照片或视频") } } };
     public Dictionary<string, Answer> Requests = new();
+    /// <summary>Deleted records: {deletionId, kind, record, name, deletedAt, actor, actorName, reason}.</summary>
+    public JsonArray Deleted = new();
 
     public List<string> RolesOf(string userId) => Members.FirstOrDefault(m => m.Id == userId)?.Roles ?? new();
 
