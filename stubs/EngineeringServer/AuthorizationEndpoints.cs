@@ -19,7 +19,7 @@ static class AuthorizationEndpoints {
         ["finance_entry"] = new[] { "finance: view create edit-own" },
         ["finance_review"] = new[] { "finance: view review" },
         ["finance_publish"] = new[] { "finance: view export" },
-        ["finance_summary"] = new[] { "finance: view" },
+        ["finance_summary"] = new[] { "allocation: view" },
         ["finance_export"] = new[] { "finance: view export" },
         ["budgeter"] = new[] { "finance: view create edit-own" },
         ["cashier"] = new[] { "finance: view create edit-own" },
