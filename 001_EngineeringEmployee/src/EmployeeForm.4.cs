@@ -153,6 +153,8 @@ namespace Engineering.Employee
         private string StockRelations(object record){
             var parts=new StringBuilder();
             var returnOf=Api.Str(record,"returnOf"); var reversalOf=Api.Str(record,"reversalOf"); var reversedBy=Api.Str(record,"reversedBy");
+            parts.AppendLine(ThreeModulePolicy.StockName(Api.Str(record,"type"))+" · "+Api.Str(record,"warehouseName")+" · "+Api.Str(record,"handler")+" / "+Api.Str(record,"confirmer"));
+            foreach(var item in Values(Map(record),"items")) parts.AppendLine("  "+Api.Str(item,"name")+" "+Api.Str(item,"spec")+" · "+ThreeModulePolicy.Quantity(item,"quantity")+" "+Api.Str(item,"unit"));
             parts.AppendLine("关联原领用单："+(returnOf==""?"—":Api.Str(record,"returnOfNumber")+" / "+returnOf));
             parts.AppendLine("本单冲销的原单："+(reversalOf==""?"—":reversalOf));
             parts.AppendLine("原单对应冲销单："+(reversedBy==""?"—":reversedBy));
