@@ -47,6 +47,7 @@ static class ProjectEndpoints {
         ["members"] = new JsonArray(project.Members.Select(m => (JsonNode)new JsonObject {
             ["id"] = m.Id,
             ["name"] = state.Users.FirstOrDefault(u => u.Id == m.Id)?.Name ?? "",
+            ["username"] = state.Users.FirstOrDefault(u => u.Id == m.Id)?.Username ?? "",
             ["unit"] = m.Unit,
             ["roles"] = new JsonArray(m.Roles.Select(r => (JsonNode)r).ToArray()) }).ToArray()),
         ["catalogs"] = project.Catalogs.DeepClone(),

@@ -94,7 +94,7 @@ sealed class ServerState {
     public User? UserNamed(string username) => Users.FirstOrDefault(u => u.Username == username);
 
     static ServerState Seed(out Dictionary<string, string> passwords) {
-        var seed = passwords = new() { ["admin"] = "Admin-Pass-2026", ["zhang"] = "Employee-Pass-1", ["li"] = "Employee-Pass-2" };
+        var seed = passwords = new() { ["admin"] = "Admin-Pass-2026", ["zhang"] = "Employee-Pass-1", ["li"] = "Employee-Pass-2", ["wang"] = "Employee-Pass-3" };
         var state = new ServerState();
         User Add(string username, string name, bool admin) {
             var user = new User { Id = Secrets.NewId(), Username = username, Name = name, Admin = admin, PasswordHash = Secrets.HashPassword(seed[username]) };
@@ -104,9 +104,11 @@ sealed class ServerState {
         Add("admin", "业务管理员", true);
         var zhang = Add("zhang", "张工", false);
         var li = Add("li", "李工", false);
+        var wang = Add("wang", "王工", false);
         state.Projects.Add(new Project { Id = Secrets.NewId(), Name = "城东综合楼工程", Members = {
             new Member { Id = zhang.Id, Unit = "施工单位", Roles = { "manager", "reviewer", "safety", "warehouse", "ledger", "template_admin" } },
-            new Member { Id = li.Id, Unit = "施工单位", Roles = { "executor", "finance_entry", "finance", "budgeter", "cashier", "finance_publish", "allocation_view" } } } });
+            new Member { Id = li.Id, Unit = "施工单位", Roles = { "executor", "finance_entry", "finance", "budgeter", "cashier", "finance_publish", "allocation_view" } },
+            new Member { Id = wang.Id, Unit = "建设单位", Roles = { "client_view", "client_review", "client_accept" } } } });
         state.Projects.Add(new Project { Id = Secrets.NewId(), Name = "河西泵站改造工程", Members = {
             new Member { Id = li.Id, Unit = "施工单位", Roles = { "manager", "executor", "reviewer", "warehouse", "ledger", "finance_entry" } },
             new Member { Id = zhang.Id, Unit = "建设单位", Roles = { "client_view", "client_review", "client_accept" } } } });
