@@ -77,6 +77,7 @@ namespace Engineering.Employee
                 // all other files pass null.
                 if (new[] { ".docx", ".xlsx", ".pptx" }.Contains(ext)) extracted = await Task.Run(() => OfficePreviewText.Read(bytes, ext));
                 if (!sameRead()) return;
+                status.Text = "原件已核对大小与 SHA-256，仅在窗口内预览。";
                 PreviewOriginal(dialog, name, bytes, extracted);
             }
             catch (Exception e) { if (!dialog.IsDisposed) MessageBox.Show(dialog, e.Message, "原件未打开", MessageBoxButtons.OK, MessageBoxIcon.Warning); }

@@ -243,13 +243,13 @@ namespace Engineering.Employee
                     if(confirmation!=null && MessageBox.Show(this,confirmation,"确认提交",MessageBoxButtons.OKCancel,MessageBoxIcon.Information)!=DialogResult.OK) return;
                     message.Text="";save.Enabled=cancel.Enabled=false;activeSubmission=transaction;sent=CaptureInputState(fields);
                     await transaction.Execute(submit);
-                    if(transaction.LastError==null){window.Close();}
+                    if(transaction.LastError==null){activeSubmission=null;window.Close();}
                     else{message.Text=(transaction.Unknown?"结果未确认；禁止重复提交，请核对主机记录。\r\n":transaction.Acknowledged?"主机已确认操作，但后续处理未完成；本次不会再发送。\r\n":"未保存，填写内容已保留。\r\n")+ClientUi.UiText.Friendly(transaction.LastError);save.Enabled=!transaction.Unknown&&!transaction.Acknowledged;cancel.Enabled=true;window.DialogResult=DialogResult.None;}
                 }catch(ClientUi.UnsafeRetryException){try{transaction.Retire();message.Text=ClientUi.UiText.Friendly(new ClientUi.UnsafeRetryException("请复查后重新提交。"))+"\r\n点取消关闭或返回列表；旧编号不能再次使用。";}catch(ClientUi.UnsafeRetryException unsafeRetire){message.Text=ClientUi.UiText.Friendly(unsafeRetire)+"\r\n请重启客户端后复查主机状态；点取消回到列表前不得按新内容重复提交。";}save.Enabled=false;cancel.Enabled=true;window.DialogResult=DialogResult.None;}catch(Exception error){message.Text=ClientUi.UiText.Friendly(error);save.Enabled=cancel.Enabled=true;window.DialogResult=DialogResult.None;}if(activeSubmission==transaction)activeSubmission=null;};
                 // Closing is blocked while any submission is active. For the Save choice, the
                 // close is cancelled and the save button clicked, because the save handler closes
                 // the window itself on success.
-                window.FormClosing+=delegate(object sender, FormClosingEventArgs e){ if(activeSubmission!=null){ e.Cancel=true;return; } if(InputState.Same(original,CaptureInputState(fields)))return;var choice=EditorCloseChoice(window,actionText);if(choice==ClientUi.UnsavedChoice.Cancel){e.Cancel=true;return;}if(choice==ClientUi.UnsavedChoice.Save){e.Cancel=true;window.DialogResult=DialogResult.None;save.PerformClick();return;}}; window.Controls.Add(panel);window.Controls.Add(footer);window.ShowDialog(this);
+                window.FormClosing+=delegate(object sender, FormClosingEventArgs e){ if(activeSubmission!=null){ e.Cancel=true;return; } if(transaction.Acknowledged||InputState.Same(original,CaptureInputState(fields)))return;var choice=EditorCloseChoice(window,actionText);if(choice==ClientUi.UnsavedChoice.Cancel){e.Cancel=true;return;}if(choice==ClientUi.UnsavedChoice.Save){e.Cancel=true;window.DialogResult=DialogResult.None;save.PerformClick();return;}}; window.Controls.Add(panel);window.Controls.Add(footer);window.ShowDialog(this);
                 // The fields are removed before the window is disposed, so the caller's controls
                 // survive and can still be read. The result is whether the host acknowledged the
                 // transaction.

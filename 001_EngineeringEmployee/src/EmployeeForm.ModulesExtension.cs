@@ -179,7 +179,7 @@ namespace Engineering.Employee {
                     var version = Options(Values(Map(record), "versions").Select(v => Api.Str(v, "n")).ToArray()); var format = Options("zip", "json", "docx");
                     return FormFields("导出历史版本", "按所选固定版本导出本记录。", new[] { "版本", "格式" }, version, format) ? Export(collection, record, format.Text, version.Text) : Task.FromResult(0);
                 }));
-            }, collection == "stockDocuments" ? RecordText(record) + "\r\n" + StockRelations(record) : null);
+            }, collection == "stockDocuments" ? RecordText(record) + "\r\n" + StockRelations(record) : collection == "templates" ? RecordText(record) + "\r\n草稿内容：\r\n" + RecordText(Map(Map(record).ContainsKey("draft") ? Map(record)["draft"] : null)) : null);
         }
     }
 }

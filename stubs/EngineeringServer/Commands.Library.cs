@@ -1,0 +1,75 @@
+// Stand-in for the engineering collaboration host server, for local runs and tests.
+// The professional library (and the field media kept in it): library.create {name, discipline, domain,
+// group, category, fields}, library.save {id, fields}, library.classify {id, domain, group, category};
+// the place must be in the project's catalogue. Creating needs manager, executor or template_admin;
+// changing a record needs manager, or executor/template_admin on a record of one's own.
+// file.remove {kind, id, file, note} unlinks an original from its record (the stored bytes stay).
+using System.Text.Json.Nodes;
+
+static class LibraryCommands {
+    /// <summary>The structured fields: at most 30, names of 1 to 80 characters, values up to 20000.</summary>
+    public static JsonObject Fields(JsonObject payload) {
+        var fields = new JsonObject();
+        foreach (var field in payload["fields"] as JsonObject ?? new JsonObject()) {
+            var key = field.Key.Trim(); var value = field.Value?.ToString() ?? "";
+            if (key == "" || key.Length > 80 || value.Length > 20000 || fields.ContainsKey(key)) throw new Refusal(400, "BAD_FIELDS", "字段名称为空、重复、过长或内容超过 20000 字。");
+            fields[key] = value;
+        }
+        if (fields.Count > 30) throw new Refusal(400, "BAD_FIELDS", "最多 30 个字段。");
+        return fields;
+    }
+
+    static void Place(Project project, JsonObject payload, JsonObject record) {
+        string domain = Http.Text(payload, "domain"), group = Http.Text(payload, "group"), category = Http.Text(payload, "category");
+        if (project.Catalogs["libraryTree"]?[domain]?[group] is not JsonArray categories || !categories.Any(c => c?.ToString() == category)) throw new Refusal(400, "BAD_CATEGORY", "所选分类不在主机现有分类中。");
+        (record["domain"], record["group"], record["category"]) = (domain, group, category);
+    }
+
+    static JsonObject Writable(Project project, User user, JsonObject payload) {
+        var record = Records.Find(project, "library", Http.Text(payload, "id"));
+        if (!project.RolesOf(user.Id).Contains("manager")) {
+            Records.Need(project, user, "executor", "template_admin");
+            if (!Records.Owns(record, user)) throw new Refusal(403, "NOT_RESPONSIBLE", "只能修改本人登记的资料。");
+        }
+        return record;
+    }
+
+    [CommandAction("library.create")]
+    static JsonNode? Create(ServerState state, Project project, User user, JsonObject payload) {
+        Records.Need(project, user, "manager", "executor", "template_admin");
+        var record = Records.New(project, user, new JsonObject { ["name"] = Records.Required(payload, "name", "请填写资料名称。"), ["discipline"] = Http.Text(payload, "discipline"), ["fields"] = Fields(payload) });
+        Place(project, payload, record);
+        Records.Log(record, user, "library.create");
+        Records.List(project, "library").Add(record);
+        return new JsonObject { ["id"] = record["id"]!.DeepClone(), ["record"] = record.DeepClone() };
+    }
+
+    [CommandAction("library.save")]
+    static JsonNode? Save(ServerState state, Project project, User user, JsonObject payload) {
+        var record = Writable(project, user, payload);
+        record["fields"] = Fields(payload);
+        Records.Log(record, user, "library.save");
+        return new JsonObject { ["id"] = record["id"]!.DeepClone(), ["record"] = record.DeepClone() };
+    }
+
+    [CommandAction("library.classify")]
+    static JsonNode? Classify(ServerState state, Project project, User user, JsonObject payload) {
+        var record = Writable(project, user, payload);
+        Place(project, payload, record);
+        Records.Log(record, user, "library.classify", Http.Text(record, "domain") + " / " + Http.Text(record, "group") + " / " + Http.Text(record, "category"));
+        return new JsonObject { ["id"] = record["id"]!.DeepClone() };
+    }
+
+    [CommandAction("file.remove")]
+    static JsonNode? RemoveFile(ServerState state, Project project, User user, JsonObject payload) {
+        if (!FileEndpoints.Collections.TryGetValue(Http.Text(payload, "kind"), out var collection)) throw new Refusal(400, "BAD_KIND", "附件所属记录类型无效。");
+        var record = Records.Find(project, collection, Http.Text(payload, "id"));
+        var note = Records.Required(payload, "note", "请填写原因。");
+        if (!project.RolesOf(user.Id).Contains("manager") && !(Records.Owns(record, user) && project.RolesOf(user.Id).Any(r => !r.StartsWith("client_")))) throw new Refusal(403, "NOT_RESPONSIBLE", "只能移除本人记录的附件关联。");
+        var links = (collection == "templates" ? record["draft"] : record)?["files"] as JsonArray;
+        var link = links?.FirstOrDefault(f => f?.ToString() == Http.Text(payload, "file")) ?? throw new Refusal(404, "FILE_NOT_LINKED", "该原件不在此记录的当前附件中，请刷新。");
+        links!.Remove(link);
+        Records.Log(record, user, "file.remove", note);
+        return new JsonObject { ["id"] = record["id"]!.DeepClone() };
+    }
+}
