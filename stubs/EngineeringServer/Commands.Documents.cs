@@ -45,7 +45,7 @@ static class DocumentCommands {
             ["active"] = false, ["versions"] = new JsonArray(), ["draft"] = new JsonObject { ["fields"] = LibraryCommands.Fields(payload), ["files"] = new JsonArray() } });
         Records.Log(record, user, "template.create");
         Records.List(project, "templates").Add(record);
-        return new JsonObject { ["id"] = record["id"]!.DeepClone(), ["record"] = record.DeepClone() };
+        return LibraryCommands.Saved(record);
     }
 
     [CommandAction("template.save")]
@@ -53,7 +53,7 @@ static class DocumentCommands {
         var record = Template(project, user, payload);
         ((JsonObject)(record["draft"] ??= new JsonObject()))["fields"] = LibraryCommands.Fields(payload);
         Records.Log(record, user, "template.save");
-        return new JsonObject { ["id"] = record["id"]!.DeepClone(), ["record"] = record.DeepClone() };
+        return LibraryCommands.Saved(record);
     }
 
     [CommandAction("template.publish")]
@@ -74,7 +74,7 @@ static class DocumentCommands {
         if (record["active"]?.GetValue<bool>() != true) throw new Refusal(409, "BAD_STATE", "模板未发布或已停用。");
         record["active"] = false;
         Records.Log(record, user, "template.disable", note);
-        return new JsonObject { ["id"] = record["id"]!.DeepClone() };
+        return LibraryCommands.Saved(record);
     }
 
     [CommandAction("document.create")]
@@ -98,7 +98,7 @@ static class DocumentCommands {
         }
         Records.Log(record, user, "document.create", Http.Text(template, "name") + " V" + source["n"]);
         Records.List(project, "documents").Add(record);
-        return new JsonObject { ["id"] = record["id"]!.DeepClone(), ["record"] = record.DeepClone() };
+        return LibraryCommands.Saved(record);
     }
 
     [CommandAction("document.save")]
@@ -106,7 +106,7 @@ static class DocumentCommands {
         var document = Editable(project, user, payload);
         document["fields"] = LibraryCommands.Fields(payload);
         Records.Log(document, user, "document.save");
-        return new JsonObject { ["id"] = document["id"]!.DeepClone(), ["record"] = document.DeepClone() };
+        return LibraryCommands.Saved(document);
     }
 
     [CommandAction("document.submit")]
@@ -131,7 +131,7 @@ static class DocumentCommands {
         document["status"] = pass ? "archived" : "returned";
         Latest(document)!["review"] = new JsonObject { ["pass"] = pass, ["by"] = user.Id, ["name"] = user.Name, ["at"] = Records.Now(), ["note"] = note };
         Records.Log(document, user, pass ? "document.pass" : "document.return", note);
-        return new JsonObject { ["id"] = document["id"]!.DeepClone() };
+        return LibraryCommands.Saved(document);
     }
 
     [CommandAction("document.revise")]
@@ -142,6 +142,6 @@ static class DocumentCommands {
         var note = Records.Required(payload, "note", "请填写修订原因。");
         document["status"] = "draft";
         Records.Log(document, user, "document.revise", note);
-        return new JsonObject { ["id"] = document["id"]!.DeepClone() };
+        return LibraryCommands.Saved(document);
     }
 }

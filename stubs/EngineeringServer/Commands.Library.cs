@@ -19,6 +19,9 @@ static class LibraryCommands {
         return fields;
     }
 
+    /// <summary>The answer to a create or change: the record's id and the record.</summary>
+    public static JsonObject Saved(JsonObject record) => new() { ["id"] = record["id"]!.DeepClone(), ["record"] = record.DeepClone() };
+
     static void Place(Project project, JsonObject payload, JsonObject record) {
         string domain = Http.Text(payload, "domain"), group = Http.Text(payload, "group"), category = Http.Text(payload, "category");
         if (project.Catalogs["libraryTree"]?[domain]?[group] is not JsonArray categories || !categories.Any(c => c?.ToString() == category)) throw new Refusal(400, "BAD_CATEGORY", "所选分类不在主机现有分类中。");
@@ -41,7 +44,7 @@ static class LibraryCommands {
         Place(project, payload, record);
         Records.Log(record, user, "library.create");
         Records.List(project, "library").Add(record);
-        return new JsonObject { ["id"] = record["id"]!.DeepClone(), ["record"] = record.DeepClone() };
+        return Saved(record);
     }
 
     [CommandAction("library.save")]
@@ -49,7 +52,7 @@ static class LibraryCommands {
         var record = Writable(project, user, payload);
         record["fields"] = Fields(payload);
         Records.Log(record, user, "library.save");
-        return new JsonObject { ["id"] = record["id"]!.DeepClone(), ["record"] = record.DeepClone() };
+        return Saved(record);
     }
 
     [CommandAction("library.classify")]
@@ -57,7 +60,7 @@ static class LibraryCommands {
         var record = Writable(project, user, payload);
         Place(project, payload, record);
         Records.Log(record, user, "library.classify", Http.Text(record, "domain") + " / " + Http.Text(record, "group") + " / " + Http.Text(record, "category"));
-        return new JsonObject { ["id"] = record["id"]!.DeepClone() };
+        return Saved(record);
     }
 
     [CommandAction("file.remove")]
@@ -70,6 +73,6 @@ static class LibraryCommands {
         var link = links?.FirstOrDefault(f => f?.ToString() == Http.Text(payload, "file")) ?? throw new Refusal(404, "FILE_NOT_LINKED", "该原件不在此记录的当前附件中，请刷新。");
         links!.Remove(link);
         Records.Log(record, user, "file.remove", note);
-        return new JsonObject { ["id"] = record["id"]!.DeepClone() };
+        return Saved(record);
     }
 }
