@@ -52,6 +52,9 @@ public sealed class Client : IDisposable {
  readonly System.Windows.Forms.Timer timer=new System.Windows.Forms.Timer{Interval=50};
  public readonly List<string> Shown=new List<string>();
  public Client(Host host){
+  // Mono's WinForms context posts every continuation to one control, made on the first thread that
+  // created a control; tests run on changing threads, so it is made again on this one.
+  var control=new Control();control.CreateControl();typeof(WindowsFormsSynchronizationContext).GetField("invoke_control",BindingFlags.NonPublic|BindingFlags.Static)?.SetValue(null,control);
   Form=EmployeeForm.ForLocalHost(host.Origin);
   Get<Api>("api").PendingStoragePath=Path.Combine(host.Folder,"pending-client-"+Guid.NewGuid().ToString("N")+".dpapi");
   timer.Tick+=delegate{foreach(var open in Application.OpenForms.Cast<Form>().ToArray()){if(open==Form||!open.Visible||answered.Contains(open))continue;
