@@ -14,16 +14,14 @@ using Xunit;
 public class AdminTests : IClassFixture<Host> {
  readonly Host host;
  readonly Api admin;
- public AdminTests(Host host){this.host=host;admin=SignIn(host,"admin","Admin-Pass-2026");}
+ public AdminTests(Host host){this.host=host;admin=host.SignIn("admin","Admin-Pass-2026");}
 
  /// <summary>Off the window's thread, so the call never waits on the window's message loop.</summary>
- internal static object Call(Api api,string path,object body=null){try{return Task.Run(()=>api.Call(path,body)).Result;}catch(AggregateException e){throw e.GetBaseException();}}
- internal static Api SignIn(Host host,string username,string password){try{return Task.Run(()=>host.SignIn(username,password)).Result;}catch(AggregateException e){throw e.GetBaseException();}}
  static string Unique(){return "u"+Guid.NewGuid().ToString("N").Substring(0,8);}
- object User(string id){return Api.Arr(Api.Obj(Call(admin,"/api/admin"))["users"]).FirstOrDefault(u=>Api.Str(u,"id")==id);}
+ object User(string id){return Api.Arr(Api.Obj(Host.Call(admin,"/api/admin"))["users"]).FirstOrDefault(u=>Api.Str(u,"id")==id);}
  string NewAccount(string username){string password;return NewAccount(username,out password);}
- string NewAccount(string username,out string password){var created=Api.Obj(Call(admin,"/api/admin",new{action="user.create",username,name=username+"工",unit="施工单位"}));password=Api.Str(created,"temporaryPassword");return Api.Str(created["user"],"id");}
- string Project(string name){return Api.Str(Api.Arr(Api.Obj(Call(admin,"/api/admin"))["projects"]).First(p=>Api.Str(p,"name")==name),"id");}
+ string NewAccount(string username,out string password){var created=Api.Obj(Host.Call(admin,"/api/admin",new{action="user.create",username,name=username+"工",unit="施工单位"}));password=Api.Str(created,"temporaryPassword");return Api.Str(created["user"],"id");}
+ string Project(string name){return Api.Str(Api.Arr(Api.Obj(Host.Call(admin,"/api/admin"))["projects"]).First(p=>Api.Str(p,"name")==name),"id");}
 
  /// <summary>The admin's window after its local sign-in (the admin belongs to no project).</summary>
  Client Admin(){
@@ -45,9 +43,9 @@ public class AdminTests : IClassFixture<Host> {
    client.When("主机已创建账号",f=>{shown=MessageText(f);f.Close();});
    client.Call("ManageAccounts");
   }
-  var account=SignIn(host,username,Regex.Match(shown,"新临时密码：(\\S+)").Groups[1].Value);
-  Assert.Equal(403,Assert.Throws<ApiFailure>(()=>Call(account,"/api/projects")).StatusCode);
-  Assert.True((bool)Api.Obj(Api.Obj(Call(account,"/api/me"))["user"])["mustChange"]);
+  var account=host.SignIn(username,Regex.Match(shown,"新临时密码：(\\S+)").Groups[1].Value);
+  Assert.Equal(403,Assert.Throws<ApiFailure>(()=>Host.Call(account,"/api/projects")).StatusCode);
+  Assert.True((bool)Api.Obj(Api.Obj(Host.Call(account,"/api/me"))["user"])["mustChange"]);
  }
 
  [Fact] public void RenameChangesOnlyTheName(){
@@ -63,19 +61,19 @@ public class AdminTests : IClassFixture<Host> {
 
  [Fact] public void DisablingEndsTheSessionsAndRefusesSignIn(){
   var username=Unique();string password;NewAccount(username,out password);
-  var session=SignIn(host,username,password);
+  var session=host.SignIn(username,password);
   using(var client=Admin()){
    client.When("账号与项目管理",Pick(username,"停用/启用账号"));
    client.When("核对账号状态变更",f=>Client.Click(f,"OK"));
    client.When("账号与项目管理",f=>f.Close());
    client.Call("ManageAccounts");
   }
-  Assert.Equal(401,Assert.Throws<ApiFailure>(()=>Call(session,"/api/me")).StatusCode);
-  Assert.Equal(403,Assert.Throws<ApiFailure>(()=>SignIn(host,username,password)).StatusCode);
+  Assert.Equal(401,Assert.Throws<ApiFailure>(()=>Host.Call(session,"/api/me")).StatusCode);
+  Assert.Equal(403,Assert.Throws<ApiFailure>(()=>host.SignIn(username,password)).StatusCode);
  }
 
  [Fact] public void DisabledAccountIsDeletedAfterTypingItsLogin(){
-  var username=Unique();var id=NewAccount(username);Call(admin,"/api/admin",new{action="user.active",id,active=false});
+  var username=Unique();var id=NewAccount(username);Host.Call(admin,"/api/admin",new{action="user.active",id,active=false});
   using(var client=Admin()){
    client.When("账号与项目管理",Pick(username,"删除停用账号"));
    client.When("删除停用账号",f=>{Client.Type(f,0,username);Client.Click(f,"确认删除停用账号");});
@@ -87,22 +85,22 @@ public class AdminTests : IClassFixture<Host> {
 
  [Fact] public void TransferIsAcceptedByTheTargetItself(){
   var username=Unique();var id=NewAccount(username);var project=Project("城东综合楼工程");
-  Call(admin,"/api/admin",new{action="member.set",project,user=id,roles=new[]{"executor"},expectedRoles=new string[0]});
-  Call(admin,"/api/admin",new{action="user.active",id,active=false});
+  Host.Call(admin,"/api/admin",new{action="member.set",project,user=id,roles=new[]{"executor"},expectedRoles=new string[0]});
+  Host.Call(admin,"/api/admin",new{action="user.active",id,active=false});
   using(var client=Admin()){
    client.When("账号与项目管理",Pick(username,"移交责任"));
    client.When("发起账号责任移交",f=>{Choose(f,0,"zhang");Client.Type(f,0,"调离，由张工接续。");Client.Click(f,"发起移交，等待本人接收");});
    client.When("移交已发起",f=>f.Close());
    client.Call("ManageAccounts");
   }
-  Assert.False((bool)Api.Obj(Call(admin,"/api/admin?deletePreview="+id))["eligible"]);
+  Assert.False((bool)Api.Obj(Host.Call(admin,"/api/admin?deletePreview="+id))["eligible"]);
   using(var zhang=new Client(host).SignIn("zhang","Employee-Pass-1")){
    zhang.When("接收账号移交",f=>{var list=Client.All<ListBox>(f).First();list.SelectedIndex=list.Items.Cast<Row>().ToList().FindIndex(r=>Api.Str(Api.Obj(r.Data)["source"],"username")==username);Client.Click(f,"本人确认接收");});
    zhang.When("本人确认接收",f=>{Client.Type(f,0,"确认接收");Client.Click(f,"确认接收");});
    zhang.When("移交处理完成",f=>f.Close());
    zhang.Call("AcceptTransfer");
   }
-  Assert.True((bool)Api.Obj(Call(admin,"/api/admin?deletePreview="+id))["eligible"]);
+  Assert.True((bool)Api.Obj(Host.Call(admin,"/api/admin?deletePreview="+id))["eligible"]);
  }
 
  [Fact] public void ResetPasswordMustBeChangedAtTheNextSignIn(){
@@ -112,8 +110,8 @@ public class AdminTests : IClassFixture<Host> {
    client.When("重置密码",f=>{Client.Type(f,0,"Reset-Pass-77");Client.Click(f,"确定");});
    client.Call("ManageAccounts");
   }
-  var account=SignIn(host,username,"Reset-Pass-77");
-  Assert.True((bool)Api.Obj(Api.Obj(Call(account,"/api/me"))["user"])["mustChange"]);
+  var account=host.SignIn(username,"Reset-Pass-77");
+  Assert.True((bool)Api.Obj(Api.Obj(Host.Call(account,"/api/me"))["user"])["mustChange"]);
  }
 
  [Fact] public void CreatedProjectIsListedWithoutMembers(){
@@ -124,7 +122,7 @@ public class AdminTests : IClassFixture<Host> {
    client.Call("ManageAccounts");
   }
   var id=Project(name);
-  Assert.DoesNotContain(Api.Arr(Api.Obj(Call(admin,"/api/admin"))["memberships"]),m=>Api.Str(m,"project_id")==id);
+  Assert.DoesNotContain(Api.Arr(Api.Obj(Host.Call(admin,"/api/admin"))["memberships"]),m=>Api.Str(m,"project_id")==id);
  }
 
  [Fact] public void MemberRolesAreSavedForTheChosenProject(){
@@ -136,7 +134,7 @@ public class AdminTests : IClassFixture<Host> {
     Client.Click(f,"确认设置成员角色");});
    client.Call("ManageAccounts");
   }
-  var saved=Api.Arr(Api.Obj(Call(admin,"/api/admin"))["memberships"]).Single(m=>Api.Str(m,"project_id")==project&&Api.Str(m,"user_id")==id);
+  var saved=Api.Arr(Api.Obj(Host.Call(admin,"/api/admin"))["memberships"]).Single(m=>Api.Str(m,"project_id")==project&&Api.Str(m,"user_id")==id);
   Assert.Equal(new[]{"executor","reviewer"},Api.Arr(Api.Obj(saved)["roles"]).Cast<string>().OrderBy(r=>r));
  }
 
@@ -154,18 +152,18 @@ public class AdminTests : IClassFixture<Host> {
  }
 
  [Fact] public void DeleteWithADigestThatALaterChangeMadeStaleIsRefused(){
-  var username=Unique();var id=NewAccount(username);Call(admin,"/api/admin",new{action="user.active",id,active=false});
-  var digest=Api.Str(Call(admin,"/api/admin?deletePreview="+id),"expectedDigest");
-  Call(admin,"/api/admin",new{action="user.name",id,expectedName=username+"工",name="新姓名"});
-  var refusal=Assert.Throws<ApiFailure>(()=>Call(admin,"/api/admin",new{action="user.delete",id,confirm=username,expectedDigest=digest}));
+  var username=Unique();var id=NewAccount(username);Host.Call(admin,"/api/admin",new{action="user.active",id,active=false});
+  var digest=Api.Str(Host.Call(admin,"/api/admin?deletePreview="+id),"expectedDigest");
+  Host.Call(admin,"/api/admin",new{action="user.name",id,expectedName=username+"工",name="新姓名"});
+  var refusal=Assert.Throws<ApiFailure>(()=>Host.Call(admin,"/api/admin",new{action="user.delete",id,confirm=username,expectedDigest=digest}));
   Assert.Equal(409,refusal.StatusCode);Assert.NotNull(User(id));
  }
 
  [Fact] public void NonAdministratorIsRefusedEveryAdministration(){
-  var zhang=SignIn(host,"zhang","Employee-Pass-1");var username=Unique();
-  Assert.Equal(403,Assert.Throws<ApiFailure>(()=>Call(zhang,"/api/admin",new{action="user.create",username,name="某人"})).StatusCode);
-  Assert.Equal(403,Assert.Throws<ApiFailure>(()=>Call(zhang,"/api/admin")).StatusCode);
-  Assert.DoesNotContain(Api.Arr(Api.Obj(Call(admin,"/api/admin"))["users"]),u=>Api.Str(u,"username")==username);
+  var zhang=host.SignIn("zhang","Employee-Pass-1");var username=Unique();
+  Assert.Equal(403,Assert.Throws<ApiFailure>(()=>Host.Call(zhang,"/api/admin",new{action="user.create",username,name="某人"})).StatusCode);
+  Assert.Equal(403,Assert.Throws<ApiFailure>(()=>Host.Call(zhang,"/api/admin")).StatusCode);
+  Assert.DoesNotContain(Api.Arr(Api.Obj(Host.Call(admin,"/api/admin"))["users"]),u=>Api.Str(u,"username")==username);
  }
 }
 
@@ -175,9 +173,9 @@ public class AdminOpenTests : IClassFixture<Host> {
  public AdminOpenTests(Host host){this.host=host;}
 
  [Fact] public void AccountListOpensAfterSignInForAnAdministratorOnly(){
-  var admin=AdminTests.SignIn(host,"admin","Admin-Pass-2026");
-  var project=Api.Str(AdminTests.Call(admin,"/api/admin",new{action="project.create",name="试点项目"}),"id");
-  AdminTests.Call(admin,"/api/admin",new{action="member.set",project,user=Api.Str(Api.Obj(AdminTests.Call(admin,"/api/me"))["user"],"id"),roles=new[]{"manager"},expectedRoles=new string[0]});
+  var admin=host.SignIn("admin","Admin-Pass-2026");
+  var project=Api.Str(Host.Call(admin,"/api/admin",new{action="project.create",name="试点项目"}),"id");
+  Host.Call(admin,"/api/admin",new{action="member.set",project,user=Api.Str(Api.Obj(Host.Call(admin,"/api/me"))["user"],"id"),roles=new[]{"manager"},expectedRoles=new string[0]});
   bool opened=false;
   using(var client=new Client(host)){
    client.When("账号与项目管理",f=>{opened=true;f.Close();});

@@ -14,17 +14,16 @@ public class FinanceTests : IClassFixture<Host> {
  /// <summary>
  /// A host call off the test thread, whose window context would deadlock a blocking wait; its ApiFailure is thrown.
  /// </summary>
- static object Call(Api api,string path,object body=null){return Task.Run(()=>api.Call(path,body)).GetAwaiter().GetResult();}
- static string ProjectId(Api api,string name){return Api.Str(Api.Arr(Api.Obj(Call(api,"/api/projects"))["projects"]).First(p=>Api.Str(p,"name")==name),"id");}
- static Dictionary<string,object> Data(Api api,string project){return Api.Obj(Api.Obj(Call(api,"/api/projects/"+project))["data"]);}
+ static string ProjectId(Api api,string name){return Api.Str(Api.Arr(Api.Obj(Host.Call(api,"/api/projects"))["projects"]).First(p=>Api.Str(p,"name")==name),"id");}
+ static Dictionary<string,object> Data(Api api,string project){return Api.Obj(Api.Obj(Host.Call(api,"/api/projects/"+project))["data"]);}
  static Dictionary<string,object> Entry(Api api,string project,string id){return Api.Obj(Api.Arr(Api.Obj(Data(api,project)["finance"])["entries"]).First(e=>Api.Str(e,"id")==id));}
  static int Position(Api api,string project,string id){return Array.FindIndex(Api.Arr(Api.Obj(Data(api,project)["finance"])["entries"]),e=>Api.Str(e,"id")==id);}
  /// <summary>
  /// Sends one project command at the project's current revision; its answer, or its ApiFailure.
  /// </summary>
  static Dictionary<string,object> Send(Api api,string project,string action,object payload){
-  var revision=Api.Obj(Call(api,"/api/projects/"+project))["revision"];
-  return Api.Obj(Call(api,"/api/projects/"+project+"/command",new{revision,action,payload,requestId=Guid.NewGuid().ToString("N")}));
+  var revision=Api.Obj(Host.Call(api,"/api/projects/"+project))["revision"];
+  return Api.Obj(Host.Call(api,"/api/projects/"+project+"/command",new{revision,action,payload,requestId=Guid.NewGuid().ToString("N")}));
  }
  static string Refusal(Func<object> send){return Assert.Throws<ApiFailure>(()=>send()).Message;}
  static string Create(Api api,string project,string kind,Dictionary<string,object> fields){return Api.Str(Send(api,project,"ledger.create",new{kind,fields}),"id");}
@@ -161,7 +160,7 @@ public class FinanceTests : IClassFixture<Host> {
   var west=Data(zhang,ProjectId(zhang,West));
   Assert.False(west.ContainsKey("finance"));Assert.False(west.ContainsKey("allocationLedger"));
   Assert.True(Data(zhang,ProjectId(zhang,East)).ContainsKey("finance"));
-  Assert.Equal(new[]{East},Api.Arr(Api.Obj(Call(zhang,"/api/finance-hierarchy"))["nodes"]).Where(n=>Api.Str(n,"level")=="department").Select(n=>Api.Str(n,"name")));
+  Assert.Equal(new[]{East},Api.Arr(Api.Obj(Host.Call(zhang,"/api/finance-hierarchy"))["nodes"]).Where(n=>Api.Str(n,"level")=="department").Select(n=>Api.Str(n,"name")));
  }
 
  /// <summary>
@@ -170,10 +169,10 @@ public class FinanceTests : IClassFixture<Host> {
  /// </summary>
  static long[] Totals(Api api,string project){
   Func<object,string,long> amount=(totals,key)=>Convert.ToInt64(Api.Obj(totals)[key]);
-  var node=Api.Obj(Call(api,"/api/finance-hierarchy/"+project));var breakdown=Api.Arr(node["breakdown"]).ToDictionary(b=>Api.Str(b,"name"),b=>Api.Obj(b)["totals"]);
+  var node=Api.Obj(Host.Call(api,"/api/finance-hierarchy/"+project));var breakdown=Api.Arr(node["breakdown"]).ToDictionary(b=>Api.Str(b,"name"),b=>Api.Obj(b)["totals"]);
   var reports=Api.Arr(Api.Obj(Data(api,project)["allocationLedger"])["reports"]);var report=reports.Length==0?new Dictionary<string,object>{{"income",0},{"cost",0},{"profit",0}}:Api.Obj(reports.Last());
   return new[]{"budget","spending","received","paid","receivable","payable"}.Select(k=>amount(node["inclusive"],k))
-   .Concat(new[]{amount(node["direct"],"budget"),amount(node["direct"],"spending"),amount(breakdown["土建"],"budget"),amount(breakdown["土建"],"spending"),amount(breakdown["机电"],"spending"),amount(Api.Obj(Call(api,"/api/finance-hierarchy/"+project+"-1"))["inclusive"],"spending")})
+   .Concat(new[]{amount(node["direct"],"budget"),amount(node["direct"],"spending"),amount(breakdown["土建"],"budget"),amount(breakdown["土建"],"spending"),amount(breakdown["机电"],"spending"),amount(Api.Obj(Host.Call(api,"/api/finance-hierarchy/"+project+"-1"))["inclusive"],"spending")})
    .Concat(new[]{"income","cost","profit"}.Select(k=>amount(report,k))).ToArray();
  }
 

@@ -18,24 +18,41 @@ using Xunit;
 
 public sealed class Host : IDisposable {
  public readonly string Origin, Folder;
- readonly Process process;
+ Process process;
  public Host(){
   Folder=Path.Combine(Path.GetTempPath(),"engineering-host-"+Guid.NewGuid().ToString("N"));Directory.CreateDirectory(Folder);
   var listener=new TcpListener(IPAddress.Loopback,0);listener.Start();int port=((IPEndPoint)listener.LocalEndpoint).Port;listener.Stop();
   Origin="http://127.0.0.1:"+port;
   var dll=Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory,"..","..","..","..","stubs","EngineeringServer","bin","Debug","net10.0","EngineeringServer.dll"));
-  var start=new ProcessStartInfo("dotnet","\""+dll+"\" --state \""+Path.Combine(Folder,"state.json")+"\" --urls "+Origin){UseShellExecute=false,RedirectStandardOutput=true,RedirectStandardError=true};
+  Start(new ProcessStartInfo("dotnet","\""+dll+"\" --state \""+Path.Combine(Folder,"state.json")+"\" --urls "+Origin){UseShellExecute=false,RedirectStandardOutput=true,RedirectStandardError=true});
+ }
+ /// <summary>
+ /// Starts the server and waits for its "Listening" line, printed once the port accepts connections.
+ /// </summary>
+ void Start(ProcessStartInfo start){
   process=Process.Start(start);process.ErrorDataReceived+=(s,e)=>{};process.BeginErrorReadLine();
   for(var until=DateTime.UtcNow.AddSeconds(30);;){var line=process.StandardOutput.ReadLine();if(line==null)throw new Exception("stand-in server ended");if(line.StartsWith("Listening"))break;if(DateTime.UtcNow>until)throw new TimeoutException("stand-in server");}
-  new Thread(()=>{while(process.StandardOutput.ReadLine()!=null){}}){IsBackground=true}.Start();
+  var running=process;new Thread(()=>{while(running.StandardOutput.ReadLine()!=null){}}){IsBackground=true}.Start();
  }
+ /// <summary>
+ /// Stops the server, changes its stored state (records of areas a test does not drive, roles, flags)
+ /// and starts it again on the same port, with its arguments changed when given.
+ /// </summary>
+ public void Restart(Action<Dictionary<string,object>> change,Func<string,string> arguments=null){
+  process.Kill();process.WaitForExit();
+  var file=Path.Combine(Folder,"state.json");var state=(Dictionary<string,object>)Api.Json.DeserializeObject(File.ReadAllText(file));change(state);File.WriteAllText(file,Api.Json.Serialize(state));
+  var start=process.StartInfo;if(arguments!=null)start.Arguments=arguments(start.Arguments);Start(start);
+ }
+ /// <summary>
+ /// A call of a host session made off this thread: once a window exists here, its context would wait for this very thread.
+ /// </summary>
+ public static object Call(Api api,string path,object body=null){try{return Task.Run(()=>api.Call(path,body)).Result;}catch(AggregateException e){throw e.GetBaseException();}}
  /// <summary>
  /// A signed-in API session of the account, as the client holds one.
  /// </summary>
  public Api SignIn(string username,string password){
   var api=(Api)Activator.CreateInstance(typeof(Api),BindingFlags.NonPublic|BindingFlags.Instance,null,new object[]{Origin},null);
-  // Off this thread: once a window exists here, its context would wait for this very thread.
-  var result=Task.Run(()=>api.Call("/api/login",new{username,password})).Result;api.Csrf=Api.Str(result,"csrf");api.BusinessIdentity=username;
+  var result=Call(api,"/api/login",new{username,password});api.Csrf=Api.Str(result,"csrf");api.BusinessIdentity=username;
   api.PendingStoragePath=Path.Combine(Folder,"pending-"+username+".dpapi");return api;
  }
  public void Dispose(){try{process.Kill();process.WaitForExit(5000);}catch{}try{Directory.Delete(Folder,true);}catch{}}
@@ -54,6 +71,9 @@ public sealed class Client : IDisposable {
  public Client(Host host){
   // Mono's WinForms context posts every continuation to one control, made on the first thread that
   // created a control; tests run on changing threads, so it is made again on this one.
+  // Mono's file dialog opens on the desktop folder, and where that folder does not exist (a fresh
+  // machine) it first shows a message box that would wait for a click.
+  Directory.CreateDirectory(Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory));
   var control=new Control();control.CreateControl();typeof(WindowsFormsSynchronizationContext).GetField("invoke_control",BindingFlags.NonPublic|BindingFlags.Static)?.SetValue(null,control);
   Form=EmployeeForm.ForLocalHost(host.Origin);
   Get<Api>("api").PendingStoragePath=Path.Combine(host.Folder,"pending-client-"+Guid.NewGuid().ToString("N")+".dpapi");

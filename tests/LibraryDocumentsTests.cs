@@ -20,17 +20,14 @@ public sealed class DocumentHost : IDisposable {
  public readonly Host Host=new Host();
  public readonly string Project,Task;
  public DocumentHost(){
-  var field=typeof(Host).GetField("process",BindingFlags.NonPublic|BindingFlags.Instance);var old=(Process)field.GetValue(Host);old.Kill();old.WaitForExit();
-  var file=Path.Combine(Host.Folder,"state.json");var state=(Dictionary<string,object>)Api.Json.DeserializeObject(File.ReadAllText(file));
-  var li=Api.Str(Api.Arr(state["users"]).First(u=>Api.Str(u,"username")=="li"),"id");
-  var project=Api.Obj(Api.Arr(state["projects"])[0]);Project=Api.Str(project,"id");Task=Guid.NewGuid().ToString("N");
-  Api.Obj(project["data"])["tasks"]=new object[]{new Dictionary<string,object>{{"id",Task},{"title","三层梁板检验批"},{"owner",li},{"status","pending"},{"files",new object[0]},{"history",new object[0]}}};
-  var member=Api.Obj(Api.Arr(project["members"]).First(m=>Api.Str(m,"id")==li));member["roles"]=Api.Arr(member["roles"]).Concat(new object[]{"reviewer"}).ToArray();
-  File.WriteAllText(file,Api.Json.Serialize(state));
-  var started=Process.Start(old.StartInfo);while(started.StandardOutput.ReadLine()?.StartsWith("Listening")==false){}
-  started.BeginErrorReadLine();new Thread(()=>{while(started.StandardOutput.ReadLine()!=null){}}){IsBackground=true}.Start();field.SetValue(Host,started);
-  // The server names its address just before it listens.
-  for(var until=DateTime.UtcNow.AddSeconds(30);;Thread.Sleep(50))try{new System.Net.Sockets.TcpClient("127.0.0.1",new Uri(Host.Origin).Port).Close();break;}catch when(DateTime.UtcNow<until){}
+  string id=null,task=Guid.NewGuid().ToString("N");
+  Host.Restart(state=>{
+   var li=Api.Str(Api.Arr(state["users"]).First(u=>Api.Str(u,"username")=="li"),"id");
+   var project=Api.Obj(Api.Arr(state["projects"])[0]);id=Api.Str(project,"id");
+   Api.Obj(project["data"])["tasks"]=new object[]{new Dictionary<string,object>{{"id",task},{"title","三层梁板检验批"},{"owner",li},{"status","pending"},{"files",new object[0]},{"history",new object[0]}}};
+   var member=Api.Obj(Api.Arr(project["members"]).First(m=>Api.Str(m,"id")==li));member["roles"]=Api.Arr(member["roles"]).Concat(new object[]{"reviewer"}).ToArray();
+  });
+  Project=id;Task=task;
  }
  public void Dispose(){Host.Dispose();}
 }
@@ -60,11 +57,8 @@ public class LibraryDocumentsTests : IClassFixture<DocumentHost> {
  static void Later(Form form,string button){form.BeginInvoke((Action)(()=>Client.Click(form,button)));}
  /// <summary>
  /// A signed-in client; one whose sign-in fails is closed, so its window does not outlive the test.
- /// Mono's WinForms context posts every continuation to one control, made on the first thread that
- /// created a control, and tests run on changing threads: the control is made again on this one.
  /// </summary>
  Client Open(string user,string password){
-  var control=new Control();control.CreateControl();typeof(WindowsFormsSynchronizationContext).GetField("invoke_control",BindingFlags.NonPublic|BindingFlags.Static)?.SetValue(null,control);
   var client=new Client(fixture.Host);try{return client.SignIn(user,password);}catch{client.Dispose();throw;}
  }
  static object Stored(Client client,string collection,string id){return Api.Arr(Api.Obj(Api.Obj(client.Get<object>("project"))["data"])[collection]).First(r=>Api.Str(r,"id")==id);}

@@ -21,14 +21,12 @@ public class ReceiptTests : IClassFixture<Host> {
  /// Stops the host, adds an entry document of the first project to its state file and starts it again.
  /// </summary>
  string StockDocument(string number){
-  var field=typeof(Host).GetField("process",BindingFlags.NonPublic|BindingFlags.Instance);var old=(Process)field.GetValue(host);old.Kill();old.WaitForExit();
-  var file=Path.Combine(host.Folder,"state.json");var state=Api.Obj(Api.Json.DeserializeObject(File.ReadAllText(file)));var id=Guid.NewGuid().ToString("N");
-  var documents=Api.Obj(Api.Obj(Api.Arr(state["projects"])[0])["data"]);
-  documents["stockDocuments"]=Api.Arr(documents["stockDocuments"]).Concat(new object[]{new Dictionary<string,object>{{"id",id},{"number",number},{"type","in"},{"date","2026-12-14"},{"status","posted"},
-   {"items",new object[]{new Dictionary<string,object>{{"name","钢筋"},{"spec","HRB400 12mm"},{"quantity",2500},{"unit","t"}}}},{"files",new object[0]},{"history",new object[0]}}}).ToArray();
-  File.WriteAllText(file,Api.Json.Serialize(state));
-  var again=Process.Start(old.StartInfo);while(!again.StandardOutput.ReadLine().StartsWith("Listening")){}
-  new Thread(()=>{while(again.StandardOutput.ReadLine()!=null){}}){IsBackground=true}.Start();again.BeginErrorReadLine();field.SetValue(host,again);
+  var id=Guid.NewGuid().ToString("N");
+  host.Restart(state=>{
+   var documents=Api.Obj(Api.Obj(Api.Arr(state["projects"])[0])["data"]);
+   documents["stockDocuments"]=Api.Arr(documents["stockDocuments"]).Concat(new object[]{new Dictionary<string,object>{{"id",id},{"number",number},{"type","in"},{"date","2026-12-14"},{"status","posted"},
+    {"items",new object[]{new Dictionary<string,object>{{"name","钢筋"},{"spec","HRB400 12mm"},{"quantity",2500},{"unit","t"}}}},{"files",new object[0]},{"history",new object[0]}}}).ToArray();
+  });
   return id;
  }
 
@@ -57,7 +55,7 @@ public class ReceiptTests : IClassFixture<Host> {
  /// </summary>
  [Fact] public void AChangedSourceAddsAVersionAndNeedsReceivingAgain(){
   var document=StockDocument("RK-2026-002");
-  Api zhang=TaskTests.SignIn(host,"zhang","Employee-Pass-1"),li=TaskTests.SignIn(host,"li","Employee-Pass-2");var pid=TaskTests.ProjectId(zhang);
+  Api zhang=host.SignIn("zhang","Employee-Pass-1"),li=host.SignIn("li","Employee-Pass-2");var pid=TaskTests.ProjectId(zhang);
   TaskTests.Send(zhang,"receipt.submit",new{source=document,note="首次提交"});TaskTests.Send(zhang,"receipt.submit_finance",new{document,note="重复提交"});
   TaskTests.Send(li,"receipt.receive",new{document});
   var revision=Convert.ToString(Api.Obj(TaskTests.Detail(zhang))["revision"]);
@@ -65,7 +63,7 @@ public class ReceiptTests : IClassFixture<Host> {
   TaskTests.Send(zhang,"receipt.submit",new{source=document,note="补充原件"});
   var receipt=Api.Arr(Api.Obj(Api.Obj(TaskTests.Detail(li))["data"])["financeReceipts"]).Single(r=>Api.Str(r,"source")==document);
   Assert.Equal(2,Api.Arr(Api.Obj(receipt)["versions"]).Length);Assert.Equal("source-changed",Api.Str(receipt,"status"));
-  var refusal=(ApiFailure)Assert.Throws<AggregateException>(()=>TaskTests.Send(li,"receipt.check",new{document,passed=true,note="核对"})).InnerException;
+  var refusal=Assert.Throws<ApiFailure>(()=>TaskTests.Send(li,"receipt.check",new{document,passed=true,note="核对"}));
   Assert.Equal(409,refusal.StatusCode);
  }
 }

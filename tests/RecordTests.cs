@@ -16,20 +16,11 @@ using Xunit;
 public sealed class ClosedTasksHost : IDisposable {
  public readonly Host Host=new Host();
  public ClosedTasksHost(){
-  var field=typeof(Host).GetField("process",BindingFlags.NonPublic|BindingFlags.Instance);var process=(Process)field.GetValue(Host);
-  process.Kill();process.WaitForExit();
-  var path=Path.Combine(Host.Folder,"state.json");var state=(Dictionary<string,object>)Api.Json.DeserializeObject(File.ReadAllText(path));
-  var users=((object[])state["users"]).ToDictionary(u=>Api.Str(u,"username"),u=>Api.Str(u,"id"));
-  var data=EmployeeForm.Map(EmployeeForm.Map(((object[])state["projects"])[0])["data"]);
-  data["tasks"]=new[]{"地下室底板浇筑","配电室设备安装"}.Select((t,i)=>(object)new Dictionary<string,object>{{"id","closed"+i},{"title",t},{"status","closed"},{"owner",users["li"]},{"creator",users["zhang"]},{"files",new object[0]},{"history",new object[0]}}).ToArray();
-  File.WriteAllText(path,Api.Json.Serialize(state));
-  var restarted=Process.Start(new ProcessStartInfo(process.StartInfo.FileName,process.StartInfo.Arguments){UseShellExecute=false,RedirectStandardOutput=true,RedirectStandardError=true});
-  restarted.ErrorDataReceived+=(s,e)=>{};restarted.BeginErrorReadLine();
-  while(!(restarted.StandardOutput.ReadLine()??throw new Exception("stand-in server ended")).StartsWith("Listening")){}
-  new System.Threading.Thread(()=>{while(restarted.StandardOutput.ReadLine()!=null){}}){IsBackground=true}.Start();
-  field.SetValue(Host,restarted);
-  // "Listening" is printed just before the server binds its port.
-  for(var until=DateTime.UtcNow.AddSeconds(30);;System.Threading.Thread.Sleep(50))try{new System.Net.Sockets.TcpClient("127.0.0.1",new Uri(Host.Origin).Port).Close();break;}catch(System.Net.Sockets.SocketException){if(DateTime.UtcNow>until)throw;}
+  Host.Restart(state=>{
+   var users=((object[])state["users"]).ToDictionary(u=>Api.Str(u,"username"),u=>Api.Str(u,"id"));
+   var data=EmployeeForm.Map(EmployeeForm.Map(((object[])state["projects"])[0])["data"]);
+   data["tasks"]=new[]{"地下室底板浇筑","配电室设备安装"}.Select((t,i)=>(object)new Dictionary<string,object>{{"id","closed"+i},{"title",t},{"status","closed"},{"owner",users["li"]},{"creator",users["zhang"]},{"files",new object[0]},{"history",new object[0]}}).ToArray();
+  });
  }
  public void Dispose(){Host.Dispose();}
 }

@@ -65,7 +65,7 @@ public class SessionTests : IClassFixture<Host> {
 
  [Fact] public void TemporaryPasswordIsChangedBeforeAnyProjectOpens(){
   using(var own=new Host()){
-   Restart(own,arguments=>arguments,state=>Regex.Replace(state,"(\"username\": \"li\"[^}]*?\"mustChange\": )false","$1true"));
+   own.Restart(state=>Api.Obj(Api.Arr(state["users"]).First(u=>Api.Str(u,"username")=="li"))["mustChange"]=true);
    using(var client=SignedIn(new Client(own),"li","Employee-Pass-2")){
     Assert.Null(client.Get<object>("project"));
     Assert.Contains(Client.All<Button>(client.Get<FlowLayoutPanel>("pageActions")),b=>b.Text=="修改临时密码");
@@ -100,7 +100,7 @@ public class SessionTests : IClassFixture<Host> {
 
  [Fact] public void EnrolledDeviceIsReadBackAfterARestartAndReportsItsStatus(){
   using(var own=new Host()){
-   Restart(own,arguments=>arguments.Replace("--urls http://","--https --urls https://"),state=>state);
+   own.Restart(state=>{},arguments=>arguments.Replace("--urls http://","--https --urls https://"));
    var profile=Path.Combine(own.Folder,"device-profile.dpapi");
    using(var client=Remote(own,profile)){
     client.When("选择管理员提供的个人邀请",f=>{FileName(f,Path.Combine(own.Folder,"employee-invite.json"));Client.Click(f,"Open");});
@@ -163,7 +163,7 @@ public class SessionTests : IClassFixture<Host> {
 
  [Fact] public void RequestWithAWrongDeviceSignatureIsRefused(){
   using(var own=new Host()){
-   Restart(own,arguments=>arguments.Replace("--urls http://","--https --urls https://"),state=>state);
+   own.Restart(state=>{},arguments=>arguments.Replace("--urls http://","--https --urls https://"));
    var invite=File.ReadAllText(Path.Combine(own.Folder,"employee-invite.json"));
    var enrolling=new Api{Profile=Api.Import(invite)};
    var device=enrolling.Call("/device/enroll",new{invite=Api.Str(Api.Json.DeserializeObject(invite),"invite"),label="test",platform="windows"}).Result;
@@ -202,17 +202,6 @@ public class SessionTests : IClassFixture<Host> {
  static Client Remote(Host host,string profile){
   var client=new Client(host);client.Form.Dispose();
   var form=new EmployeeForm(profile);typeof(Client).GetField("Form").SetValue(client,form);form.Show();return client;
- }
-
- /// <summary>
- /// Restarts the host's stand-in server on the same port with changed arguments, after changing its state file.
- /// </summary>
- static void Restart(Host host,Func<string,string> arguments,Func<string,string> state){
-  var field=typeof(Host).GetField("process",BindingFlags.NonPublic|BindingFlags.Instance);var old=(Process)field.GetValue(host);old.Kill();old.WaitForExit();
-  var file=Path.Combine(host.Folder,"state.json");File.WriteAllText(file,state(File.ReadAllText(file)));
-  var start=old.StartInfo;start.Arguments=arguments(start.Arguments);var process=Process.Start(start);process.ErrorDataReceived+=(s,e)=>{};process.BeginErrorReadLine();
-  for(var line=process.StandardOutput.ReadLine();!line.StartsWith("Listening");line=process.StandardOutput.ReadLine()){}
-  new Thread(()=>{while(process.StandardOutput.ReadLine()!=null){}}){IsBackground=true}.Start();field.SetValue(host,process);
  }
 
  /// <summary>

@@ -14,18 +14,16 @@ public class TaskTests : IClassFixture<Host> {
  readonly Host host;
  public TaskTests(Host host){this.host=host;}
 
- Api Zhang(){return SignIn(host,"zhang","Employee-Pass-1");}
- Api Li(){return SignIn(host,"li","Employee-Pass-2");}
+ Api Zhang(){return host.SignIn("zhang","Employee-Pass-1");}
+ Api Li(){return host.SignIn("li","Employee-Pass-2");}
 
  /// <summary>
  /// Host calls run off the window's thread: once a form exists, the calls' continuations go to the
  /// thread a blocking wait there holds.
  /// </summary>
- internal static Api SignIn(Host host,string username,string password){return Task.Run(()=>host.SignIn(username,password)).Result;}
- internal static object Call(Api api,string path,object body=null){return Task.Run(()=>api.Call(path,body)).Result;}
- internal static string ProjectId(Api api){foreach(var p in Api.Arr(Api.Obj(Call(api,"/api/projects?bootstrap=1&selected="))["projects"]))if(Api.Str(p,"name")=="城东综合楼工程")return Api.Str(p,"id");throw new Exception("no project");}
- internal static object Detail(Api api){return Call(api,"/api/projects/"+ProjectId(api));}
- internal static object Send(Api api,string action,object payload){return Call(api,"/api/projects/"+ProjectId(api)+"/command",new{revision=Api.Obj(Detail(api))["revision"],action,payload,requestId=Guid.NewGuid().ToString("N")});}
+ internal static string ProjectId(Api api){foreach(var p in Api.Arr(Api.Obj(Host.Call(api,"/api/projects?bootstrap=1&selected="))["projects"]))if(Api.Str(p,"name")=="城东综合楼工程")return Api.Str(p,"id");throw new Exception("no project");}
+ internal static object Detail(Api api){return Host.Call(api,"/api/projects/"+ProjectId(api));}
+ internal static object Send(Api api,string action,object payload){return Host.Call(api,"/api/projects/"+ProjectId(api)+"/command",new{revision=Api.Obj(Detail(api))["revision"],action,payload,requestId=Guid.NewGuid().ToString("N")});}
  static string MemberId(Api api,string username){return Api.Str(Api.Arr(Api.Obj(Detail(api))["members"]).First(m=>Api.Str(m,"username")==username),"id");}
  static object Record(Api api,string collection,string id){return Api.Arr(Api.Obj(Api.Obj(Detail(api))["data"])[collection]).First(r=>Api.Str(r,"id")==id);}
 
@@ -85,7 +83,7 @@ public class TaskTests : IClassFixture<Host> {
   Api zhang=Zhang();
   var id=Api.Str(Send(zhang,"task.create",new{title="自检事项",description="",kind="工作任务",discipline="土建",owner=MemberId(zhang,"zhang"),due="2026-12-31",confirmation="internal"}),"id");
   Send(zhang,"task.start",new{id});Send(zhang,"task.submit",new{id});
-  var refusal=Assert.Throws<AggregateException>(()=>Send(zhang,"task.review",new{id,pass=true,note="通过"})).InnerException;
+  var refusal=Assert.Throws<ApiFailure>(()=>Send(zhang,"task.review",new{id,pass=true,note="通过"}));
   Assert.Equal(403,((ApiFailure)refusal).StatusCode);Assert.Equal("internal_review",Api.Str(Record(zhang,"tasks",id),"status"));
  }
 
@@ -141,7 +139,7 @@ public class TaskTests : IClassFixture<Host> {
    Assert.Contains("整改和资料事项不能采用内部闭环",message);
   }
   Api zhang=Zhang();
-  var refusal=(ApiFailure)Assert.Throws<AggregateException>(()=>Send(zhang,"task.create",new{title="消防通道整改",description="",kind="整改事项",discipline="土建",owner=MemberId(zhang,"li"),due="2026-12-31",confirmation="internal"})).InnerException;
+  var refusal=Assert.Throws<ApiFailure>(()=>Send(zhang,"task.create",new{title="消防通道整改",description="",kind="整改事项",discipline="土建",owner=MemberId(zhang,"li"),due="2026-12-31",confirmation="internal"}));
   Assert.Equal(400,refusal.StatusCode);Assert.Contains("整改和资料事项不能采用内部闭环",refusal.Message);
   Assert.DoesNotContain(Api.Arr(Api.Obj(Api.Obj(Detail(zhang))["data"])["tasks"]),t=>Api.Str(t,"title")=="消防通道整改");
  }

@@ -17,10 +17,10 @@ public class WarehouseTests : IClassFixture<Host> {
  /// <summary>
  /// A host call waited for off the test thread: once a client ran there, its awaits would come back to it.
  /// </summary>
- object Get(string path){return Task.Run(()=>api.Call(path)).Result;}
- object Send(string action,object payload){var revision=Api.Obj(Get("/api/projects/"+project))["revision"];return Task.Run(()=>api.Call("/api/projects/"+project+"/command",new{revision,action,payload,requestId=Guid.NewGuid().ToString("N")})).Result;}
+ object Get(string path){return Host.Call(api,path);}
+ object Send(string action,object payload){var revision=Api.Obj(Get("/api/projects/"+project))["revision"];return Host.Call(api,"/api/projects/"+project+"/command",new{revision,action,payload,requestId=Guid.NewGuid().ToString("N")});}
  string Create(string action,object payload){return Api.Str(Send(action,payload),"id");}
- ApiFailure Refused(string action,object payload){return Assert.IsType<ApiFailure>(Assert.Throws<AggregateException>(()=>Send(action,payload)).InnerException);}
+ ApiFailure Refused(string action,object payload){return Assert.Throws<ApiFailure>(()=>Send(action,payload));}
  object Record(string collection,string id){return Api.Arr(Api.Obj(Api.Obj(Get("/api/projects/"+project))["data"])[collection]).First(r=>Api.Str(r,"id")==id);}
  decimal Balance(string material){return Convert.ToDecimal(Api.Obj(Record("materials",material))["balance"])/1000m;}
  static string Unique(string prefix){return prefix+Guid.NewGuid().ToString("N").Substring(0,8);}

@@ -110,9 +110,8 @@ public partial class EmployeeForm : Form {
             await Login();
             return;
         }
-        // Open owned forms are editor windows whose unsaved work a switch would discard. Only
-        // visible ones count: Mono keeps a closed message box among the owned forms.
-        if (Array.Exists(OwnedForms, form => form.Visible)) {
+        // Open owned forms are editor windows whose unsaved work a switch would discard.
+        if (OwnedForms.Length > 0) {
             throw new Exception("请先保存或取消当前编辑窗口，再切换账号。");
         }
         if (MessageBox.Show(this, "切换后将清除当前账号的项目显示。请先保存或取消未提交内容；取消后保留当前登录。", "切换业务账号", MessageBoxButtons.OKCancel, MessageBoxIcon.Question) != DialogResult.OK) return;

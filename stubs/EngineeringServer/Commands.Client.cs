@@ -43,7 +43,7 @@ static class ClientCommands {
             Records.Log(source, user, type == "review" ? "提交甲方复核" : "提交甲方验收", note);
         }
         Records.List(project, "submissions").Add(submission);
-        return TaskCommands.Result(submission);
+        return Records.Saved(submission);
     }
 
     [CommandAction("client.decide")]
@@ -61,7 +61,7 @@ static class ClientCommands {
             else task["status"] = "closed";
             Records.Log(task, user, (type == "review" ? "甲方复核" : "甲方验收") + (pass ? "确认" : "退回"), note);
         }
-        return TaskCommands.Result(submission);
+        return Records.Saved(submission);
     }
 
     [CommandAction("client.transfer")]
@@ -74,7 +74,7 @@ static class ClientCommands {
         submission["handler"] = handler;
         submission["handlerName"] = Name(state, handler);
         Records.Log(submission, user, "甲方办理人转接", previous + " → " + Name(state, handler) + "：" + note);
-        return TaskCommands.Result(submission);
+        return Records.Saved(submission);
     }
 
     /// <summary>The constructor side's reply on a submission (any status).</summary>
@@ -84,7 +84,7 @@ static class ClientCommands {
         var source = Records.List(project, Http.Text(submission, "sourceKind")).OfType<JsonObject>().FirstOrDefault(r => Http.Text(r, "id") == Http.Text(submission, "source"));
         if (source == null || !Records.Owns(source, user)) Records.Need(project, user, "manager", "reviewer");
         Records.Log(submission, user, "施工方回复", Records.Required(payload, "note", "请填写回复内容。"));
-        return TaskCommands.Result(submission);
+        return Records.Saved(submission);
     }
 
     /// <summary>The pending submission of the payload's id, when the user is its handler with the type's role.</summary>

@@ -42,7 +42,7 @@ static class DeletionCommands {
         deleted.Remove("record");
         Records.Log(record, user, "record.restore", note);
         list.Add(record);
-        return new JsonObject { ["id"] = Http.Text(record, "id"), ["record"] = record.DeepClone() };
+        return Records.Saved(record);
     }
 
     /// <summary>Any record for a manager; one's own for another member who is not a client.</summary>

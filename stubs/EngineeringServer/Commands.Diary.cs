@@ -20,7 +20,7 @@ static class Diaries {
         AddVersion(diary, user, Fields(payload));
         Records.Log(diary, user, "diary.create");
         Records.List(project, "diaries").Add(diary);
-        return new JsonObject { ["id"] = diary["id"]!.DeepClone(), ["record"] = diary.DeepClone() };
+        return Records.Saved(diary);
     }
 
     [CommandAction("diary.save")]
@@ -28,7 +28,7 @@ static class Diaries {
         var diary = Editable(project, user, Http.Text(payload, "id"));
         AddVersion(diary, user, Fields(payload));
         Records.Log(diary, user, "diary.save", "V" + diary["current"]);
-        return new JsonObject { ["id"] = diary["id"]!.DeepClone(), ["record"] = diary.DeepClone() };
+        return Records.Saved(diary);
     }
 
     [CommandAction("diary.restore")]
@@ -40,7 +40,7 @@ static class Diaries {
         diary["fields"] = version["fields"]!.DeepClone();
         diary["current"] = version["n"]!.DeepClone();
         Records.Log(diary, user, "diary.restore", "V" + version["n"] + "：" + note);
-        return new JsonObject { ["id"] = diary["id"]!.DeepClone(), ["record"] = diary.DeepClone() };
+        return Records.Saved(diary);
     }
 
     [CommandAction("file.remove")]

@@ -42,18 +42,18 @@ static class DocumentCommands {
     static JsonNode? CreateTemplate(ServerState state, Project project, User user, JsonObject payload) {
         Records.Need(project, user, "template_admin");
         var record = Records.New(project, user, new JsonObject { ["name"] = Records.Required(payload, "name", "请填写模板名称。"), ["discipline"] = Http.Text(payload, "discipline"), ["purpose"] = Http.Text(payload, "purpose"),
-            ["active"] = false, ["versions"] = new JsonArray(), ["draft"] = new JsonObject { ["fields"] = LibraryCommands.Fields(payload), ["files"] = new JsonArray() } });
+            ["active"] = false, ["versions"] = new JsonArray(), ["draft"] = new JsonObject { ["fields"] = Records.Fields(payload), ["files"] = new JsonArray() } });
         Records.Log(record, user, "template.create");
         Records.List(project, "templates").Add(record);
-        return LibraryCommands.Saved(record);
+        return Records.Saved(record);
     }
 
     [CommandAction("template.save")]
     static JsonNode? SaveTemplate(ServerState state, Project project, User user, JsonObject payload) {
         var record = Template(project, user, payload);
-        ((JsonObject)(record["draft"] ??= new JsonObject()))["fields"] = LibraryCommands.Fields(payload);
+        ((JsonObject)(record["draft"] ??= new JsonObject()))["fields"] = Records.Fields(payload);
         Records.Log(record, user, "template.save");
-        return LibraryCommands.Saved(record);
+        return Records.Saved(record);
     }
 
     [CommandAction("template.publish")]
@@ -74,7 +74,7 @@ static class DocumentCommands {
         if (record["active"]?.GetValue<bool>() != true) throw new Refusal(409, "BAD_STATE", "模板未发布或已停用。");
         record["active"] = false;
         Records.Log(record, user, "template.disable", note);
-        return LibraryCommands.Saved(record);
+        return Records.Saved(record);
     }
 
     [CommandAction("document.create")]
@@ -98,15 +98,15 @@ static class DocumentCommands {
         }
         Records.Log(record, user, "document.create", Http.Text(template, "name") + " V" + source["n"]);
         Records.List(project, "documents").Add(record);
-        return LibraryCommands.Saved(record);
+        return Records.Saved(record);
     }
 
     [CommandAction("document.save")]
     static JsonNode? Save(ServerState state, Project project, User user, JsonObject payload) {
         var document = Editable(project, user, payload);
-        document["fields"] = LibraryCommands.Fields(payload);
+        document["fields"] = Records.Fields(payload);
         Records.Log(document, user, "document.save");
-        return LibraryCommands.Saved(document);
+        return Records.Saved(document);
     }
 
     [CommandAction("document.submit")]
@@ -131,7 +131,7 @@ static class DocumentCommands {
         document["status"] = pass ? "archived" : "returned";
         Latest(document)!["review"] = new JsonObject { ["pass"] = pass, ["by"] = user.Id, ["name"] = user.Name, ["at"] = Records.Now(), ["note"] = note };
         Records.Log(document, user, pass ? "document.pass" : "document.return", note);
-        return LibraryCommands.Saved(document);
+        return Records.Saved(document);
     }
 
     [CommandAction("document.revise")]
@@ -142,6 +142,6 @@ static class DocumentCommands {
         var note = Records.Required(payload, "note", "请填写修订原因。");
         document["status"] = "draft";
         Records.Log(document, user, "document.revise", note);
-        return LibraryCommands.Saved(document);
+        return Records.Saved(document);
     }
 }

@@ -24,7 +24,7 @@ static class FinanceCommands {
         var entry = Records.New(project, user, new JsonObject { ["kind"] = kind, ["status"] = "draft", ["draft"] = Fields(project, kind, payload, ""), ["approved"] = null });
         Records.Log(entry, user, "ledger.create");
         Records.List(project, "finance").Add(entry);
-        return new JsonObject { ["id"] = entry["id"]!.DeepClone(), ["record"] = entry.DeepClone() };
+        return Records.Saved(entry);
     }
 
     [CommandAction("ledger.save")]
@@ -35,7 +35,7 @@ static class FinanceCommands {
         entry["draft"] = Fields(project, Http.Text(entry, "kind"), payload, Http.Text(entry, "id"));
         entry["status"] = "draft";
         Records.Log(entry, user, "ledger.save");
-        return new JsonObject { ["id"] = entry["id"]!.DeepClone(), ["record"] = entry.DeepClone() };
+        return Records.Saved(entry);
     }
 
     [CommandAction("finance.submit")]

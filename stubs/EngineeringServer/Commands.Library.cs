@@ -6,21 +6,6 @@
 using System.Text.Json.Nodes;
 
 static class LibraryCommands {
-    /// <summary>The structured fields: at most 30, names of 1 to 80 characters, values up to 20000.</summary>
-    public static JsonObject Fields(JsonObject payload) {
-        var fields = new JsonObject();
-        foreach (var field in payload["fields"] as JsonObject ?? new JsonObject()) {
-            var key = field.Key.Trim(); var value = field.Value?.ToString() ?? "";
-            if (key == "" || key.Length > 80 || value.Length > 20000 || fields.ContainsKey(key)) throw new Refusal(400, "BAD_FIELDS", "字段名称为空、重复、过长或内容超过 20000 字。");
-            fields[key] = value;
-        }
-        if (fields.Count > 30) throw new Refusal(400, "BAD_FIELDS", "最多 30 个字段。");
-        return fields;
-    }
-
-    /// <summary>The answer to a create or change: the record's id and the record.</summary>
-    public static JsonObject Saved(JsonObject record) => new() { ["id"] = record["id"]!.DeepClone(), ["record"] = record.DeepClone() };
-
     static void Place(Project project, JsonObject payload, JsonObject record) {
         string domain = Http.Text(payload, "domain"), group = Http.Text(payload, "group"), category = Http.Text(payload, "category");
         if (project.Catalogs["libraryTree"]?[domain]?[group] is not JsonArray categories || !categories.Any(c => c?.ToString() == category)) throw new Refusal(400, "BAD_CATEGORY", "所选分类不在主机现有分类中。");
@@ -39,19 +24,19 @@ static class LibraryCommands {
     [CommandAction("library.create")]
     static JsonNode? Create(ServerState state, Project project, User user, JsonObject payload) {
         Records.Need(project, user, "manager", "executor", "template_admin");
-        var record = Records.New(project, user, new JsonObject { ["name"] = Records.Required(payload, "name", "请填写资料名称。"), ["discipline"] = Http.Text(payload, "discipline"), ["fields"] = Fields(payload) });
+        var record = Records.New(project, user, new JsonObject { ["name"] = Records.Required(payload, "name", "请填写资料名称。"), ["discipline"] = Http.Text(payload, "discipline"), ["fields"] = Records.Fields(payload) });
         Place(project, payload, record);
         Records.Log(record, user, "library.create");
         Records.List(project, "library").Add(record);
-        return Saved(record);
+        return Records.Saved(record);
     }
 
     [CommandAction("library.save")]
     static JsonNode? Save(ServerState state, Project project, User user, JsonObject payload) {
         var record = Writable(project, user, payload);
-        record["fields"] = Fields(payload);
+        record["fields"] = Records.Fields(payload);
         Records.Log(record, user, "library.save");
-        return Saved(record);
+        return Records.Saved(record);
     }
 
     [CommandAction("library.classify")]
@@ -59,6 +44,6 @@ static class LibraryCommands {
         var record = Writable(project, user, payload);
         Place(project, payload, record);
         Records.Log(record, user, "library.classify", Http.Text(record, "domain") + " / " + Http.Text(record, "group") + " / " + Http.Text(record, "category"));
-        return Saved(record);
+        return Records.Saved(record);
     }
 }

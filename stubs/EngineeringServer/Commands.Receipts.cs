@@ -29,12 +29,12 @@ static class ReceiptCommands {
         var versions = (JsonArray)receipt["versions"]!;
         if (versions.Count > 0 && JsonNode.DeepEquals(versions[^1]!["source"], source)) {
             Records.Log(receipt, user, "重复提交（来源未变，不重复接收）", note);
-            return TaskCommands.Result(receipt);
+            return Records.Saved(receipt);
         }
         versions.Add(new JsonObject { ["n"] = versions.Count + 1, ["at"] = Records.Now(), ["by"] = user.Id, ["name"] = user.Name, ["note"] = note, ["source"] = source });
         if (Http.Text(receipt, "status") != "submitted") receipt["status"] = "source-changed";
         Records.Log(receipt, user, versions.Count == 1 ? "提交财务接收" : "提交更正来源 V" + versions.Count, note);
-        return TaskCommands.Result(receipt);
+        return Records.Saved(receipt);
     }
 
     [CommandAction("receipt.receive")]
@@ -46,7 +46,7 @@ static class ReceiptCommands {
         receipt["status"] = "received";
         receipt["receivedVersion"] = current;
         Records.Log(receipt, user, "接收来源 V" + current);
-        return TaskCommands.Result(receipt);
+        return Records.Saved(receipt);
     }
 
     [CommandAction("receipt.check")]
@@ -57,7 +57,7 @@ static class ReceiptCommands {
         bool passed = payload["passed"] is JsonValue value && value.TryGetValue(out bool flag) && flag;
         receipt["status"] = passed ? "checked" : "returned";
         Records.Log(receipt, user, (passed ? "核对通过 V" : "核对退回 V") + receipt["receivedVersion"], note);
-        return TaskCommands.Result(receipt);
+        return Records.Saved(receipt);
     }
 
     /// <summary>The receipt the payload's document names (its own id or its stock document's), for finance_entry.</summary>

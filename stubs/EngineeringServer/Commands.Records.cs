@@ -13,19 +13,19 @@ static class RecordCommands {
         Records.Need(project, user, "safety");
         var person = Records.New(project, user, new JsonObject {
             ["name"] = Records.Required(payload, "name", "请填写人员姓名。"), ["discipline"] = Discipline(payload),
-            ["fields"] = Fields(payload), ["note"] = Http.Text(payload, "note").Trim(), ["status"] = "approved" });
+            ["fields"] = Records.Fields(payload), ["note"] = Http.Text(payload, "note").Trim(), ["status"] = "approved" });
         Records.Log(person, user, "person.create");
         Records.List(project, "people").Add(person);
-        return new JsonObject { ["id"] = person["id"]!.DeepClone(), ["record"] = person.DeepClone() };
+        return Records.Saved(person);
     }
 
     [CommandAction("person.save")]
     static JsonNode? SavePerson(ServerState state, Project project, User user, JsonObject payload) {
         Records.Need(project, user, "safety");
         var person = Records.Find(project, "people", Http.Text(payload, "id"));
-        person["fields"] = Fields(payload);
+        person["fields"] = Records.Fields(payload);
         Records.Log(person, user, "person.save");
-        return new JsonObject { ["id"] = person["id"]!.DeepClone(), ["record"] = person.DeepClone() };
+        return Records.Saved(person);
     }
 
     [CommandAction("acceptance.create")]
@@ -42,7 +42,7 @@ static class RecordCommands {
             ["owner"] = user.Id, ["status"] = "draft" });
         Records.Log(acceptance, user, "acceptance.create");
         Records.List(project, "acceptances").Add(acceptance);
-        return new JsonObject { ["id"] = acceptance["id"]!.DeepClone(), ["record"] = acceptance.DeepClone() };
+        return Records.Saved(acceptance);
     }
 
     [CommandAction("acceptance.save")]
@@ -50,7 +50,7 @@ static class RecordCommands {
         var acceptance = Editable(project, user, payload);
         acceptance["description"] = Records.Required(payload, "description", "请填写验收范围和补充说明。");
         Records.Log(acceptance, user, "acceptance.save");
-        return new JsonObject { ["id"] = acceptance["id"]!.DeepClone(), ["record"] = acceptance.DeepClone() };
+        return Records.Saved(acceptance);
     }
 
     [CommandAction("acceptance.submit")]
@@ -58,7 +58,7 @@ static class RecordCommands {
         var acceptance = Editable(project, user, payload);
         acceptance["status"] = "review";
         Records.Log(acceptance, user, "acceptance.submit");
-        return new JsonObject { ["id"] = acceptance["id"]!.DeepClone(), ["record"] = acceptance.DeepClone() };
+        return Records.Saved(acceptance);
     }
 
     [CommandAction("acceptance.review")]
@@ -74,7 +74,7 @@ static class RecordCommands {
         acceptance["reviewNote"] = note;
         acceptance["reviewer"] = user.Id;
         Records.Log(acceptance, user, pass ? "acceptance.pass" : "acceptance.return", note);
-        return new JsonObject { ["id"] = acceptance["id"]!.DeepClone(), ["record"] = acceptance.DeepClone() };
+        return Records.Saved(acceptance);
     }
 
     /// <summary>The applicant's own acceptance while it is a draft or returned.</summary>
@@ -90,16 +90,5 @@ static class RecordCommands {
         var discipline = Http.Text(payload, "discipline");
         if (!Disciplines.Contains(discipline)) throw new Refusal(400, "BAD_DISCIPLINE", "专业无效。");
         return discipline;
-    }
-
-    /// <summary>The text fields: names of 1 to 80 characters, values of at most 20000.</summary>
-    static JsonObject Fields(JsonObject payload) {
-        var fields = new JsonObject();
-        foreach (var field in payload["fields"] as JsonObject ?? new JsonObject()) {
-            var value = field.Value is JsonValue v && v.TryGetValue(out string? text) ? text : "";
-            if (field.Key.Trim() == "" || field.Key.Length > 80 || value.Length > 20000) throw new Refusal(400, "BAD_FIELD", "字段名称为空、过长或内容超过 20000 字。");
-            fields[field.Key] = value;
-        }
-        return fields;
     }
 }

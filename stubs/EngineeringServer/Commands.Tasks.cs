@@ -36,7 +36,7 @@ static class TaskCommands {
         SetOwner(state, task, owner);
         Records.Log(task, user, "创建事项", title);
         Records.List(project, "tasks").Add(task);
-        return new JsonObject { ["id"] = task["id"]!.DeepClone(), ["record"] = task.DeepClone() };
+        return Records.Saved(task);
     }
 
     [CommandAction("task.start")]
@@ -62,7 +62,7 @@ static class TaskCommands {
             if (Http.Text(task, "clientStage") == "" && Http.Text(task, "confirmation") == "acceptance") task["clientStage"] = "acceptance";
         }
         Records.Log(task, user, pass ? "内部复检通过" : "内部复检退回", note);
-        return Result(task);
+        return Records.Saved(task);
     }
 
     [CommandAction("task.inspection_route")]
@@ -74,7 +74,7 @@ static class TaskCommands {
         bool review = payload["submitReview"] is JsonValue value && value.TryGetValue(out bool flag) && flag;
         task["clientStage"] = review ? "review" : "acceptance";
         Records.Log(task, user, review ? "甲方路径：先提交甲方复核" : "甲方路径：进入待甲方验收", note);
-        return Result(task);
+        return Records.Saved(task);
     }
 
     [CommandAction("task.transfer")]
@@ -88,7 +88,7 @@ static class TaskCommands {
         var previous = Http.Text(task, "ownerName");
         SetOwner(state, task, owner);
         Records.Log(task, user, "负责人转接", previous + " → " + Http.Text(task, "ownerName") + "：" + note);
-        return Result(task);
+        return Records.Saved(task);
     }
 
     /// <summary>A supplementary note on the task, kept in its comments.</summary>
@@ -99,7 +99,7 @@ static class TaskCommands {
         var text = Records.Required(payload, "note", "请填写记录内容。");
         ((JsonArray)(task["comments"] ??= new JsonArray())).Add(new JsonObject { ["at"] = Records.Now(), ["by"] = user.Id, ["name"] = user.Name, ["text"] = text });
         Records.Log(task, user, "补充记录");
-        return Result(task);
+        return Records.Saved(task);
     }
 
     /// <summary>The member's id when they hold one of the roles in the project; 400 otherwise.</summary>
@@ -121,8 +121,7 @@ static class TaskCommands {
         if (Http.Text(task, "status") != from) throw new Refusal(409, "BAD_STATUS", message);
         task["status"] = to;
         Records.Log(task, user, action);
-        return Result(task);
+        return Records.Saved(task);
     }
 
-    public static JsonObject Result(JsonObject record) => new() { ["id"] = record["id"]!.DeepClone(), ["record"] = record.DeepClone() };
 }

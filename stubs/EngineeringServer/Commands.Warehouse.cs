@@ -26,7 +26,7 @@ static class WarehouseCommands {
         var name = WarehouseName(project, payload, Http.Text(warehouse, "id"));
         Records.Log(warehouse, user, "库房改名", Http.Text(warehouse, "name") + " → " + name + "：" + note);
         warehouse["name"] = name;
-        return Saved(warehouse);
+        return Records.Saved(warehouse);
     }
 
     [CommandAction("stock.warehouse.active")]
@@ -39,7 +39,7 @@ static class WarehouseCommands {
             throw new Refusal(409, "WAREHOUSE_HAS_STOCK", "该库房仍有库存，不可停用。请先核对并办理实际出入库。");
         warehouse["active"] = active;
         Records.Log(warehouse, user, active ? "重新启用库房" : "停用库房", note);
-        return Saved(warehouse);
+        return Records.Saved(warehouse);
     }
 
     [CommandAction("material.create")]
@@ -137,12 +137,9 @@ static class WarehouseCommands {
         return Added(project, "stockDocuments", reversal);
     }
 
-    /// <summary>The {id, record} answer of a saved record.</summary>
-    static JsonObject Saved(JsonObject record) => new() { ["id"] = Http.Text(record, "id"), ["record"] = record.DeepClone() };
-
     static JsonObject Added(Project project, string collection, JsonObject record) {
         Records.List(project, collection).Add(record);
-        return Saved(record);
+        return Records.Saved(record);
     }
 
     /// <summary>What of the material the issue document may still take back, in thousandths.</summary>

@@ -44,5 +44,20 @@ static class Records {
         return text;
     }
 
+    /// <summary>The answer to a create or change: the record's id and the record.</summary>
+    public static JsonObject Saved(JsonObject record) => new() { ["id"] = record["id"]!.DeepClone(), ["record"] = record.DeepClone() };
+
+    /// <summary>The structured fields: at most 30, names of 1 to 80 characters, values up to 20000.</summary>
+    public static JsonObject Fields(JsonObject payload) {
+        var fields = new JsonObject();
+        foreach (var field in payload["fields"] as JsonObject ?? new JsonObject()) {
+            var key = field.Key.Trim(); var value = field.Value?.ToString() ?? "";
+            if (key == "" || key.Length > 80 || value.Length > 20000 || fields.ContainsKey(key)) throw new Refusal(400, "BAD_FIELDS", "字段名称为空、重复、过长或内容超过 20000 字。");
+            fields[key] = value;
+        }
+        if (fields.Count > 30) throw new Refusal(400, "BAD_FIELDS", "最多 30 个字段。");
+        return fields;
+    }
+
     public static bool Owns(JsonObject record, User user) => Http.Text(record, "creator") == user.Id || Http.Text(record, "owner") == user.Id;
 }
