@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Threading.Tasks;
 using System.Windows.Forms;
 using Engineering.Employee;
 using Xunit;
@@ -11,9 +10,6 @@ public class FinanceTests : IClassFixture<Host> {
  public FinanceTests(Host host){this.host=host;}
  const string East="城东综合楼工程",West="河西泵站改造工程";
 
- /// <summary>
- /// A host call off the test thread, whose window context would deadlock a blocking wait; its ApiFailure is thrown.
- /// </summary>
  static string ProjectId(Api api,string name){return Api.Str(Api.Arr(Api.Obj(Host.Call(api,"/api/projects"))["projects"]).First(p=>Api.Str(p,"name")==name),"id");}
  static Dictionary<string,object> Data(Api api,string project){return Api.Obj(Api.Obj(Host.Call(api,"/api/projects/"+project))["data"]);}
  static Dictionary<string,object> Entry(Api api,string project,string id){return Api.Obj(Api.Arr(Api.Obj(Data(api,project)["finance"])["entries"]).First(e=>Api.Str(e,"id")==id));}
@@ -21,10 +17,7 @@ public class FinanceTests : IClassFixture<Host> {
  /// <summary>
  /// Sends one project command at the project's current revision; its answer, or its ApiFailure.
  /// </summary>
- static Dictionary<string,object> Send(Api api,string project,string action,object payload){
-  var revision=Api.Obj(Host.Call(api,"/api/projects/"+project))["revision"];
-  return Api.Obj(Host.Call(api,"/api/projects/"+project+"/command",new{revision,action,payload,requestId=Guid.NewGuid().ToString("N")}));
- }
+ static Dictionary<string,object> Send(Api api,string project,string action,object payload){return Api.Obj(Host.Send(api,project,action,payload));}
  static string Refusal(Func<object> send){return Assert.Throws<ApiFailure>(()=>send()).Message;}
  static string Create(Api api,string project,string kind,Dictionary<string,object> fields){return Api.Str(Send(api,project,"ledger.create",new{kind,fields}),"id");}
  static Dictionary<string,object> Fields(string name,string amount,params string[] pairs){var fields=new Dictionary<string,object>{{"name",name},{"amount",amount},{"date","2026-03-01"}};for(int i=0;i<pairs.Length;i+=2)fields[pairs[i]]=pairs[i+1];return fields;}

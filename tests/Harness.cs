@@ -55,6 +55,13 @@ public sealed class Host : IDisposable {
   var result=Call(api,"/api/login",new{username,password});api.Csrf=Api.Str(result,"csrf");api.BusinessIdentity=username;
   api.PendingStoragePath=Path.Combine(Folder,"pending-"+username+".dpapi");return api;
  }
+ /// <summary>
+ /// One project command of the session at the project's current revision, under a new request id.
+ /// </summary>
+ public static object Send(Api api,string project,string action,object payload){
+  var revision=Api.Obj(Call(api,"/api/projects/"+project))["revision"];
+  return Call(api,"/api/projects/"+project+"/command",new{revision,action,payload,requestId=Guid.NewGuid().ToString("N")});
+ }
  public void Dispose(){try{process.Kill();process.WaitForExit(5000);}catch{}try{Directory.Delete(Folder,true);}catch{}}
 }
 

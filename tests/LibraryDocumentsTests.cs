@@ -1,12 +1,9 @@
 using System;
 using System.Collections.Generic;
-using System.Diagnostics;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
-using System.Reflection;
 using System.Text;
-using System.Threading;
 using System.Windows.Forms;
 using Engineering.Employee;
 using Xunit;
@@ -37,10 +34,7 @@ public class LibraryDocumentsTests : IClassFixture<DocumentHost> {
  readonly string folder;
  public LibraryDocumentsTests(DocumentHost fixture){this.fixture=fixture;folder=Directory.CreateDirectory(Path.Combine(fixture.Host.Folder,"client-"+Guid.NewGuid().ToString("N"))).FullName;}
 
- object Command(Api api,string action,object payload){
-  var revision=Api.Obj(api.Call("/api/projects/"+fixture.Project,null).Result)["revision"];
-  try{return api.Call("/api/projects/"+fixture.Project+"/command",new{revision,action,payload,requestId=Guid.NewGuid().ToString("N")}).Result;}catch(AggregateException e){throw e.InnerException;}
- }
+ object Command(Api api,string action,object payload){return Host.Send(api,fixture.Project,action,payload);}
  string Upload(Api api,string kind,string record,string name,byte[] bytes){
   var revision=Convert.ToString(Api.Obj(api.Call("/api/projects/"+fixture.Project,null).Result)["revision"]);
   return Api.Str(Api.Json.DeserializeObject(Encoding.UTF8.GetString(api.Bytes("/api/projects/"+fixture.Project+"/files?kind="+kind+"&record="+record+"&revision="+revision+"&name="+name,"POST",bytes,"application/octet-stream",revision).Result)),"id");

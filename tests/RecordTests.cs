@@ -1,10 +1,8 @@
 using System;
 using System.Collections.Generic;
-using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Reflection;
-using System.Threading.Tasks;
 using System.Windows.Forms;
 using Engineering.Employee;
 using Xunit;
@@ -30,11 +28,10 @@ public class RecordTests : IClassFixture<ClosedTasksHost> {
  public RecordTests(ClosedTasksHost fixture){host=fixture.Host;}
 
  /// <summary>
- /// A command of another session, sent off the window's thread (its synchronization context would wait on itself).
+ /// A command of another account, sent through its own session.
  /// </summary>
- object Command(string user,string action,object payload){return Task.Run(()=>{
-  var api=host.SignIn(user,user=="li"?"Employee-Pass-2":"Employee-Pass-1");var project=Api.Obj(api.Call("/api/projects",null).Result)["project"];
-  return api.Call("/api/projects/"+Api.Str(project,"id")+"/command",new{revision=Api.Obj(project)["revision"],action,payload,requestId=Guid.NewGuid().ToString("N")}).Result;}).Result;
+ object Command(string user,string action,object payload){
+  var api=host.SignIn(user,user=="li"?"Employee-Pass-2":"Employee-Pass-1");return Host.Send(api,Api.Str(Api.Obj(Host.Call(api,"/api/projects"))["project"],"id"),action,payload);
  }
  static object[] Records(Client client,string key){return Api.Arr(Api.Obj(Api.Obj(client.Get<object>("project"))["data"])[key]);}
  static object Named(Client client,string key,string name){return Records(client,key).FirstOrDefault(r=>Api.Str(r,"name")==name);}

@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using System.Linq;
-using System.Threading.Tasks;
 using System.Windows.Forms;
 using Engineering.Employee;
 using Xunit;
@@ -17,13 +16,9 @@ public class TaskTests : IClassFixture<Host> {
  Api Zhang(){return host.SignIn("zhang","Employee-Pass-1");}
  Api Li(){return host.SignIn("li","Employee-Pass-2");}
 
- /// <summary>
- /// Host calls run off the window's thread: once a form exists, the calls' continuations go to the
- /// thread a blocking wait there holds.
- /// </summary>
  internal static string ProjectId(Api api){foreach(var p in Api.Arr(Api.Obj(Host.Call(api,"/api/projects?bootstrap=1&selected="))["projects"]))if(Api.Str(p,"name")=="城东综合楼工程")return Api.Str(p,"id");throw new Exception("no project");}
  internal static object Detail(Api api){return Host.Call(api,"/api/projects/"+ProjectId(api));}
- internal static object Send(Api api,string action,object payload){return Host.Call(api,"/api/projects/"+ProjectId(api)+"/command",new{revision=Api.Obj(Detail(api))["revision"],action,payload,requestId=Guid.NewGuid().ToString("N")});}
+ internal static object Send(Api api,string action,object payload){return Host.Send(api,ProjectId(api),action,payload);}
  static string MemberId(Api api,string username){return Api.Str(Api.Arr(Api.Obj(Detail(api))["members"]).First(m=>Api.Str(m,"username")==username),"id");}
  static object Record(Api api,string collection,string id){return Api.Arr(Api.Obj(Api.Obj(Detail(api))["data"])[collection]).First(r=>Api.Str(r,"id")==id);}
 

@@ -18,7 +18,7 @@ public class WarehouseTests : IClassFixture<Host> {
  /// A host call waited for off the test thread: once a client ran there, its awaits would come back to it.
  /// </summary>
  object Get(string path){return Host.Call(api,path);}
- object Send(string action,object payload){var revision=Api.Obj(Get("/api/projects/"+project))["revision"];return Host.Call(api,"/api/projects/"+project+"/command",new{revision,action,payload,requestId=Guid.NewGuid().ToString("N")});}
+ object Send(string action,object payload){return Host.Send(api,project,action,payload);}
  string Create(string action,object payload){return Api.Str(Send(action,payload),"id");}
  ApiFailure Refused(string action,object payload){return Assert.Throws<ApiFailure>(()=>Send(action,payload));}
  object Record(string collection,string id){return Api.Arr(Api.Obj(Api.Obj(Get("/api/projects/"+project))["data"])[collection]).First(r=>Api.Str(r,"id")==id);}

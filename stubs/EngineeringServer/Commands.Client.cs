@@ -50,7 +50,7 @@ static class ClientCommands {
     static JsonNode? Decide(ServerState state, Project project, User user, JsonObject payload) {
         var submission = Handled(project, user, payload);
         var note = Records.Required(payload, "note", "请填写意见。");
-        bool pass = payload["pass"] is JsonValue value && value.TryGetValue(out bool flag) && flag;
+        bool pass = Http.Flag(payload, "pass");
         submission["status"] = pass ? "confirmed" : "returned";
         Records.Log(submission, user, pass ? "甲方确认" : "甲方退回", note);
         if (Http.Text(submission, "sourceKind") == "tasks") {

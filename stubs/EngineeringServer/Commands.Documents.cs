@@ -71,7 +71,7 @@ static class DocumentCommands {
     static JsonNode? Disable(ServerState state, Project project, User user, JsonObject payload) {
         var record = Template(project, user, payload);
         var note = Records.Required(payload, "note", "请填写停用原因。");
-        if (record["active"]?.GetValue<bool>() != true) throw new Refusal(409, "BAD_STATE", "模板未发布或已停用。");
+        if (!Http.Flag(record, "active")) throw new Refusal(409, "BAD_STATE", "模板未发布或已停用。");
         record["active"] = false;
         Records.Log(record, user, "template.disable", note);
         return Records.Saved(record);
@@ -83,8 +83,8 @@ static class DocumentCommands {
         if (!Handles(project, user, task)) throw new Refusal(403, "NOT_HANDLER", "只有关联事项负责人可以调用模板。");
         var template = Records.Find(project, "templates", Http.Text(payload, "template"));
         var source = Latest(template);
-        if (template["active"]?.GetValue<bool>() != true || source == null) throw new Refusal(409, "TEMPLATE_NOT_PUBLISHED", "模板未发布或已停用。");
-        if (payload["another"]?.GetValue<bool>() != true && Records.List(project, "documents").Any(d => Http.Text(d!.AsObject(), "task") == Http.Text(task, "id"))) throw new Refusal(409, "DOCUMENT_EXISTS", "该事项已有资料；另建副本须明确确认。");
+        if (!Http.Flag(template, "active") || source == null) throw new Refusal(409, "TEMPLATE_NOT_PUBLISHED", "模板未发布或已停用。");
+        if (!Http.Flag(payload, "another") && Records.List(project, "documents").Any(d => Http.Text(d!.AsObject(), "task") == Http.Text(task, "id"))) throw new Refusal(409, "DOCUMENT_EXISTS", "该事项已有资料；另建副本须明确确认。");
         var record = Records.New(project, user, new JsonObject { ["name"] = Records.Required(payload, "name", "请填写资料名称。"), ["task"] = task["id"]!.DeepClone(), ["source"] = template["id"]!.DeepClone(),
             ["sourceVersion"] = source["n"]!.DeepClone(), ["discipline"] = template["discipline"]?.DeepClone(), ["status"] = "draft", ["fields"] = source["fields"]?.DeepClone(), ["versions"] = new JsonArray() });
         // The originals of the template version are copied, so the copy keeps its own files.
@@ -127,7 +127,7 @@ static class DocumentCommands {
         if (Http.Text(document, "status") != "review") throw new Refusal(409, "BAD_STATE", "资料不在待审核状态。");
         if (Http.Text(task, "owner") == user.Id || Http.Text(Latest(document)!, "by") == user.Id) throw new Refusal(403, "REVIEWER_CONFLICT", "审核人不得是关联事项负责人或此固定版本提交人。");
         var note = Records.Required(payload, "note", "请填写审核意见。");
-        bool pass = payload["pass"]?.GetValue<bool>() == true;
+        bool pass = Http.Flag(payload, "pass");
         document["status"] = pass ? "archived" : "returned";
         Latest(document)!["review"] = new JsonObject { ["pass"] = pass, ["by"] = user.Id, ["name"] = user.Name, ["at"] = Records.Now(), ["note"] = note };
         Records.Log(document, user, pass ? "document.pass" : "document.return", note);

@@ -55,7 +55,7 @@ static class FinanceCommands {
         var entry = Records.Find(project, "finance", Http.Text(payload, "id"));
         if (Http.Text(entry, "status") != "submitted") throw new Refusal(409, "NOT_SUBMITTED", "只有已提交的单据可以审核。");
         if (Http.Text(entry, "submittedBy") == user.Id) throw new Refusal(403, "OWN_SUBMISSION", "不能审核本人提交的单据。");
-        bool pass = payload["pass"] is JsonValue value && value.TryGetValue(out bool passed) && passed;
+        bool pass = Http.Flag(payload, "pass");
         var note = Http.Text(payload, "note").Trim();
         if (!pass && note == "") throw new Refusal(400, "FIELD_REQUIRED", "退回须填写意见。");
         entry["status"] = pass ? "approved" : "returned";

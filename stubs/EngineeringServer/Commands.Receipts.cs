@@ -54,7 +54,7 @@ static class ReceiptCommands {
         var receipt = Finance(project, user, payload);
         if (Http.Text(receipt, "status") != "received") throw new Refusal(409, "NOT_RECEIVED", "请先接收当前来源版本再核对。");
         var note = Records.Required(payload, "note", "请填写核对意见。");
-        bool passed = payload["passed"] is JsonValue value && value.TryGetValue(out bool flag) && flag;
+        bool passed = Http.Flag(payload, "passed");
         receipt["status"] = passed ? "checked" : "returned";
         Records.Log(receipt, user, (passed ? "核对通过 V" : "核对退回 V") + receipt["receivedVersion"], note);
         return Records.Saved(receipt);

@@ -54,7 +54,7 @@ static class TaskCommands {
         if (Http.Text(task, "owner") == user.Id) throw new Refusal(403, "OWNER_CANNOT_REVIEW", "内部复检须由非当前负责人的授权人员办理。");
         if (Http.Text(task, "status") != "internal_review") throw new Refusal(409, "BAD_STATUS", "事项不在待内部复核状态。");
         var note = Records.Required(payload, "note", "请填写复检意见。");
-        bool pass = payload["pass"] is JsonValue value && value.TryGetValue(out bool flag) && flag;
+        bool pass = Http.Flag(payload, "pass");
         if (!pass) task["status"] = "working";
         else if (Http.Text(task, "confirmation") == "internal") task["status"] = "closed";
         else {
@@ -71,7 +71,7 @@ static class TaskCommands {
         var task = Records.Find(project, "tasks", Http.Text(payload, "id"));
         if (Http.Text(task, "status") != "client_ready") throw new Refusal(409, "BAD_STATUS", "事项须先通过内部复检，且尚未提交甲方。");
         var note = Records.Required(payload, "note", "请填写原因。");
-        bool review = payload["submitReview"] is JsonValue value && value.TryGetValue(out bool flag) && flag;
+        bool review = Http.Flag(payload, "submitReview");
         task["clientStage"] = review ? "review" : "acceptance";
         Records.Log(task, user, review ? "甲方路径：先提交甲方复核" : "甲方路径：进入待甲方验收", note);
         return Records.Saved(task);

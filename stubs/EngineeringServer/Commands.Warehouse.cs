@@ -34,7 +34,7 @@ static class WarehouseCommands {
         Records.Need(project, user, Writers);
         var warehouse = Records.Find(project, "warehouses", Http.Text(payload, "id"));
         var note = Records.Required(payload, "note", "请填写调整原因。");
-        bool active = payload["active"] is JsonValue value && value.TryGetValue(out bool flag) && flag;
+        bool active = Http.Flag(payload, "active");
         if (!active && Materials(project, Http.Text(warehouse, "id")).Any(m => Balance(m) != 0))
             throw new Refusal(409, "WAREHOUSE_HAS_STOCK", "该库房仍有库存，不可停用。请先核对并办理实际出入库。");
         warehouse["active"] = active;

@@ -35,7 +35,7 @@ static class DiaryEndpoints {
                 var format = chosen["bodyFormat"]?.ToString();
                 var sections = (chosen["sections"] as JsonArray ?? new JsonArray()).Select(x => x?.ToString() ?? "").ToArray();
                 var ids = (chosen["attachmentIds"] as JsonArray ?? new JsonArray()).Select(x => x?.ToString() ?? "").ToArray();
-                bool manifest = chosen["includeManifest"] is JsonValue flag && flag.TryGetValue(out bool on) && on;
+                bool manifest = Http.Flag(chosen, "includeManifest");
                 if (format != null && format != "docx" && format != "pdf") throw new Refusal(400, "BAD_FORMAT", "正文格式无效。");
                 if ((format == null) != (sections.Length == 0)) throw new Refusal(400, "SECTIONS_REQUIRED", "请选择需要导出的正文栏目。");
                 if (sections.Distinct().Count() != sections.Length || ids.Distinct().Count() != ids.Length) throw new Refusal(400, "DUPLICATE_SELECTION", "导出选择重复。");
@@ -56,7 +56,7 @@ static class DiaryEndpoints {
                         entries.Add((path, File.ReadAllBytes(Path.Combine(FileEndpoints.Store(state), Http.Text(f, "id")))));
                     }
                     if (manifest) entries.Add(("附件清单.json", JsonSerializer.SerializeToUtf8Bytes(new JsonArray(files.Select(f => (JsonNode)new JsonObject { ["name"] = Http.Text(f, "name"),
-                        ["category"] = Category(Http.Text(f, "name")), ["size"] = f["size"]?.DeepClone(), ["sha256"] = Http.Text(f, "hash") }).ToArray()), new JsonSerializerOptions { WriteIndented = true, Encoder = System.Text.Encodings.Web.JavaScriptEncoder.UnsafeRelaxedJsonEscaping })));
+                        ["category"] = Category(Http.Text(f, "name")), ["size"] = f["size"]?.DeepClone(), ["sha256"] = Http.Text(f, "hash") }).ToArray()), ExportEndpoints.Indented)));
                     (bytes, type) = (Zip(entries), "application/zip");
                 }
                 context.Response.Headers["X-Content-SHA256"] = Secrets.Sha256(bytes);
@@ -102,7 +102,8 @@ static class DiaryEndpoints {
         return value.Replace("\r", "").Split('\n').Select(l => new string(l.Where(c => c >= ' ' || c == '\t').ToArray()));
     }
 
-    static byte[] Docx(List<string> lines) => Zip(new() {
+    /// <summary>A plain Word body, a paragraph a line.</summary>
+    public static byte[] Docx(List<string> lines) => Zip(new() {
         ("[Content_Types].xml", Encoding.UTF8.GetBytes("<?xml version=\"1.0\" encoding=\"UTF-8\" standalone=\"yes\"?><Types xmlns=\"http://schemas.openxmlformats.org/package/2006/content-types\"><Default Extension=\"rels\" ContentType=\"application/vnd.openxmlformats-package.relationships+xml\"/><Default Extension=\"xml\" ContentType=\"application/xml\"/><Override PartName=\"/word/document.xml\" ContentType=\"application/vnd.openxmlformats-officedocument.wordprocessingml.document.main+xml\"/></Types>")),
         ("_rels/.rels", Encoding.UTF8.GetBytes("<?xml version=\"1.0\" encoding=\"UTF-8\" standalone=\"yes\"?><Relationships xmlns=\"http://schemas.openxmlformats.org/package/2006/relationships\"><Relationship Id=\"rId1\" Type=\"http://schemas.openxmlformats.org/officeDocument/2006/relationships/officeDocument\" Target=\"word/document.xml\"/></Relationships>")),
         ("word/document.xml", Encoding.UTF8.GetBytes("<?xml version=\"1.0\" encoding=\"UTF-8\" standalone=\"yes\"?><w:document xmlns:w=\"http://schemas.openxmlformats.org/wordprocessingml/2006/main\"><w:body>"

@@ -6,13 +6,12 @@
 // print (one self-contained HTML page). Answers carry X-Content-SHA256; client-only accounts are refused.
 using System.IO.Compression;
 using System.Net;
-using System.Security;
 using System.Text;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 
 static class ExportEndpoints {
-    static readonly JsonSerializerOptions Indented = new() { WriteIndented = true, Encoder = System.Text.Encodings.Web.JavaScriptEncoder.UnsafeRelaxedJsonEscaping };
+    public static readonly JsonSerializerOptions Indented = new() { WriteIndented = true, Encoder = System.Text.Encodings.Web.JavaScriptEncoder.UnsafeRelaxedJsonEscaping };
 
     public static void Map(WebApplication app, ServerState state) {
         app.MapGet("/api/projects/{id}/export", (HttpContext context, string id, string? kind, string? format, string? record, string? version) => {
@@ -84,19 +83,8 @@ static class ExportEndpoints {
         return Encoding.UTF8.GetPreamble().Concat(Encoding.UTF8.GetBytes(text.ToString())).ToArray();
     }
 
-    static byte[] Docx(List<JsonObject> records, string title) {
-        string Paragraph(string text) => "<w:p><w:r><w:t xml:space=\"preserve\">" + SecurityElement.Escape(text) + "</w:t></w:r></w:p>";
-        var body = new StringBuilder(Paragraph(title));
-        foreach (var record in records) body.Append(Paragraph("")).Append(Paragraph(Title(record))).Append(string.Concat(Values(record).Select(v => Paragraph(v.Key + "：" + v.Value))));
-        var parts = new Dictionary<string, string> {
-            ["[Content_Types].xml"] = "<Types xmlns=\"http://schemas.openxmlformats.org/package/2006/content-types\"><Default Extension=\"rels\" ContentType=\"application/vnd.openxmlformats-package.relationships+xml\"/><Default Extension=\"xml\" ContentType=\"application/xml\"/><Override PartName=\"/word/document.xml\" ContentType=\"application/vnd.openxmlformats-officedocument.wordprocessingml.document.main+xml\"/></Types>",
-            ["_rels/.rels"] = "<Relationships xmlns=\"http://schemas.openxmlformats.org/package/2006/relationships\"><Relationship Id=\"rId1\" Type=\"http://schemas.openxmlformats.org/officeDocument/2006/relationships/officeDocument\" Target=\"word/document.xml\"/></Relationships>",
-            ["word/document.xml"] = "<w:document xmlns:w=\"http://schemas.openxmlformats.org/wordprocessingml/2006/main\"><w:body>" + body + "</w:body></w:document>" };
-        using var buffer = new MemoryStream();
-        using (var zip = new ZipArchive(buffer, ZipArchiveMode.Create, true))
-            foreach (var part in parts) using (var writer = new StreamWriter(zip.CreateEntry(part.Key).Open())) writer.Write("<?xml version=\"1.0\" encoding=\"UTF-8\" standalone=\"yes\"?>" + part.Value);
-        return buffer.ToArray();
-    }
+    static byte[] Docx(List<JsonObject> records, string title) =>
+        DiaryEndpoints.Docx(new[] { title }.Concat(records.SelectMany(r => new[] { "", Title(r) }.Concat(Values(r).Select(v => v.Key + "：" + v.Value)))).ToList());
 
     static string Print(List<JsonObject> records, string title) =>
         "<!DOCTYPE html>\n<html lang=\"zh-CN\"><head><meta charset=\"utf-8\"><title>" + WebUtility.HtmlEncode(title) + "</title><style>body{font-family:sans-serif}table{border-collapse:collapse;margin-bottom:24px}th,td{border:1px solid #999;padding:4px 8px;text-align:left;vertical-align:top}</style></head><body><h1>" + WebUtility.HtmlEncode(title) + "</h1>"
