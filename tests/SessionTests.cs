@@ -115,15 +115,23 @@ public class SessionTests : IClassFixture<Host> {
   }
  }
 
- [Fact] public void WrongPasswordAtTheStartIsRefusedAndClosesTheWindow(){
-  using(var client=new Client(host)){
-   string notice=null;
-   client.When("工程协同 · 业务登录",f=>{Client.Type(f,0,"zhang");Client.Type(f,1,"Not-The-Password-1");Client.Click(f,"登录业务");});
-   client.When("工程协同 · 员工端",f=>{notice=Message(f);Client.Click(f,"OK");});
-   client.Form.Show();
-   client.Until(()=>client.Form.IsDisposed&&notice!=null);
-   Assert.Equal("账号或密码不正确。",notice);
-  }
+ [Fact] public void WrongPasswordAtTheStartIsShownAndEndsTheProgram(){
+  // As Main starts it: the window's tray on the single instance's pipe, run by Application.Run.
+  var pipe=typeof(EmployeeForm).GetField("InstancePipe",BindingFlags.NonPublic|BindingFlags.Static);
+  pipe.SetValue(null,"EngineeringEmployee-test-"+Guid.NewGuid().ToString("N"));
+  try{
+   using(var client=new Client(host)){
+    string notice=null;bool ended=true;
+    client.When("工程协同 · 业务登录",f=>{Client.Type(f,0,"zhang");Client.Type(f,1,"Not-The-Password-1");Client.Click(f,"登录业务");});
+    client.When("工程协同 · 员工端",f=>{notice=Message(f);Client.Click(f,"OK");});
+    // A loop whose quit message was lost is ended by the watch, through a context without the closed window.
+    var context=new ApplicationContext(client.Form);var watch=new System.Windows.Forms.Timer{Interval=30000};
+    watch.Tick+=delegate{ended=false;watch.Stop();context.MainForm=null;context.ExitThread();};watch.Start();
+    Application.Run(context);watch.Dispose();
+    Assert.True(ended,"the message loop did not end");
+    Assert.Equal("账号或密码不正确。",notice);
+   }
+  }finally{pipe.SetValue(null,null);}
  }
 
  [Fact] public void WrongCurrentPasswordIsRefusedAndTheOldOneStays(){

@@ -114,9 +114,9 @@ public partial class EmployeeForm : Form {
         // connection file leaves a status message instead of failing construction.
         try { if(!localHost){api.Profile=File.Exists(config)?Api.Json.Deserialize<Connection>(Encoding.UTF8.GetString(ProtectedData.Unprotect(File.ReadAllBytes(config),null,DataProtectionScope.CurrentUser))):Api.BundledConnection(Path.Combine(AppDomain.CurrentDomain.BaseDirectory,"employee-connection.json"));status.Text="连接个人 VPN 后使用业务账号登录。主机："+api.Profile.origin;} }
         catch (Exception x) { status.Text="主机连接资料不可用："+x.Message; }
-        // Cancelling the local sign-in closes the window, and any other failure closes it and
-        // reports the error.
-        if (local) { Text="工程协同 · 本机业务"; status.Text="请使用业务账号登录；主机管理员权限不代替业务权限。"; Shown += async (s,e)=>{ try{ await SwitchAccount(); if(signedInUser==null)await CloseAfterStart(); else if(HasRole("manager",signedInUser)){status.Text="首次登录完成；新增的管理或审核权限将在辅助任务中打开。";OpenAdmin();}}catch(OperationCanceledException){await CloseAfterStart();}catch(Exception x){CloseLoadCheck();await CloseAfterStart();NoticeAppError(DisplayError(x));} }; }
+        // Cancelling the local sign-in closes the window, and any other failure reports the error
+        // and then closes it (a message box shown after the close would take the loop's quit message).
+        if (local) { Text="工程协同 · 本机业务"; status.Text="请使用业务账号登录；主机管理员权限不代替业务权限。"; Shown += async (s,e)=>{ try{ await SwitchAccount(); if(signedInUser==null)await CloseAfterStart(); else if(HasRole("manager",signedInUser)){status.Text="首次登录完成；新增的管理或审核权限将在辅助任务中打开。";OpenAdmin();}}catch(OperationCanceledException){await CloseAfterStart();}catch(Exception x){CloseLoadCheck();NoticeAppError(DisplayError(x));await CloseAfterStart();} }; }
         FormClosed+=(s,e)=>{CloseLoadCheck();api.ClearSession();};
     }
     /// <summary>

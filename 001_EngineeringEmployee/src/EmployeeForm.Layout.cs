@@ -55,9 +55,9 @@ public partial class EmployeeForm : Form {
   currentPage="项目看板";ApplySubsystem();
   AttachResponsiveLayout(sidebar,main,top);
   Resize+=(s,e)=>{if(WindowState==FormWindowState.Minimized)LoadDiagnostics.Background();};
-  // Mono keeps a closed message box among its owner's OwnedForms; dropping closed ones when idle lets
+  // Mono keeps a closed message box among its owner's OwnedForms; dropping closed ones when idle (and after an error notice) lets
   // the open-editor checks (switch, exit, tray, update banner) see only windows still shown.
-  EventHandler prune=(s,e)=>{foreach(var owned in OwnedForms)if(!owned.Visible)RemoveOwnedForm(owned);};Application.Idle+=prune;FormClosed+=(s,e)=>Application.Idle-=prune;
+  Application.Idle+=DropClosedOwnedForms;FormClosed+=(s,e)=>Application.Idle-=DropClosedOwnedForms;
   RenderReferencePage();
   ResumeLayout();
  }
@@ -124,7 +124,8 @@ public partial class EmployeeForm : Form {
    return Task.FromResult(0);});
  }
  static string DisplayError(Exception error){return Engineering.ClientUi.UiText.Friendly(error);}
- void NoticeAppError(string text){MessageBox.Show(text,"工程协同 · 员工端",MessageBoxButtons.OK,MessageBoxIcon.Warning);}
+ void NoticeAppError(string text){MessageBox.Show(text,"工程协同 · 员工端",MessageBoxButtons.OK,MessageBoxIcon.Warning);DropClosedOwnedForms(this,EventArgs.Empty);}
+ void DropClosedOwnedForms(object sender,EventArgs e){foreach(var owned in OwnedForms)if(!owned.Visible)RemoveOwnedForm(owned);}
  /// <summary>
  /// After a local sign-in, account management opens for a business administrator only.
  /// </summary>
