@@ -59,6 +59,23 @@ public class DiaryTests : IClassFixture<Host> {
   }
  }
 
+ [Fact] public void TwoEditsFromOneOpenDetailKeepBothChanges(){
+  using(var client=SignedIn(host,"zhang","Employee-Pass-1",0)){
+   var diary=Create(client,"四号楼装修");int details=0;
+   // Each save reopens the detail, and the third one is closed; a first detail still open after 30 s is closed.
+   client.When("土建施工日志",f=>{details++;Later(f,"编辑日志");var watch=new System.Windows.Forms.Timer{Interval=30000,Enabled=true};watch.Tick+=delegate{watch.Dispose();if(!f.IsDisposed)f.Close();};});
+   client.When("土建施工日志",f=>{details++;Later(f,"编辑日志");});
+   client.When("土建施工日志",f=>{details++;f.Close();});
+   client.When("编辑施工日志",f=>{Field(f,"天气").Text="阴";Client.Click(f,"保存日志");});
+   client.When("编辑施工日志",f=>{Field(f,"施工内容").Text="吊顶龙骨安装";Client.Click(f,"保存日志");});
+   client.Call("ShowDiaryDetail",diary,"","");
+   client.Until(()=>details==3);
+   var fields=Api.Obj(Diary(client,"四号楼装修"))["fields"];
+   Assert.Equal("阴",Api.Str(fields,"天气"));
+   Assert.Equal("吊顶龙骨安装",Api.Str(fields,"施工内容"));
+  }
+ }
+
  [Fact] public void RestoreMakesAnEarlierVersionCurrentAgain(){
   using(var client=SignedIn(host,"zhang","Employee-Pass-1",0)){
    var diary=Create(client,"三号楼屋面");

@@ -23,7 +23,10 @@ namespace Engineering.Employee {
    var note=Notes();
    await SubmitFields("提交施工日志甲方固定版本","固定提交的正文和原件与当前内容分开；甲方确认不代表最终验收。","确认提交日志固定版本",new string[]{"甲方办理人","提交说明（必填）"},new Control[]{handler,note},()=>SendWorkflow("client.submit",new{source=Id(diary),type="diary",handler=Person(handler),viewers=new string[0],note=note.Text}),null);
   }
-  async Task DiaryForm(object existing){
+  /// <summary>
+  /// True once the host confirmed the save.
+  /// </summary>
+  async Task<bool> DiaryForm(object existing){
    if(!DiaryCanEdit(existing))throw new Exception("不能修改他人记录。");
    var old=existing==null?new Dictionary<string,object>():new Dictionary<string,object>(Map(Map(existing)["fields"]));
    var pid=Id(project);
@@ -125,6 +128,7 @@ namespace Engineering.Employee {
     f.Controls.Add(panel);f.Controls.Add(buttons);
     DiaryEditorLayout.Apply(f,panel,buttons);
     f.ShowDialog(this);
+    return committed;
    }
   }
  }

@@ -50,9 +50,11 @@ public partial class EmployeeForm : Form {
             // Editing actions exist only on the live view, never on history or submission views.
             if (version == "" && submission == "") { var deletion = new Button { Text = "删除日志", AutoSize = true }; actions.Controls.Add(deletion); AddRecordDeletionButton(deletion, "diaries", value, f); }
             // The dialog closes and the project reloads; the live view then reopens with the diary
-            // found again by id. History and submission views only close and reload.
-            add("选择导出", async()=>await ExportDiary(value, version, submission, f)); add("刷新日志与附件", async()=>{bool ok=version==""&&submission=="";f.Close();await LoadProject();object latest=ok?Records("diaries").FirstOrDefault(x=>Id(x)==Id(value)):null;if(latest!=null)ShowDiaryDetail(latest);});
-            if (version == "" && submission == "" && DiaryCanEdit(value)) add("编辑日志", async()=>await DiaryForm(value));
+            // found again by id. History and submission views only close and reload. A save from the
+            // editor refreshes the same way, so a second edit starts from the saved content.
+            Func<System.Threading.Tasks.Task> refresh = async()=>{bool ok=version==""&&submission=="";f.Close();await LoadProject();object latest=ok?Records("diaries").FirstOrDefault(x=>Id(x)==Id(value)):null;if(latest!=null)ShowDiaryDetail(latest);};
+            add("选择导出", async()=>await ExportDiary(value, version, submission, f)); add("刷新日志与附件", refresh);
+            if (version == "" && submission == "" && DiaryCanEdit(value)) add("编辑日志", async()=>{if(await DiaryForm(value))await refresh();});
             if (version == "" && submission == "" && DiaryCanEdit(value)) add("上传附件", ()=>UploadFile("diary", value, false));
             if (version == "" && submission == "" && (HasRole("manager")||HasRole("reviewer"))) add("甲方固定提交", async () => await SubmitDiary(value));
             body.Controls.Add(DiaryDisplayField("基本信息", Api.Str(project, "name") + " · " + DiaryTitle(diary) + "\n范围：" + (submission != "" ? "甲方固定提交" : version != "" ? "历史 V" + version : "当前内容，尚未固定提交") + "\n当日记录人：" + (Api.Str(fields, "当日记录人") == "" ? "未填写" : Api.Str(fields, "当日记录人")) + "\n创建账号：" + Api.Str(value, "creatorName")));
