@@ -26,8 +26,9 @@ namespace Engineering.Employee {
             if (documentTab == "documents") AddModuleFilter(filters, "状态", state);
             filters.Controls.Add(ModuleButton("查询", () => { documentQuery = q.Text.Trim(); documentState = new Dictionary<string, string> { { "全部状态", "all" }, { "草稿", "draft" }, { "待审核", "review" }, { "已退回", "returned" }, { "已归档", "archived" } }[state.Text]; RenderReferencePage(); return Task.FromResult(0); }, true, true));
             // Panel2 keeps its width on resize. At 850 wide with the splitter at 570, the preview
-            // gets about 276 pixels after the default 4-pixel splitter.
-            var split = new SplitContainer { Dock = DockStyle.Fill, FixedPanel = FixedPanel.Panel2, SplitterDistance = 570, Size = new Size(850, 420) };
+            // gets about 276 pixels after the default 4-pixel splitter; the size goes first, so the
+            // distance is not clamped to the default size.
+            var split = new SplitContainer { Dock = DockStyle.Fill, FixedPanel = FixedPanel.Panel2, Size = new Size(850, 420), SplitterDistance = 570 };
             var grid = documentTab == "templates"
                 ? ModuleGrid("模板名称", "专业", "用途", "发布状态", "固定版本")
                 : ModuleGrid("资料名称", "关联事项", "负责人", "状态", "来源模板");
