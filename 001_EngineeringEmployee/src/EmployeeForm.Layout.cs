@@ -55,8 +55,9 @@ public partial class EmployeeForm : Form {
   currentPage="项目看板";ApplySubsystem();
   AttachResponsiveLayout(sidebar,main,top);
   Resize+=(s,e)=>{if(WindowState==FormWindowState.Minimized)LoadDiagnostics.Background();};
-  // Mono keeps a closed message box among its owner's OwnedForms; dropping closed ones when idle (and after an error notice) lets
-  // the open-editor checks (switch, exit, tray, update banner) see only windows still shown.
+  // Mono keeps a closed message box among its owner's OwnedForms; dropping closed ones when idle, and
+  // after an error notice, lets the open-editor checks (switch, exit, tray, update banner) see only
+  // windows still shown.
   Application.Idle+=DropClosedOwnedForms;FormClosed+=(s,e)=>Application.Idle-=DropClosedOwnedForms;
   RenderReferencePage();
   ResumeLayout();
