@@ -36,6 +36,11 @@ public class ShellTests : IClassFixture<Host> {
   Assert.Throws<FormatException>(()=>UpdateOffer.Compare("1.03.0","1.3.0"));
  }
 
+ [Fact] public void ARequestWhoseWorkIgnoresItsTokenEndsAsTimedOutAtTheBudget(){
+  var run=RequestDeadline.Run<int>((token,deadline)=>new TaskCompletionSource<int>().Task,100,CancellationToken.None,null);
+  Assert.True(run.Wait(5000));Assert.True(run.Result.TimedOut);
+ }
+
  [Fact] public void AWriteWhoseOutcomeIsUnknownStaysPendingUntilItsAccountReleasesIt(){
   var api=host.SignIn("zhang","Employee-Pass-1");
   var closedPort=new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback,0);closedPort.Start();int port=((System.Net.IPEndPoint)closedPort.LocalEndpoint).Port;closedPort.Stop();

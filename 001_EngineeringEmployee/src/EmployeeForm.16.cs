@@ -264,7 +264,7 @@ namespace Engineering.Employee
                 {
                     if (grid.CurrentRow == null || grid.CurrentRow.Tag == null)
                         throw new Exception("请先新建或选择人员档案，再上传附件。");
-                    await UploadAttachment("person", grid.CurrentRow.Tag);
+                    await UploadAttachment(personal ? "person" : "acceptance", grid.CurrentRow.Tag);
                 }));
                 refill();
                 grid.CellDoubleClick += (sender, e) =>

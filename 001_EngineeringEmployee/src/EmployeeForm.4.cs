@@ -127,7 +127,7 @@ namespace Engineering.Employee
             exports.Controls.Add(ModuleButton("建立物资档案",CreateModuleMaterial,false,WarehouseWrite()));
             // Only finance roles get the receipt button, and it is disabled in read-only mode.
             if(HasRole("finance_entry")||HasRole("finance")||HasRole("budgeter")||HasRole("cashier")||HasRole("finance_review")) exports.Controls.Add(ModuleButton("财务接收与核对",FinanceReceiptActionAsync,false,!ModuleReadOnly()));
-            surface.Controls.Add(grid.Rows.Count==0?ModuleEmpty(stockQuery!=""||stockWarehouse!="all"?"筛选无结果。请调整条件或重置查询。":"暂无获授权库存或单据。物资建档为零库存；请通过真实登记单据记录数量。"):grid);
+            surface.Controls.Add(grid.Rows.Count==0?ModuleEmpty(stockQuery!=""||stockWarehouse!="all"||stockView!="material"&&(stockHandler!=""||stockFrom!=""||stockTo!="")?"筛选无结果。请调整条件或重置查询。":"暂无获授权库存或单据。物资建档为零库存；请通过真实登记单据记录数量。"):grid);
             // Docking runs in reverse add order. The grid is added first so it fills whatever the
             // later docked panels leave, and commands is added after filters so it sits above
             // them.

@@ -27,7 +27,7 @@ namespace Engineering.Employee { public partial class EmployeeForm : Form {
     /// The task id overwrites any "id" in the caller's dictionary, which is changed in place.
     /// </summary>
     async Task RunTaskAction(string action,Dictionary<string,object> extra) { Row row=tasks.SelectedItem as Row; if(row==null||project==null)throw new Exception("请先选择项目和事项。"); Dictionary<string,object> body=extra??new Dictionary<string,object>(); body["id"]=Api.Str(row.Data,"id"); await SendWorkflow(action,body); }
-    async Task Note() { await SubmitText("补充处理记录","记录内容按当前事项权限保存。","确认保存处理记录",async v=>await SendWorkflow("receipt.note",new{id=Api.Str((tasks.SelectedItem as Row).Data,"id"),note=v}),null); }
+    async Task Note() { if(!(tasks.SelectedItem is Row))throw new Exception("请先选择项目和事项。"); await SubmitText("补充处理记录","记录内容按当前事项权限保存。","确认保存处理记录",async v=>await SendWorkflow("receipt.note",new{id=Api.Str((tasks.SelectedItem as Row).Data,"id"),note=v}),null); }
     async Task Report() { if(project==null)throw new Exception("请先选择项目。"); var title=Input("现场上报","事项名称",false);if(title==null)return; var instruction=Input("现场上报","处理要求",false);if(instruction==null)return; var due=Input("现场上报","截止日期（YYYY-MM-DD）",false);if(due==null)return;await SendWorkflow("task.report",new{title=title,description=instruction,due=due,kind="工作任务",discipline="土建"});}
     /// <summary>
     /// A 64-character hash is compared before writing, so a mismatch leaves the chosen path

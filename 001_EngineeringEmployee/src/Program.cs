@@ -49,8 +49,9 @@ void EmptyCard(string text){ var p=new Panel {Dock=DockStyle.Top,Height=120,Back
 void RenderReferencePage() {
 if (pageBody==null) return;
 // The internal acceptance page is reached from client collaboration, so while it is open the
-// "甲方协同" button stays highlighted.
-foreach (var item in navButtons) {item.Value.BackColor=item.Key==currentPage||(currentPage=="内部验收申请"&&item.Key=="甲方协同")?blue:this.navColor;item.Value.ForeColor=Color.White;item.Value.Font=new Font(this.Font.FontFamily,11.25f,(item.Key==currentPage||(currentPage=="内部验收申请"&&item.Key=="甲方协同"))?FontStyle.Bold:FontStyle.Regular);}
+// "甲方协同" button stays highlighted. A button's previous font is disposed once it is its own
+// font and not the inherited window font.
+foreach (var item in navButtons) {item.Value.BackColor=item.Key==currentPage||(currentPage=="内部验收申请"&&item.Key=="甲方协同")?blue:this.navColor;item.Value.ForeColor=Color.White;var oldFont=item.Value.Font;item.Value.Font=new Font(this.Font.FontFamily,11.25f,(item.Key==currentPage||(currentPage=="内部验收申请"&&item.Key=="甲方协同"))?FontStyle.Bold:FontStyle.Regular);if(oldFont!=Font)oldFont.Dispose();}
 pageTitle.Text=currentPage;
 // The shared tasks, details and files controls are detached first. Disposing the page body's
 // children would otherwise dispose them too, and they are reused on later renders.

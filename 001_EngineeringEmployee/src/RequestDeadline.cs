@@ -95,9 +95,11 @@ internal static class RequestDeadline
                             result.Cancelled = true;
                             return result;
                         }
-                        Task<T> task = work(linked.Token, deadline);
+                        // The timer starts before the work, so the work's synchronous part counts
+                        // against the budget; a budget already spent when it returns wins.
                         Task delay = Task.Delay(totalMs, budget.Token);
-                        Task winner = await Task.WhenAny(task, delay).ConfigureAwait(false);
+                        Task<T> task = work(linked.Token, deadline);
+                        Task winner = await Task.WhenAny(delay, task).ConfigureAwait(false);
                         if (winner == task)
                         {
                             // work finished within the budget - stop the timer, publish its outcome.
@@ -124,9 +126,9 @@ internal static class RequestDeadline
                         // Cancelling the budget also cancels the linked token, which signals the
                         // work and runs abort.
                         budget.Cancel();
-                        // the abandoned work's outcome is discarded (TimedOut publishes).
-                        try { await task.ConfigureAwait(false); }
-                        catch { }
+                        // The abandoned work is not awaited, so work that ignores the token cannot
+                        // hold TimedOut back; its late outcome, a failure included, is discarded.
+                        task.ContinueWith(late => late.Exception, TaskContinuationOptions.ExecuteSynchronously);
                         return result;
                     }
                     finally
