@@ -176,9 +176,9 @@ internal static class Setup {
    if(Directory.Exists(Rollback)){Directory.Move(Rollback,retired);hadRollback=true;}
    if(hadOld)Directory.Move(prevStage,Rollback);
    Write(Path.Combine(Root,"completed-"+tag+".json"),new{version="1.3.33",current=Current,desktop=links.Select(l=>new{path=l.path,target=l.target,sha256=l.afterHash}).ToArray(),atUtc=DateTime.UtcNow.ToString("o"),accountDataChanged=false,pendingOperationsChanged=false,networkOrServiceChanged=false,rollback=Directory.Exists(Rollback)?Rollback:null});
-   // `finished` is set before the retired copy is deleted, so a failure there does not roll back a
-   // published install. The transaction file is removed last.
-   finished=true;if(hadRollback)RemoveOwned(retired);File.Delete(trans);
+   // `finished` is set and the transaction file removed before the retired copy is deleted, so a
+   // failure there neither rolls back nor fails a published install; the copy is left behind.
+   finished=true;File.Delete(trans);if(hadRollback)try{RemoveOwned(retired);}catch{}
    Console.WriteLine(Json.Serialize(new{installed=true,version="1.3.33",current=Current,links=links.Count,accountDataChanged=false,pendingOperationsChanged=false,networkOrServiceChanged=false}));
   }catch{
    if(!finished){
@@ -189,7 +189,8 @@ internal static class Setup {
     if(hadOld){if(Directory.Exists(prevStage))Directory.Move(prevStage,oldDir);else if(Directory.Exists(Rollback))Directory.Move(Rollback,oldDir);}
     // The earlier rollback is returned only when the Rollback slot is empty again.
     if(hadRollback&&Directory.Exists(retired)&&!Directory.Exists(Rollback))Directory.Move(retired,Rollback);
-    if(Directory.Exists(staging))RemoveOwned(staging);
+    // A staging copy that failed before its receipt was written is this run's own partial folder.
+    if(Directory.Exists(staging)){if(File.Exists(Path.Combine(staging,"installed.json")))RemoveOwned(staging);else Directory.Delete(staging,true);}
     if(File.Exists(trans))File.Delete(trans);
    }
    throw;
