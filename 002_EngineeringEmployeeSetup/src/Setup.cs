@@ -66,7 +66,7 @@ internal static class Setup {
  static dynamic Shell(){return Activator.CreateInstance(Type.GetTypeFromProgID("WScript.Shell"));}
  static bool KnownLegacy(string target){
   if(!File.Exists(target)||!string.Equals(Path.GetFileName(target),"EngineeringEmployee.exe",StringComparison.OrdinalIgnoreCase))return false;
-  NoLinks(target);var h=HashFile(target);return PackagePins.LegacyHashes.Contains(h,StringComparer.OrdinalIgnoreCase);
+  NoLinks(target);return PackagePins.LegacyHashes.Contains(HashFile(target),StringComparer.OrdinalIgnoreCase);
  }
  static bool ProductTarget(string target){
   if(string.IsNullOrEmpty(target)||!string.Equals(Path.GetFileName(target),"EngineeringEmployee.exe",StringComparison.OrdinalIgnoreCase))return false;
@@ -77,8 +77,8 @@ internal static class Setup {
   var links=new HashSet<string>(StringComparer.OrdinalIgnoreCase);
   foreach(var folder in new[]{Desktop,Path.Combine(Menu,"工程协同")}){
    bool found=false;
-   if(Directory.Exists(folder))foreach(var candidate in Directory.GetFiles(folder,"*.lnk")){
-    var path=candidate;NoLinks(path);dynamic s=Shell().CreateShortcut(path);string target=s.TargetPath;
+   if(Directory.Exists(folder))foreach(var path in Directory.GetFiles(folder,"*.lnk")){
+    NoLinks(path);dynamic s=Shell().CreateShortcut(path);string target=s.TargetPath;
     // Every argument-free shortcut to the product exe is repointed. A folder with none gets a new
     // shortcut with the fixed name.
     if(ProductTarget(target) && string.IsNullOrEmpty((string)s.Arguments)){links.Add(path);found=true;}
@@ -86,8 +86,8 @@ internal static class Setup {
    if(!found)links.Add(Path.Combine(folder,"工程协同·员工端.lnk"));
   }
   var plans=new List<LinkPlan>();
-  foreach(var candidate in links){
-   var path=candidate;NoLinks(path);byte[] before=null;
+  foreach(var path in links){
+   NoLinks(path);byte[] before=null;
    if(File.Exists(path)){dynamic s=Shell().CreateShortcut(path);string target=s.TargetPath;Require(ProductTarget(target)&&string.IsNullOrEmpty((string)s.Arguments),"FOREIGN_SHORTCUT_REFUSED: "+path);before=File.ReadAllBytes(path);}
    dynamic old=before==null?null:Shell().CreateShortcut(path);
    plans.Add(new LinkPlan{path=path,target=Path.Combine(Current,"EngineeringEmployee.exe"),working=Current,icon=Path.Combine(Current,"EngineeringEmployee.exe")+",0",before=before,beforeTarget=before==null?null:(string)old.TargetPath});
@@ -127,7 +127,7 @@ internal static class Setup {
   if(manifest==null||!manifest.ContainsKey("files")||!manifest.ContainsKey("version"))return null;
   var members=Json.Deserialize<Member[]>(Json.Serialize(manifest["files"]));if(members==null)return null;CheckMembers(folder,members,true);var version=(string)manifest["version"];
   var info=FileVersionInfo.GetVersionInfo(Path.Combine(folder,"EngineeringEmployee.exe"));
-  Require(version==Path.GetFileName(folder)&&ValidVersion(version)&&new Version(version)<=new Version("1.3.33")&&info.FileVersion==new Version(version).ToString(3)+".0"&&KnownLegacy(Path.Combine(folder,"EngineeringEmployee.exe")),"LEGACY_PRODUCT_IDENTITY");
+  Require(version==Path.GetFileName(folder)&&ValidVersion(version)&&new Version(version)<=new Version(PackagePins.Version)&&info.FileVersion==new Version(version).ToString(3)+".0"&&KnownLegacy(Path.Combine(folder,"EngineeringEmployee.exe")),"LEGACY_PRODUCT_IDENTITY");
   // Every non-exe legacy file must carry the same pinned hash as the new package, so connection
   // settings carry over unchanged.
   foreach(var row in members.Where(r=>r.path!="EngineeringEmployee.exe"))Require(PackagePins.Files.Any(n=>n.path.Equals(row.path,StringComparison.OrdinalIgnoreCase)&&n.sha256==row.sha256),"LEGACY_CONNECTION_CHANGED");
@@ -141,7 +141,7 @@ internal static class Setup {
   // presence blocks any further overwrite.
   if(Directory.Exists(Root))Require(Directory.GetFiles(Root,"install-*.json").Length==0,"上次更新曾中断，请保留安装目录并核对恢复，未继续覆盖。");
   // The same version may be reinstalled. Anything newer than 1.3.33 is refused.
-  if(Directory.Exists(Current)){var installed=CheckInstalled(Current);Require(new Version(installed.version)<=new Version("1.3.33"),"VERSION_DOWNGRADE_REFUSED");}
+  if(Directory.Exists(Current)){var installed=CheckInstalled(Current);Require(new Version(installed.version)<=new Version(PackagePins.Version),"VERSION_DOWNGRADE_REFUSED");}
   if(Directory.Exists(Rollback))CheckInstalled(Rollback);
   var links=PlanLinks();
   // Old clients running from legacy folders outside Root are also blocked.
@@ -157,14 +157,14 @@ internal static class Setup {
     var s=Path.Combine(Source,row.path);var t=Path.Combine(staging,row.path);
     using(var i=File.Open(s,FileMode.Open,FileAccess.Read,FileShare.Read))using(var o=new FileStream(t,FileMode.CreateNew,FileAccess.Write,FileShare.None)){i.CopyTo(o);o.Flush(true);}
    }
-   Write(Path.Combine(staging,"installed.json"),new Installed{version="1.3.33",files=PackagePins.Files});
+   Write(Path.Combine(staging,"installed.json"),new Installed{version=PackagePins.Version,files=PackagePins.Files});
    CheckInstalled(staging);
-   Write(trans,new{phase="prepared",id=tag,stage=staging,current=Current,previous=prevStage,oldLocation=oldDir,retired=retired,version="1.3.33",links=links});
+   Write(trans,new{phase="prepared",id=tag,stage=staging,current=Current,previous=prevStage,oldLocation=oldDir,retired=retired,version=PackagePins.Version,links=links});
    Inject("staged");
    if(oldDir!=null){
     // A legacy folder has only manifest.json. A receipt is written from it so that CheckInstalled
     // and RemoveOwned accept the folder later.
-    if(!Same(oldDir,Current)&&!File.Exists(Path.Combine(oldDir,"installed.json"))){var legacyManifest=Json.Deserialize<Installed>(File.ReadAllText(Path.Combine(oldDir,"manifest.json"),Encoding.UTF8));var legacyFiles=legacyManifest.files;Write(Path.Combine(oldDir,"installed.json"),new Installed{version=legacyManifest.version,files=legacyFiles});}
+    if(!Same(oldDir,Current)&&!File.Exists(Path.Combine(oldDir,"installed.json"))){var legacyManifest=Json.Deserialize<Installed>(File.ReadAllText(Path.Combine(oldDir,"manifest.json"),Encoding.UTF8));Write(Path.Combine(oldDir,"installed.json"),new Installed{version=legacyManifest.version,files=legacyManifest.files});}
     CheckInstalled(oldDir);Directory.Move(oldDir,prevStage);hadOld=true;
    }
    // Order matters: the old folder is already under previous-<tag> before staging takes its name,
@@ -175,11 +175,11 @@ internal static class Setup {
    // Only one rollback generation is kept. The previous one is retired and then deleted.
    if(Directory.Exists(Rollback)){Directory.Move(Rollback,retired);hadRollback=true;}
    if(hadOld)Directory.Move(prevStage,Rollback);
-   Write(Path.Combine(Root,"completed-"+tag+".json"),new{version="1.3.33",current=Current,desktop=links.Select(l=>new{path=l.path,target=l.target,sha256=l.afterHash}).ToArray(),atUtc=DateTime.UtcNow.ToString("o"),accountDataChanged=false,pendingOperationsChanged=false,networkOrServiceChanged=false,rollback=Directory.Exists(Rollback)?Rollback:null});
+   Write(Path.Combine(Root,"completed-"+tag+".json"),new{version=PackagePins.Version,current=Current,desktop=links.Select(l=>new{path=l.path,target=l.target,sha256=l.afterHash}).ToArray(),atUtc=DateTime.UtcNow.ToString("o"),accountDataChanged=false,pendingOperationsChanged=false,networkOrServiceChanged=false,rollback=Directory.Exists(Rollback)?Rollback:null});
    // `finished` is set and the transaction file removed before the retired copy is deleted, so a
    // failure there neither rolls back nor fails a published install; the copy is left behind.
    finished=true;File.Delete(trans);if(hadRollback)try{RemoveOwned(retired);}catch{}
-   Console.WriteLine(Json.Serialize(new{installed=true,version="1.3.33",current=Current,links=links.Count,accountDataChanged=false,pendingOperationsChanged=false,networkOrServiceChanged=false}));
+   Console.WriteLine(Json.Serialize(new{installed=true,version=PackagePins.Version,current=Current,links=links.Count,accountDataChanged=false,pendingOperationsChanged=false,networkOrServiceChanged=false}));
   }catch{
    if(!finished){
     RestoreLinks(links);
