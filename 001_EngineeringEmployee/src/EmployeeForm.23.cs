@@ -36,11 +36,11 @@ namespace Engineering.Employee {
             // Clicks are ignored once a send is pending, unconfirmed or acknowledged. Each field's
             // own Enabled state is recorded so it can be restored afterwards instead of forcing
             // every field back on.
-            save.Click+=async(s,e)=>{if(transaction.Pending||transaction.Unknown||transaction.Acknowledged)return;save.Enabled=false;var revoked=new List<bool>();foreach(var f in fields){revoked.Add(f.Enabled);f.Enabled=false;}
+            save.Click+=async(s,e)=>{if(transaction.Pending||transaction.Unknown||transaction.Acknowledged)return;save.Enabled=false;var wasEnabled=new List<bool>();foreach(var f in fields){wasEnabled.Add(f.Enabled);f.Enabled=false;}
                 // Declining the check returns inside the try, so the finally block still restores
                 // the fields and the button.
                 try{if(confirmation!=null&&MessageBox.Show(form,confirmation,"提交前核对",MessageBoxButtons.OKCancel,MessageBoxIcon.Question)!=DialogResult.OK)return;activeSubmission=transaction;await transaction.Execute(submit);}
-                finally{activeSubmission=null;for(int index=0;index<fields.Length;index++) if(!fields[index].IsDisposed)fields[index].Enabled=revoked[index];if(!save.IsDisposed)save.Enabled=!transaction.Unknown&&!transaction.Acknowledged;}
+                finally{activeSubmission=null;for(int index=0;index<fields.Length;index++) if(!fields[index].IsDisposed)fields[index].Enabled=wasEnabled[index];if(!save.IsDisposed)save.Enabled=!transaction.Unknown&&!transaction.Acknowledged;}
                 if(transaction.LastError!=null){message.ForeColor=transaction.Unknown?Color.DarkOrange:Color.DarkRed;message.Text=(transaction.Unknown?"结果未确认；本机填写保留，可放弃本机填写并关闭；跨重启的待核对登记仍保留，禁止重复提交。请核对主机记录。\r\n":(transaction.Acknowledged?"主机已确认操作，但后续处理未完成；本机结果保留，本次不会再发送。\r\n":"未保存，填写内容已保留。\r\n"))+transaction.LastError.Message;return;}
                 if(transaction.Acknowledged&&!form.IsDisposed)form.Close();};
             // The dialog cannot close while a send is pending. With an unconfirmed result it
@@ -49,11 +49,11 @@ namespace Engineering.Employee {
                  // Input is compared with its state when the dialog opened. If nothing changed, it
                  // closes without asking.
                  bool changed=CaptureInputState(fields)!=original;if(!changed)return;
-                 var choice2=EditorCloseChoice(form,actionText);
+                 var closeChoice=EditorCloseChoice(form,actionText);
                  // The close is cancelled and the save is queued with BeginInvoke, so the click
                  // runs after this closing handler returns.
-                 if(choice2==UnsavedChoice.Save){e.Cancel=true;form.BeginInvoke((Action)(()=>save.PerformClick()));return;}
-                 bool close=transaction.MayClose(choice2,changed);if(!close)e.Cancel=true;
+                 if(closeChoice==UnsavedChoice.Save){e.Cancel=true;form.BeginInvoke((Action)(()=>save.PerformClick()));return;}
+                 bool close=transaction.MayClose(closeChoice,changed);if(!close)e.Cancel=true;
                  };
             form.Controls.Add(message);form.Controls.Add(cancel);
             form.AcceptButton=save;form.Controls.Add(save);form.ShowDialog();
@@ -66,14 +66,14 @@ namespace Engineering.Employee {
         async void ShowInbox()=>await Run(ClientFeedback);
         async Task SendWorkflow(string action,object payload)=>await SendGuardedProjectCommand(action,payload,false,null);
         async Task NewTask() {
-            RequireProject(); TextBox title=new TextBox(),desc=Notes(); ComboBox kind=Options("工作任务","整改事项","资料事项"),dis=Options("土建","矿建","机电","通用"),owner=Members(new[]{"executor","manager"}); var route=Options("内部复检后选择甲方复核路径","内部复检后提交甲方验收","纯内部工作任务闭环");
+            RequireProject(); TextBox title=new TextBox(),desc=Notes(); ComboBox kind=Options("工作任务","整改事项","资料事项"),discipline=Options("土建","矿建","机电","通用"),owner=Members(new[]{"executor","manager"}); var route=Options("内部复检后选择甲方复核路径","内部复检后提交甲方验收","纯内部工作任务闭环");
             var due=new DateTimePicker{Format=DateTimePickerFormat.Custom,CustomFormat="yyyy-MM-dd",Value=DateTime.Today.AddDays(7)};
             await SubmitFields("创建事项","整改与资料事项最终必须甲方验收；内部闭环仅适用于纯内部工作任务。","确认创建事项",
-              new[]{"事项名称","处理要求","类型","专业","负责人","截止日期","确认流程"},new Control[]{title,desc,kind,dis,owner,due,route},
+              new[]{"事项名称","处理要求","类型","专业","负责人","截止日期","确认流程"},new Control[]{title,desc,kind,discipline,owner,due,route},
               async()=>{ if(kind.SelectedIndex!=0&&route.SelectedIndex==2) throw new Exception("整改和资料事项不能采用内部闭环。");
                 // The array order must match the route options. Index 2 is the internal route,
                 // which the check above allows only for the first kind.
-                await SendWorkflow("task.create",new {title=title.Text,description=desc.Text,kind=kind.Text,discipline=dis.Text,owner=Person(owner),due=due.Value.ToString("yyyy-MM-dd"),confirmation=new[]{"review","acceptance","internal"}[route.SelectedIndex]}); });
+                await SendWorkflow("task.create",new {title=title.Text,description=desc.Text,kind=kind.Text,discipline=discipline.Text,owner=Person(owner),due=due.Value.ToString("yyyy-MM-dd"),confirmation=new[]{"review","acceptance","internal"}[route.SelectedIndex]}); });
         }
     }
 }
