@@ -14,8 +14,8 @@ var action=Options("新建","编辑内容","提交审核 / 发布模板","审核
 if(!FormFields("资料办理","按主机权限和审核状态办理；模板生成独立副本，历史版本保留。",new[]{"资料类型","操作"},kind,action))return;
 // Both arrays follow the order of the kind options, so reordering any of the three breaks the
 // mapping from choice to record set and workflow prefix.
-string[] scope={"documents","library","diaries","templates"},label={"document","library","diary","template"};
-string target=scope[kind.SelectedIndex],type=label[kind.SelectedIndex];
+string[] collections={"documents","library","diaries","templates"},types={"document","library","diary","template"};
+string target=collections[kind.SelectedIndex],type=types[kind.SelectedIndex];
 if(action.SelectedIndex==0){
 if(type=="document"){
 var task=RecordChoices("tasks",null);
@@ -42,10 +42,10 @@ return;
 }
 var item=PickRecord(target,"选择资料");
 if(item==null)return;
-var d=Api.Obj(item);
+var data=Api.Obj(item);
 if(action.SelectedIndex==1){
 // Templates are edited through their draft fields, not the published ones.
-var fields=type=="template"?Api.Obj(d["draft"])["fields"]:d["fields"];
+var fields=type=="template"?Api.Obj(data["draft"])["fields"]:data["fields"];
 var next=EditFields(fields);
 if(next==null)return;
 // The workflow name comes from the type, for example "template.save" or "diary.save".
@@ -70,8 +70,8 @@ if(reason==null)return;
 await SendWorkflow("document.revise",new{id=Id(item),note=reason});
 }else{
 string lines="";
-if(d.ContainsKey("versions"))foreach(var v in Api.Arr(d["versions"]))lines+="版本 "+Api.Str(v,"n")+" · "+Api.Str(v,"at")+"\r\n";
-if(d.ContainsKey("history"))foreach(var h in Api.Arr(d["history"]))lines+=Api.Str(h,"at")+" · "+Api.Str(h,"action")+" · "+Api.Str(h,"note")+"\r\n";
+if(data.ContainsKey("versions"))foreach(var v in Api.Arr(data["versions"]))lines+="版本 "+Api.Str(v,"n")+" · "+Api.Str(v,"at")+"\r\n";
+if(data.ContainsKey("history"))foreach(var h in Api.Arr(data["history"]))lines+=Api.Str(h,"at")+" · "+Api.Str(h,"action")+" · "+Api.Str(h,"note")+"\r\n";
 // Shows a placeholder when neither versions nor history produced a line.
 MessageBox.Show(this,lines=="" ? "暂无历史版本记录。" : lines,"版本与操作历史");
 }
