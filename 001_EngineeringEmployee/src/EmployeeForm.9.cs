@@ -91,7 +91,7 @@ namespace Engineering.Employee
             foreach (var item in Records("materials"))
                 if (Api.Str(item, "warehouse") == warehouse)
                     materials.Add(new MaterialChoice { Id = Id(item), Name = Api.Str(item, "name") + " " + Api.Str(item, "spec") + " / " + Api.Str(item, "unit") });
-            grid.Columns.Add((DataGridViewColumn)material);
+            grid.Columns.Add(material);
             grid.Columns.Add("quantity", "数量（最多三位小数）");
             if (!FormFields("登记出入库单", "人员姓名仅为业务登记信息，不代表电子签章。", new[] { "方向", "日期", "入库 / 领取人员", "确认 / 发放人员", "来源或去向", "关联事项（可选）", "物资明细", "备注" }, mode, date, person, keeper, source, related, grid, detailNotes)) return;
             // Commits the cell still being edited, so the last typed value is read.
