@@ -24,19 +24,19 @@ namespace Engineering.Employee {
    project=new Dictionary<string,object>{{"id",Api.Str(result,"id")}};
   }
   private sealed class AccountDialogData { public object data; public EmployeeForm owner; }
-  private sealed class AccountDialogWindow { public ResponsiveForm f; }
+  private sealed class AccountDialogWindow { public ResponsiveForm form; }
   private sealed class AccountSelection { public DataGridView grid; public string selected; public object selectedAccount; }
   private sealed class AccountActionButton { public AccountSelection selection; public AccountDialogWindow window; public AccountDialogData context; public string value;
    public void OnClick(object sender,EventArgs e){
     if(value=="修改姓名"||value=="重置临时密码"||value=="停用/启用账号"||value=="移交责任"||value=="删除停用账号"){
-     if(selection.grid.SelectedRows.Count!=1){MessageBox.Show(window.f,"请先选择一个普通员工账号。");return;}
+     if(selection.grid.SelectedRows.Count!=1){MessageBox.Show(window.form,"请先选择一个普通员工账号。");return;}
      selection.selectedAccount=selection.grid.SelectedRows[0].Tag;
      // Refuses admin accounts and the signed-in user's own account.
-     if(!context.owner.CanManageBusinessAccounts()||Convert.ToBoolean(Api.Obj(selection.selectedAccount)["admin"])||Api.Str(selection.selectedAccount,"id")==Api.Str(context.owner.signedInUser,"id")){MessageBox.Show(window.f,"此处只能处理其他普通员工账号；本人密码请从登录与连接修改。");return;}
+     if(!context.owner.CanManageBusinessAccounts()||Convert.ToBoolean(Api.Obj(selection.selectedAccount)["admin"])||Api.Str(selection.selectedAccount,"id")==Api.Str(context.owner.signedInUser,"id")){MessageBox.Show(window.form,"此处只能处理其他普通员工账号；本人密码请从登录与连接修改。");return;}
     }
     // Without exactly one selected row, selectedAccount keeps its earlier value.
     if(value=="设置成员角色"&&selection.grid.SelectedRows.Count==1){selection.selectedAccount=selection.grid.SelectedRows[0].Tag;}
-    selection.selected=value;window.f.Close();
+    selection.selected=value;window.form.Close();
    }
   }
   private sealed class NewAccountInput { public AccountSelection selection; public AccountDialogWindow window; public AccountDialogData context; public TextBox name; public TextBox username; public TextBox unit;

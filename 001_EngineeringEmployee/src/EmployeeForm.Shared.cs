@@ -29,7 +29,7 @@ public partial class EmployeeForm : Form {
  /// no project, has none.
  /// </summary>
  bool HasRole(string role,object user){return project!=null&&user!=null&&Id(user)==ModuleUser()&&ModuleRoles().Contains(role);}
- Button PlainButton(string text,Func<Task> action){var b=new Button{Text=text,AutoSize=true,MinimumSize=new Size(96,36),FlatStyle=FlatStyle.Flat,BackColor=Color.White,ForeColor=ink,Margin=new Padding(4)};b.FlatAppearance.BorderColor=line;b.Click+=async(s,e)=>await Run(action);return b;}
+ Button PlainButton(string text,Func<Task> action){var button=new Button{Text=text,AutoSize=true,MinimumSize=new Size(96,36),FlatStyle=FlatStyle.Flat,BackColor=Color.White,ForeColor=ink,Margin=new Padding(4)};button.FlatAppearance.BorderColor=line;button.Click+=async(s,e)=>await Run(action);return button;}
  /// <summary>
  /// Project members holding any of the roles, as rows whose data is the member record.
  /// </summary>
