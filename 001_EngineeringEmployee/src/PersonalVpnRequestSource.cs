@@ -40,10 +40,10 @@ internal static class PersonalVpnRequestSource {
             if (row.Ip == "10.144.144.1") hasGateway = true;
             IPAddress parsed;
             if (!row.Ready || !IPAddress.TryParse(row.Ip, out parsed) || parsed.AddressFamily != AddressFamily.InterNetwork) continue;
-            var b = parsed.GetAddressBytes();
+            var octets = parsed.GetAddressBytes();
             // Only .2 to .28 are candidates. Keying by adapter and IP collapses duplicate rows for
             // the same pair.
-            if (b[0] == 10 && b[1] == 144 && b[2] == 144 && b[3] >= 2 && b[3] <= 28) candidates[row.Adapter + "/" + row.Ip] = row;
+            if (octets[0] == 10 && octets[1] == 144 && octets[2] == 144 && octets[3] >= 2 && octets[3] <= 28) candidates[row.Adapter + "/" + row.Ip] = row;
         }
         // When the gateway is not local, null leaves source selection to Windows.
         if (!hasGateway) return null;

@@ -119,8 +119,8 @@ namespace Engineering.Employee
                     text.AppendLine("  来源授权：" + Text(fact, "grantId"));
                     foreach (object link in Rows(fact, "chain"))
                     {
-                        Dictionary<string, object> item2 = Map(link);
-                        text.AppendLine("    " + Text(item2, "person") + " · " + Text(item2, "scopeName") + " · " + Text(item2, "grantId"));
+                        Dictionary<string, object> grant = Map(link);
+                        text.AppendLine("    " + Text(grant, "person") + " · " + Text(grant, "scopeName") + " · " + Text(grant, "grantId"));
                     }
                 }
             }

@@ -81,9 +81,9 @@ sealed class UiCommandLedger {
  /// Clears matching entries for any user and payload.
  /// </summary>
  internal void ResolveReview(string project,string action){
-  foreach(var row in new List<string>(uncertain.Keys)){
-   var payload=Api.Obj(Api.Json.DeserializeObject(row));
-   if(Api.Str(payload,"project")==project && Api.Str(payload,"action")==action)uncertain.Remove(row);
+  foreach(var key in new List<string>(uncertain.Keys)){
+   var payload=Api.Obj(Api.Json.DeserializeObject(key));
+   if(Api.Str(payload,"project")==project && Api.Str(payload,"action")==action)uncertain.Remove(key);
   }
  }
  internal async Task<object> Dispatch(string user,string project,object revision,string action,object payload,
