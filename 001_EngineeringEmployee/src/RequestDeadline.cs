@@ -106,8 +106,7 @@ internal static class RequestDeadline
                             budget.Cancel();
                             try
                             {
-                                T value = await task.ConfigureAwait(false);
-                                result.Value = value;
+                                result.Value = await task.ConfigureAwait(false);
                                 result.Completed = true;
                             }
                             catch (OperationCanceledException)
