@@ -382,10 +382,10 @@ namespace Engineering.Employee
                 return Task.FromResult(0);
             }));
             var split = new SplitContainer { Dock = DockStyle.Fill, SplitterDistance = 220, FixedPanel = FixedPanel.Panel1, Size = new Size(850, 420) };
-            var tree2 = new TreeView { Dock = DockStyle.Fill, BorderStyle = BorderStyle.None, BackColor = Color.FromArgb(246, 249, 253), HideSelection = false, ItemHeight = 32 };
-            tree2.AccessibleName = "现有资料库分类树";
+            var catalogTree = new TreeView { Dock = DockStyle.Fill, BorderStyle = BorderStyle.None, BackColor = Color.FromArgb(246, 249, 253), HideSelection = false, ItemHeight = 32 };
+            catalogTree.AccessibleName = "现有资料库分类树";
             // Tag holds [domain, group, category], where "all" means no filter at that level.
-            tree2.Nodes.Add(new TreeNode("全部资料库") { Tag = new[] { "all", "all", "all" } });
+            catalogTree.Nodes.Add(new TreeNode("全部资料库") { Tag = new[] { "all", "all", "all" } });
             foreach (var d in LibraryTree())
             {
                 var dn = new TreeNode(d.Key) { Tag = new[] { d.Key, "all", "all" } };
@@ -395,9 +395,9 @@ namespace Engineering.Employee
                     foreach (object item in Api.Arr(sec.Value)) gn.Nodes.Add(new TreeNode(Scalar(item)) { Tag = new[] { d.Key, sec.Key, Scalar(item) } });
                     dn.Nodes.Add(gn);
                 }
-                tree2.Nodes.Add(dn);
+                catalogTree.Nodes.Add(dn);
             }
-            tree2.NodeMouseClick += delegate(object s, TreeNodeMouseClickEventArgs e)
+            catalogTree.NodeMouseClick += delegate(object s, TreeNodeMouseClickEventArgs e)
             {
                 string[] tag = e.Node.Tag as string[];
                 if (tag != null)
@@ -407,26 +407,26 @@ namespace Engineering.Employee
                     libraryDomain = tag[0]; libraryGroup = tag[1]; libraryCategory = tag[2]; RenderReferencePage();
                 }
             };
-            tree2.ExpandAll();
+            catalogTree.ExpandAll();
             // The loops run in order category, group, domain, and the last match wins. For
             // example, group "all" selects the domain node, and domain and group both "all" select
             // the root node.
-            foreach (TreeNode dn in tree2.Nodes)
+            foreach (TreeNode dn in catalogTree.Nodes)
             {
                 foreach (TreeNode gn in dn.Nodes)
                 {
                     foreach (TreeNode cn in gn.Nodes)
                     {
                         string[] value = cn.Tag as string[];
-                        if (value != null && value[0] == libraryDomain && value[1] == libraryGroup && value[2] == libraryCategory) tree2.SelectedNode = cn;
+                        if (value != null && value[0] == libraryDomain && value[1] == libraryGroup && value[2] == libraryCategory) catalogTree.SelectedNode = cn;
                     }
                     string[] gv = gn.Tag as string[];
-                    if (gv != null && gv[0] == libraryDomain && gv[1] == libraryGroup && libraryCategory == "all") tree2.SelectedNode = gn;
+                    if (gv != null && gv[0] == libraryDomain && gv[1] == libraryGroup && libraryCategory == "all") catalogTree.SelectedNode = gn;
                 }
                 string[] dv = dn.Tag as string[];
-                if (dv != null && dv[0] == libraryDomain && libraryGroup == "all") tree2.SelectedNode = dn;
+                if (dv != null && dv[0] == libraryDomain && libraryGroup == "all") catalogTree.SelectedNode = dn;
             }
-            split.Panel1.Controls.Add(tree2);
+            split.Panel1.Controls.Add(catalogTree);
             FitLibrarySplit(split);
             var grid = ModuleGrid("名称", "专业", "资料库 / 分类", "记录人", "原件");
             foreach (object r in Records("library"))
