@@ -221,12 +221,12 @@ namespace Engineering.Employee
         }
         private void CheckModuleReadContext(string pid, string user, object result = null)
         {
-            var pr = projects.SelectedItem as Row;
+            var selectedProject = projects.SelectedItem as Row;
             // Compares the project and user captured before an await with the current project,
             // signed-in user, selected row and, when given, the id of the returned object. Any
             // mismatch throws, so a response that arrives after the user switched project or
             // account is never applied.
-            if (!ThreeModulePolicy.SameReadContext(pid, user, Id(project), ModuleUser(), pr == null ? "" : Id(pr.Data), result == null ? null : Id(result)))
+            if (!ThreeModulePolicy.SameReadContext(pid, user, Id(project), ModuleUser(), selectedProject == null ? "" : Id(selectedProject.Data), result == null ? null : Id(result)))
             {
                 throw new Exception("项目或业务账号已改变；旧项目读取没有应用。请在当前项目重新核对。");
             }
