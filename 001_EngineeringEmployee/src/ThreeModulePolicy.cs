@@ -8,10 +8,6 @@ using System.Text.RegularExpressions;
 
 namespace Engineering.Employee {
 /// <summary>
-/// Rules for document permissions, stock search and quantity display. Rows are JSON dictionaries
-/// read through Text.
-/// </summary>
-/// <summary>
 /// Limits of one structured field: a name of 1 to 80 characters and a value of at most 20000.
 /// </summary>
 public static class Acceptance {
@@ -22,6 +18,10 @@ public static class Acceptance {
 public static class FormParts {
  public enum Disposition { None, Submit, ExplicitException }
 }
+/// <summary>
+/// Rules for document permissions, stock search and quantity display. Rows are JSON dictionaries
+/// read through Text.
+/// </summary>
 public static class ThreeModulePolicy {
  public static string Text(object value,string key){
   // A missing row, a missing key and a null value all read as "", so callers compare against ""
