@@ -117,7 +117,7 @@ namespace Engineering.ClientUi {
         }
         private async void Listen() {
             while (!disposed) {
-                bool exitDuringNetwork = false;
+                bool failed = false;
                 try {
                     // With one server instance, only one caller connects at a time. The loop makes
                     // a new server after each connection.
@@ -131,11 +131,11 @@ namespace Engineering.ClientUi {
                     // Dispose closes the pipe, which ends the wait with an exception; that path
                     // stops the loop instead of retrying.
                     if (disposed) break;
-                    exitDuringNetwork = true;
+                    failed = true;
                 } finally { pipe = null; }
                 // The pause follows failures only, so a pipe that keeps failing does not make the
                 // loop spin.
-                if (!exitDuringNetwork) continue;
+                if (!failed) continue;
                 await Task.Delay(250);
             }
         }
@@ -155,8 +155,8 @@ namespace Engineering.ClientUi {
         /// The user SID and session id keep copies from other users or sessions apart, and
         /// "Local\\" scopes the mutex to this session.
         /// </summary>
-        internal ClientInstance(string product) { string sid = UserKey() + "-" + Process.GetCurrentProcess().SessionId; PipeName = "EngineeringClientShow-" + product + "-" + sid;
-            bool created; mutex = new Mutex(true, "Local\\EngineeringClient-" + product + "-" + sid, out created);
+        internal ClientInstance(string product) { string userSession = UserKey() + "-" + Process.GetCurrentProcess().SessionId; PipeName = "EngineeringClientShow-" + product + "-" + userSession;
+            bool created; mutex = new Mutex(true, "Local\\EngineeringClient-" + product + "-" + userSession, out created);
             // Mono's named mutexes are not shared between processes; there a first window that
             // answers on the pipe owns the instance.
             Owned = created && !(Type.GetType("Mono.Runtime") != null && TryShow(PipeName)); }
