@@ -143,7 +143,6 @@ internal sealed class UiPendingJournal{
   // an unknown outcome or any other exception keeps it for review.
   byte[] result;try{result=await send();}
   catch(ApiFailure f){if(f.StatusCode<500&&!f.OutcomeUnknown){try{journal.Resolve(operation);}catch{throw new Exception("主机已拒绝本次操作，但本机登记清理失败。未再次发送；请核对后通过待核对操作入口处理。");}}throw;}
-  catch{throw;}
   // If clearing fails after success, the result is still returned. The leftover entry then blocks
   // the same scope until it is manually confirmed.
   try{journal.Resolve(operation);}catch{}return result;
