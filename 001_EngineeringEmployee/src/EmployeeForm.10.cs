@@ -20,33 +20,33 @@ namespace Engineering.Employee {
 			public ListBox list;
 
 			public Task akx() {
-				dd machine = new dd { amt = this, ams = AsyncTaskMethodBuilder.Create(), amr = -1 };
+				RemoveAttachmentStateMachine machine = new RemoveAttachmentStateMachine { owner = this, ams = AsyncTaskMethodBuilder.Create(), amr = -1 };
 				machine.ams.Start(ref machine);
 				return machine.ams.Task;
 			}
 
-			internal sealed partial class cw {
+			internal sealed partial class AttachmentRemoval {
 				public cu ali;
 
 				public ct alj;
 
-				public cs alk;
+				public cs diary;
 
-				public Row x;
+				public Row attachment;
 
-				public Task alm(string note) {
-					dc machine = new dc { amo = this, note = note, amn = AsyncTaskMethodBuilder.Create(), amm = -1 };
+				public Task Submit(string note) {
+					SubmitStateMachine machine = new SubmitStateMachine { removal = this, note = note, amn = AsyncTaskMethodBuilder.Create(), amm = -1 };
 					machine.amn.Start(ref machine);
 					return machine.amn.Task;
 				}
 
 				[StructLayout(LayoutKind.Auto)]
-				internal struct dc : IAsyncStateMachine {
+				internal struct SubmitStateMachine : IAsyncStateMachine {
 					public int amm;
 
 					public AsyncTaskMethodBuilder amn;
 
-					public cw amo;
+					public AttachmentRemoval removal;
 
 					public string note;
 
@@ -63,8 +63,8 @@ namespace Engineering.Employee {
 								if(string.IsNullOrWhiteSpace(note)) {
 									throw new Exception("请填写原因，尚未提交。");
 								}
-								EmployeeForm form = amo.alk.akm;
-								waiter = form.SendWorkflow("file.remove", new { kind = "diary", id = form.Id(amo.alk.value), file = form.Id(amo.x.Data), note = note }).GetAwaiter();
+								EmployeeForm form = removal.diary.akm;
+								waiter = form.SendWorkflow("file.remove", new { kind = "diary", id = form.Id(removal.diary.value), file = form.Id(removal.attachment.Data), note = note }).GetAwaiter();
 								if(!waiter.IsCompleted) {
 									amm = 0;
 									awaiter = waiter;
@@ -98,14 +98,14 @@ namespace Engineering.Employee {
 			}
 
 			[StructLayout(LayoutKind.Auto)]
-			internal struct dd : IAsyncStateMachine {
+			internal struct RemoveAttachmentStateMachine : IAsyncStateMachine {
 				public int amr;
 
 				public AsyncTaskMethodBuilder ams;
 
-				public cu amt;
+				public cu owner;
 
-				private cw removal;
+				private AttachmentRemoval removal;
 
 				private TaskAwaiter<bool> awaiter;
 
@@ -115,17 +115,17 @@ namespace Engineering.Employee {
 						// State 0 means resuming after the reason dialog; any other value is a
 						// first entry.
 						if(amr != 0) {
-							removal = new cw();
-							removal.ali = amt;
-							removal.alj = amt.akv;
-							removal.alk = amt.akw;
-							removal.x = amt.list.SelectedItem as Row;
+							removal = new AttachmentRemoval();
+							removal.ali = owner;
+							removal.alj = owner.akv;
+							removal.diary = owner.akw;
+							removal.attachment = owner.list.SelectedItem as Row;
 							// The removal needs a selected attachment; nothing is prompted
 							// otherwise.
-							if(removal.x == null) {
+							if(removal.attachment == null) {
 								throw new Exception("请选择附件。");
 							}
-							waiter = amt.akw.akm.SubmitText("移除本日志附件关联", "填写原因；原件和历史保留", "确认移除本次关联", new Func<string, Task>(removal.alm), null).GetAwaiter();
+							waiter = owner.akw.akm.SubmitText("移除本日志附件关联", "填写原因；原件和历史保留", "确认移除本次关联", removal.Submit, null).GetAwaiter();
 							if(!waiter.IsCompleted) {
 								amr = 0;
 								awaiter = waiter;
@@ -140,7 +140,7 @@ namespace Engineering.Employee {
 
 						// The detail window closes only when SubmitText reports success.
 						if(waiter.GetResult()) {
-							amt.akv.f.Close();
+							owner.akv.f.Close();
 						}
 					} catch(Exception error) {
 						amr = -2;
