@@ -468,12 +468,12 @@ namespace Engineering.Employee {
 		}
 
 		[StructLayout(LayoutKind.Auto)]
-		private struct dm : IAsyncStateMachine {
+		private struct ExportDiaryStateMachine : IAsyncStateMachine {
 			public int apb;
 
 			public AsyncTaskMethodBuilder apc;
 
-			public EmployeeForm apd;
+			public EmployeeForm form;
 
 			public object diary;
 
@@ -494,17 +494,17 @@ namespace Engineering.Employee {
 						context = new ExportContext();
 						context.version = version;
 						context.submission = submission;
-						context.owner = apd;
-						context.projectId = apd.Id(apd.project);
+						context.owner = form;
+						context.projectId = form.Id(form.project);
 						// With no submission the record is the diary's own id; otherwise its
 						// "source" value is used.
-						context.@record = context.submission == "" ? apd.Id(diary) : Api.Str(diary, "source");
+						context.@record = context.submission == "" ? form.Id(diary) : Api.Str(diary, "source");
 						// version and submission are appended only when non-empty, and every value
 						// is URL-escaped.
 						string query = "record=" + Uri.EscapeDataString(context.@record)
 							+ (context.version == "" ? "" : "&version=" + Uri.EscapeDataString(context.version))
 							+ (context.submission == "" ? "" : "&submission=" + Uri.EscapeDataString(context.submission));
-						waiter = apd.api.Call("/api/projects/" + Uri.EscapeDataString(context.projectId) + "/diary-export-plan?" + query, null).GetAwaiter();
+						waiter = form.api.Call("/api/projects/" + Uri.EscapeDataString(context.projectId) + "/diary-export-plan?" + query, null).GetAwaiter();
 						if(!waiter.IsCompleted) {
 							apb = 0;
 							awaiter = waiter;
@@ -525,10 +525,10 @@ namespace Engineering.Employee {
 						Text = "选择导出施工日志",
 						Size = new Size(760, 720),
 						MinimumSize = new Size(650, 580),
-						Font = apd.Font,
-						BackColor = apd.canvas,
+						Font = form.Font,
+						BackColor = form.canvas,
 						StartPosition = FormStartPosition.CenterParent,
-						Icon = apd.Icon
+						Icon = form.Icon
 					};
 					try {
 						ExportChoice choice = new ExportChoice();
@@ -546,7 +546,7 @@ namespace Engineering.Employee {
 							Checked = true,
 							AutoSize = true
 						};
-						choice.format = apd.Options("Word", "PDF");
+						choice.format = form.Options("Word", "PDF");
 						choice.sections = new CheckedListBox{
 							Width = 680,
 							Height = 190,
@@ -578,7 +578,7 @@ namespace Engineering.Employee {
 						choice.result = new Label{
 							Width = 680,
 							Height = 70,
-							ForeColor = apd.ink
+							ForeColor = form.ink
 						};
 						choice.presets = new FlowLayoutPanel{
 							Width = 680,
@@ -672,7 +672,7 @@ namespace Engineering.Employee {
 		}
 
 		private Task ExportDiary(object diary, string version, string submission, Form owner) {
-			dm machine = new dm { apd = this, diary = diary, version = version, submission = submission, owner = owner, apc = AsyncTaskMethodBuilder.Create(), apb = -1 };
+			ExportDiaryStateMachine machine = new ExportDiaryStateMachine { form = this, diary = diary, version = version, submission = submission, owner = owner, apc = AsyncTaskMethodBuilder.Create(), apb = -1 };
 			machine.apc.Start(ref machine);
 			return machine.apc.Task;
 		}
