@@ -201,7 +201,7 @@ namespace Engineering.Employee {
 				// Disabled for the whole prompt to block a second restore.
 				restore.Enabled = false;
 				try {
-					if(await alu.akm.SubmitText("恢复日志版本", "填写原因；当前版本和原件仍保留。", "确认恢复此日志版本", alw, null)) {
+					if(await alu.akm.SubmitText("恢复日志版本", "填写原因；当前版本和原件仍保留。", "确认恢复此日志版本", SubmitRestore, null)) {
 						alt.f.Close();
 					}
 				} finally {
@@ -213,7 +213,7 @@ namespace Engineering.Employee {
 				}
 			}
 
-			public async Task alw(string note) {
+			public async Task SubmitRestore(string note) {
 				// A blank reason stops the restore before anything is sent.
 				if(string.IsNullOrWhiteSpace(note)) {
 					throw new Exception("请填写原因，尚未提交。");
@@ -287,14 +287,14 @@ namespace Engineering.Employee {
 				presets.Controls.Add(button);
 			}
 
-			public void SetAll(bool bb, bool aa) {
-				body.Checked = bb;
+			public void SetAll(bool withBody, bool withOriginals) {
+				body.Checked = withBody;
 				for(int i = 0; i < sections.Items.Count; i++) {
-					sections.SetItemChecked(i, bb);
+					sections.SetItemChecked(i, withBody);
 				}
 
 				for(int i = 0; i < originals.Items.Count; i++) {
-					originals.SetItemChecked(i, aa);
+					originals.SetItemChecked(i, withOriginals);
 				}
 
 				// Every preset also clears the manifest.
