@@ -38,7 +38,7 @@ namespace Engineering.Employee
                     list.Items.Add(new Row
                     {
                         Data = item,
-                        Label = Api.Str(scope, "name") + " · " + string.Join("、", (IEnumerable<string>)roleLabels) +
+                        Label = Api.Str(scope, "name") + " · " + string.Join("、", roleLabels) +
                                 " · " + (Convert.ToBoolean(row["activeNow"]) ? "有效" : "已结束或待生效")
                     });
                 }
