@@ -90,7 +90,7 @@ namespace Engineering.Employee {
             object value;
             return totals.TryGetValue(key, out value) && value != null ? (Convert.ToDecimal(value) / 100m).ToString("0.00") : "—";
         }
-        private async Task OpenReceiptReceivingOrPendingAsync(ListBox list, ResponsiveForm form) {
+        private async Task RefreshPendingProjectAsync(ListBox list, ResponsiveForm form) {
             try {
                 Row row = list.SelectedItem as Row;
                 if (row == null) throw new Exception("请先选择待核对操作。");

@@ -155,7 +155,7 @@ public partial class EmployeeForm : Form {
    foreach(var p in journal.ForHost(api))list.Items.Add(new Row{Data=p,Label=p.account+" · "+p.action+(p.project==""?"":" · 项目 "+p.project)+" · "+p.requestId});
    var hint=new Label{Dock=DockStyle.Top,Height=70,Padding=new Padding(12),Text=list.Items.Count==0?"本机没有待核对的操作。":"以下写入已经发出但结果未确认，相同操作暂不能再次提交。请在原项目只读核对正式记录，确认后由原账号解除本机登记。"};
    var buttons=new FlowLayoutPanel{Dock=DockStyle.Bottom,Height=60,Padding=new Padding(8)};
-   var check=new Button{Text="只读刷新原项目",AutoSize=true};check.Click+=async(s,e)=>await OpenReceiptReceivingOrPendingAsync(list,form);
+   var check=new Button{Text="只读刷新原项目",AutoSize=true};check.Click+=async(s,e)=>await RefreshPendingProjectAsync(list,form);
    var release=new Button{Text="已核对，解除本机登记",AutoSize=true};release.Click+=(s,e)=>RecoverPendingReviews(list,form);
    buttons.Controls.Add(check);buttons.Controls.Add(release);form.Controls.Add(list);form.Controls.Add(hint);form.Controls.Add(buttons);form.ShowDialog(this);
   }
