@@ -10,16 +10,16 @@ using System.Windows.Forms;
 namespace Engineering.Employee {
  public partial class EmployeeForm : Form {
   async Task EditFinance(){
-   Records("finance");var file=Options("新建单据","编辑草稿","提交审核","审核通过或退回","上传附件","预算修订");
+   Records("finance");var operation=Options("新建单据","编辑草稿","提交审核","审核通过或退回","上传附件","预算修订");
    // The order of kinds must match the type options below; the chosen index picks the kind.
-   if(!FormFields("财务核算","录入、复核及出纳分别授权；收付款登记不执行银行支付。",new[]{"操作"},file)) return;object rec=null;string kind=null;var kinds=new[]{"budget","contract","change","settlement","release","expense","request","cash","invoice","reversal"};
-   if(file.SelectedIndex==0){var item=Options("预算","合同","合同变更 / 签证","计量结算","质保金释放","非合同费用","付款申请","收付款登记","发票登记","整笔收付款冲销");
+   if(!FormFields("财务核算","录入、复核及出纳分别授权；收付款登记不执行银行支付。",new[]{"操作"},operation)) return;object rec=null;string kind=null;var kinds=new[]{"budget","contract","change","settlement","release","expense","request","cash","invoice","reversal"};
+   if(operation.SelectedIndex==0){var item=Options("预算","合同","合同变更 / 签证","计量结算","质保金释放","非合同费用","付款申请","收付款登记","发票登记","整笔收付款冲销");
     if(!FormFields("选择单据类型","只可办理当前账号获授权的单据。",new[]{"类型"},item))return;kind=kinds[item.SelectedIndex];}
    else{rec=PickRecord("finance","选择财务单据");if(rec==null)return;kind=Api.Str(rec,"kind");}
-   if(file.SelectedIndex==2){await SendWorkflow("finance.submit",new{id=Id(rec)});return;}
-   if(file.SelectedIndex==3){var pass=Options("退回","通过");var note=Notes();await SubmitFields("财务复核","不能审核本人提交的单据。", "确认提交财务复核",new[]{"结果","意见"},new Control[]{pass,note},()=>SendWorkflow("finance.review",new{id=Id(rec),pass=pass.SelectedIndex==1,note=note.Text}));return;}
-   if(file.SelectedIndex==4){await UploadFile("finance",rec,false);return;}
-   if(file.SelectedIndex==5){await SubmitText("预算修订","调整原因；原主机规则与授权继续核验。","确认发起预算修订",t=>SendWorkflow("finance.request",new{requestId=Id(rec),reason=t}),null);return;}
+   if(operation.SelectedIndex==2){await SendWorkflow("finance.submit",new{id=Id(rec)});return;}
+   if(operation.SelectedIndex==3){var pass=Options("退回","通过");var note=Notes();await SubmitFields("财务复核","不能审核本人提交的单据。", "确认提交财务复核",new[]{"结果","意见"},new Control[]{pass,note},()=>SendWorkflow("finance.review",new{id=Id(rec),pass=pass.SelectedIndex==1,note=note.Text}));return;}
+   if(operation.SelectedIndex==4){await UploadFile("finance",rec,false);return;}
+   if(operation.SelectedIndex==5){await SubmitText("预算修订","调整原因；原主机规则与授权继续核验。","确认发起预算修订",t=>SendWorkflow("finance.request",new{requestId=Id(rec),reason=t}),null);return;}
    var original=rec==null?new Dictionary<string,object>():Api.Obj(Api.Obj(rec)["draft"]);var fields=new Dictionary<string,Control>();var labels=new List<string>();var controls=new List<Control>();
    Action<string,string,bool> add=(k,label,dec)=>{var c=Field(k,dec);if(original.ContainsKey(k))c.Text=dec?(Convert.ToDecimal(original[k])/100m).ToString("0.00"):Convert.ToString(original[k]);fields[k]=c;labels.Add(label);controls.Add(c);};
    add("name","单据名称",false);
