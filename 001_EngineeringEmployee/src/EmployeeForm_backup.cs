@@ -42,14 +42,14 @@ namespace Engineering.Employee {
   }
 
   /// <summary>
-  /// Runs as async void, so every failure is caught here and only marks the cell; nothing is
-  /// rethrown to the caller.
-  /// </summary>
-  /// <summary>
   /// An input of one finance field; an amount (dec) takes yuan with at most two decimals.
   /// </summary>
   TextBox Field(string key,bool dec){return new TextBox{Name=key,MaxLength=dec?16:2000,TextAlign=dec?HorizontalAlignment.Right:HorizontalAlignment.Left};}
 
+  /// <summary>
+  /// Runs as async void, so every failure is caught here and only marks the cell; nothing is
+  /// rethrown to the caller.
+  /// </summary>
   async void LoadPhoto(DataGridView grid, DataGridViewRow row, object file)
   {
    try
