@@ -64,7 +64,7 @@ namespace Engineering.Employee {
    // An unconfirmed outcome blocks closing before the unsaved-changes prompt runs, so the user
    // cannot discard and then create a duplicate.
    form.FormClosing+=delegate(object sender,FormClosingEventArgs e){if(uncertain&&!committed){e.Cancel=true;MessageBox.Show(this,"保存结果未确认，窗口已保留。请确认是否已经保存后再关闭，以免重复提交。","请先确认保存结果",MessageBoxButtons.OK,MessageBoxIcon.Warning);return;}if(!dirty.MayClose(pending,uncertain,committed))e.Cancel=true;};
-   form.ShowDialog(this);form.Dispose();await System.Threading.Tasks.Task.FromResult(0);}
+   form.ShowDialog(this);form.Dispose();}
   /// <summary>
   /// A save key of letters, digits, '-' and '_' only, as the pending journal requires of request ids.
   /// </summary>
