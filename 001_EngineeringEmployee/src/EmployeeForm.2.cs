@@ -10,7 +10,7 @@ using System.Windows.Forms;
 namespace Engineering.Employee {
 public partial class EmployeeForm : Form {
     private Control DiaryDisplayField(string name, string value) {
-        var panel = new FlowLayoutPanel { AutoSize = true, FlowDirection = FlowDirection.TopDown, WrapContents = false, Width = 700, BackColor = Color.White, Padding = new Padding(14), Margin = new Padding(0, 0, 0, DiaryPageSize) };
+        var panel = new FlowLayoutPanel { AutoSize = true, FlowDirection = FlowDirection.TopDown, WrapContents = false, Width = 700, BackColor = Color.White, Padding = new Padding(14), Margin = new Padding(0, 0, 0, 10) };
         panel.Controls.Add(new Label { Text = name, AutoSize = true, Font = new Font(Font, FontStyle.Bold), ForeColor = ink });
         object decoded = null;
         try { decoded = Api.Json.DeserializeObject(value); } catch { }
@@ -28,7 +28,7 @@ public partial class EmployeeForm : Form {
             foreach (var row in rows) grid.Rows.Add(keys.Select(k => Map(row).ContainsKey(k) ? Scalar(Map(row)[k]) : "未填写").ToArray());
             StyleRecordGrid(grid); panel.Controls.Add(grid);
         } else {
-            panel.Controls.Add(new Label { Text = string.IsNullOrEmpty(value) ? "未填写" : value, AutoSize = true, MaximumSize = new Size(660, 0), Margin = new Padding(0, DiaryPageSize, 0, 0), ForeColor = ink });
+            panel.Controls.Add(new Label { Text = string.IsNullOrEmpty(value) ? "未填写" : value, AutoSize = true, MaximumSize = new Size(660, 0), Margin = new Padding(0, 10, 0, 0), ForeColor = ink });
         }
         return panel;
     }
