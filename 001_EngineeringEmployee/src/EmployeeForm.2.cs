@@ -108,7 +108,7 @@ public partial class EmployeeForm : Form {
         // is set in both modes.
         localHost = local; api = local ? new Api(expectedOrigin) : new Api(); api.ExpectedOrigin=expectedOrigin; config=settingsPath??Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),"EngineeringEmployee","device-profile.dpapi");
         Text = "工程协同 · 员工端"; Size = new Size(1140, 760); MinimumSize = new Size(860, 580); Font = new Font("Microsoft YaHei UI", 10F);
-        BackColor = Color.FromArgb(243, 246, 250); StartPosition = FormStartPosition.CenterScreen; Icon = Icon.ExtractAssociatedIcon(Application.ExecutablePath);
+        BackColor = canvas; StartPosition = FormStartPosition.CenterScreen; Icon = Icon.ExtractAssociatedIcon(Application.ExecutablePath);
         BuildReferenceLayout(); InitializeEmployeeUpdates();
         // The tray listens for a second start from its first Shown, before any sign-in dialog.
         if (InstancePipe != null) employeeTray = new Engineering.ClientUi.ClientTray(this, "员工端", InstancePipe, () => busy || OwnedForms.Length > 0, ConfirmExit, s => status.Text = s, "直接退出会注销本机业务会话；收起到托盘后双击图标可恢复。");
