@@ -52,7 +52,7 @@ public partial class EmployeeForm : Form {
             // The dialog closes and the project reloads; the live view then reopens with the diary
             // found again by id. History and submission views only close and reload. A save from the
             // editor refreshes the same way, so a second edit starts from the saved content.
-            Func<System.Threading.Tasks.Task> refresh = async()=>{bool ok=version==""&&submission=="";f.Close();await LoadProject();object latest=ok?Records("diaries").FirstOrDefault(x=>Id(x)==Id(value)):null;if(latest!=null)ShowDiaryDetail(latest);};
+            Func<System.Threading.Tasks.Task> refresh = async()=>{bool liveView=version==""&&submission=="";f.Close();await LoadProject();object latest=liveView?Records("diaries").FirstOrDefault(x=>Id(x)==Id(value)):null;if(latest!=null)ShowDiaryDetail(latest);};
             add("选择导出", async()=>await ExportDiary(value, version, submission, f)); add("刷新日志与附件", refresh);
             if (version == "" && submission == "" && DiaryCanEdit(value)) add("编辑日志", async()=>{if(await DiaryForm(value))await refresh();});
             if (version == "" && submission == "" && DiaryCanEdit(value)) add("上传附件", ()=>UploadFile("diary", value, false));

@@ -109,12 +109,12 @@ namespace Engineering.Employee {
             var files = new ListBox { Dock = DockStyle.Fill, DisplayMember = "Label", BorderStyle = BorderStyle.None, ItemHeight = 34 };
             // IDs are gathered from the current files, the draft and every version, so files kept
             // only by older versions still appear. The set drops duplicates.
-            var currentIds = new HashSet<string>(Values(Map(record), "files").Select(Scalar));
-            if (Map(record).ContainsKey("draft")) foreach (object id in Values(Map(Map(record)["draft"]), "files")) currentIds.Add(Scalar(id));
-            foreach (object id in Values(Map(record), "versions").SelectMany(version => Values(Map(version), "files"))) currentIds.Add(Scalar(id));
+            var linkedIds = new HashSet<string>(Values(Map(record), "files").Select(Scalar));
+            if (Map(record).ContainsKey("draft")) foreach (object id in Values(Map(Map(record)["draft"]), "files")) linkedIds.Add(Scalar(id));
+            foreach (object id in Values(Map(record), "versions").SelectMany(version => Values(Map(version), "files"))) linkedIds.Add(Scalar(id));
             // Only files in the project's list are shown, in that list's order. IDs with no
             // project file are skipped.
-            foreach (object file in Values(Map(project), "files")) if (currentIds.Contains(Id(file))) files.Items.Add(new Row { Data = file, Label = Api.Str(file, "name") + " · " + Api.Str(file, "size") + " 字节" });
+            foreach (object file in Values(Map(project), "files")) if (linkedIds.Contains(Id(file))) files.Items.Add(new Row { Data = file, Label = Api.Str(file, "name") + " · " + Api.Str(file, "size") + " 字节" });
             files.AccessibleName = "当前内容及保留历史版本的原件";
             return files;
         }

@@ -36,7 +36,7 @@ public partial class EmployeeForm : Form {
  /// <summary>
  /// A non-empty custodianId overrides creator. With nobody signed in, the result is always false.
  /// </summary>
- bool AccountResponsible(object r){string c=Api.Str(r,"custodianId");return signedInUser!=null&&(string.IsNullOrEmpty(c)?Api.Str(r,"creator"):c)==Api.Str(signedInUser,"id");}
+ bool AccountResponsible(object r){string custodian=Api.Str(r,"custodianId");return signedInUser!=null&&(string.IsNullOrEmpty(custodian)?Api.Str(r,"creator"):custodian)==Api.Str(signedInUser,"id");}
  /// <summary>
  /// Compares against the actor id captured before an await, so a sign-in change mid-request aborts
  /// the transfer.
