@@ -29,7 +29,7 @@ namespace Engineering.Employee {
    ComboBox handler = new ComboBox { DropDownStyle = ComboBoxStyle.DropDownList, DisplayMember = "Label" };
    CheckedListBox viewers = new CheckedListBox { Height = 160, DisplayMember = "Label", CheckOnClick = true };
    foreach (object member in Values(Map(project), "members")) {
-    string[] roles = ((IEnumerable<object>)Values(Map(member), "roles")).Select<object, string>(Scalar).ToArray();
+    string[] roles = Values(Map(member), "roles").Select<object, string>(Scalar).ToArray();
     Row row = new Row { Data = member, Label = Api.Str(member, "name") + " · " + Api.Str(member, "unit") };
     if (roles.Contains("client_accept")) handler.Items.Add(row);
     // A member with client_accept appears both as a handler and as a viewer.

@@ -40,8 +40,7 @@ namespace Engineering.Employee
                     // The row is read at click time, before the dialog closes and disposes the
                     // grid. It stays null when no row is selected.
                     if (grid.SelectedRows.Count > 0) selectedAccount = grid.SelectedRows[0].Tag;
-                    ResponsiveForm modal = dialog as ResponsiveForm;
-                    if (modal != null) modal.DialogResult = DialogResult.OK;
+                    dialog.DialogResult = DialogResult.OK;
                     dialog.Close();
                 };
                 actions.Controls.Add(b);
@@ -132,7 +131,7 @@ namespace Engineering.Employee
             // create or configure step that has already been sent.
             try { await LoadProjects(); } catch { status.Text = "已返回账号管理流程；列表刷新失败，请核对，不重复创建或配置。"; }
             }
-            finally { if (dialog != null) ((IDisposable)dialog).Dispose(); }
+            finally { if (dialog != null) dialog.Dispose(); }
         }
 
         private async Task RenameManagedAccount(object target)
