@@ -110,11 +110,10 @@ namespace Engineering.Employee {
       // Date and discipline are fixed after creation, so only a new log sends them.
       if(existing==null){payload["date"]=date.Value.ToString("yyyy-MM-dd");payload["discipline"]=discipline.Text;}else payload["id"]=Id(existing);
       var command=new Dictionary<string,object>{{"revision",revision},{"action",existing==null?"diary.create":"diary.save"},{"payload",payload},{"requestId",Guid.NewGuid().ToString("N")}};
-      var authorizationCommand=command;
-      if(authorization.Enabled)authorizationCommand["authorizationVersion"]=authorization.Version;
+      if(authorization.Enabled)command["authorizationVersion"]=authorization.Version;
       // sent is set before the await, so a failure after this point may mean the host stored the
       // log; the catch then blocks resubmission unless the host answered with a status below 500.
-      sent=true;await this.api.Call("/api/projects/"+pid+"/command",authorizationCommand);
+      sent=true;await this.api.Call("/api/projects/"+pid+"/command",command);
       // committed is set before Close so the closing guard lets the dialog shut.
       committed=true;f.Close();
       try{await LoadProject();status.Text="主机已确认保存并刷新日志。";}catch{status.Text="主机已确认保存，但刷新失败；请核对记录，勿重复提交。";}
