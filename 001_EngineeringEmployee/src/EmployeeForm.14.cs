@@ -81,26 +81,26 @@ public partial class EmployeeForm{
 			finally{if(!button.IsDisposed)button.Enabled=true;}
 		};
 	}
-	private void AddRecordDeletionColumn(DataGridView templateGrid,string collection,Func<DataGridViewRow,object> record,bool pending){AddRecordDeletionColumn(templateGrid,collection,record,null,pending);}
-	private void AddRecordDeletionColumn(DataGridView templateGrid,string collection,Func<DataGridViewRow,object> record,Func<DataGridViewRow,object> resolve,bool pending){
+	private void AddRecordDeletionColumn(DataGridView grid,string collection,Func<DataGridViewRow,object> record,bool pending){AddRecordDeletionColumn(grid,collection,record,null,pending);}
+	private void AddRecordDeletionColumn(DataGridView grid,string collection,Func<DataGridViewRow,object> record,Func<DataGridViewRow,object> resolve,bool pending){
 		var boundary=CaptureDeletionBoundary();
 		var column=new DataGridViewButtonColumn{HeaderText="操作",Width=126,UseColumnTextForButtonValue=false,DefaultCellStyle={Alignment=DataGridViewContentAlignment.MiddleCenter}};
-		templateGrid.Columns.Add(column);
+		grid.Columns.Add(column);
 		// Pending grids and users without deleteAny get a dash in every row and no click handler.
 		if(pending||!can("deleteAny")){
-			templateGrid.CellFormatting+=delegate(object s,DataGridViewCellFormattingEventArgs e){if(e.RowIndex>=0&&e.ColumnIndex==column.Index){e.Value="—";e.FormattingApplied=true;}};
+			grid.CellFormatting+=delegate(object s,DataGridViewCellFormattingEventArgs e){if(e.RowIndex>=0&&e.ColumnIndex==column.Index){e.Value="—";e.FormattingApplied=true;}};
 			return;
 		}
-		templateGrid.CellFormatting+=delegate(object s,DataGridViewCellFormattingEventArgs e){if(e.RowIndex>=0&&e.ColumnIndex==column.Index){e.Value=MayDeleteRecord(collection,record(templateGrid.Rows[e.RowIndex]))?"删除记录":"—";e.FormattingApplied=true;}};
-		templateGrid.CellContentClick+=async delegate(object s,DataGridViewCellEventArgs e){
+		grid.CellFormatting+=delegate(object s,DataGridViewCellFormattingEventArgs e){if(e.RowIndex>=0&&e.ColumnIndex==column.Index){e.Value=MayDeleteRecord(collection,record(grid.Rows[e.RowIndex]))?"删除记录":"—";e.FormattingApplied=true;}};
+		grid.CellContentClick+=async delegate(object s,DataGridViewCellEventArgs e){
 			if(e.RowIndex<0||e.ColumnIndex!=column.Index)return;
 			// This disabled button fills the grid, blocking further clicks until it is removed in
 			// finally.
-			var button=new Button{Text="…",Enabled=false,Dock=DockStyle.Fill};templateGrid.Controls.Add(button);
+			var button=new Button{Text="…",Enabled=false,Dock=DockStyle.Fill};grid.Controls.Add(button);
 			// When no resolver is given, the row's Tag is the record.
-			try{var current=FreezeDeletionRecord((resolve==null?templateGrid.Rows[e.RowIndex].Tag:resolve(templateGrid.Rows[e.RowIndex])));await ConfirmRecordDeletion(collection,current,null,boundary);}
+			try{var current=FreezeDeletionRecord(resolve==null?grid.Rows[e.RowIndex].Tag:resolve(grid.Rows[e.RowIndex]));await ConfirmRecordDeletion(collection,current,null,boundary);}
 			catch(Exception error){MessageBox.Show(this,error.Message,"删除未完成",MessageBoxButtons.OK,MessageBoxIcon.Warning);}
-			finally{templateGrid.Controls.Remove(button);button.Dispose();}
+			finally{grid.Controls.Remove(button);button.Dispose();}
 		};
 	}
 	private void AddSelectedRecordDeletion(Button button,string collection,Func<object> selected){
