@@ -57,7 +57,7 @@ namespace Engineering.Employee
       using (var f = new ResponsiveForm { Text = "接收账号移交", Size = new Size(780, 520), StartPosition = FormStartPosition.CenterParent, Font = Font })
       {
         var list = new ListBox { Dock = DockStyle.Fill };
-        foreach (var x in Api.Arr(Api.Obj(response)["transfers"])) list.Items.Add(new Row { Data = x, Label = Api.Str(Api.Obj(x)["source"], "name") + " · " + Api.Str(Api.Obj(x)["source"], "username") + "：" + Api.Str(x, "note") });
+        foreach (var transfer in Api.Arr(Api.Obj(response)["transfers"])) list.Items.Add(new Row { Data = transfer, Label = Api.Str(Api.Obj(transfer)["source"], "name") + " · " + Api.Str(Api.Obj(transfer)["source"], "username") + "：" + Api.Str(transfer, "note") });
         var help = new Label { Dock = DockStyle.Top, Height = 75, Padding = new Padding(12), Text = "这里只显示指定给你本人的移交。接收不会复制权限、密码或 VPN 身份，原作者与历史保留。\r\n没有待接收项目时可直接关闭。" };
         var buttons = new FlowLayoutPanel { Dock = DockStyle.Bottom, Height = 65 };
         foreach (var decision in new[] { true, false })
