@@ -12,39 +12,39 @@ using System.Windows.Forms;
 
 namespace Engineering.Employee {
 	public partial class EmployeeForm : Form {
-		private sealed partial class cu {
-			public ct akv;
+		private sealed partial class DiaryAttachmentLinks {
+			public DetailWindow window;
 
-			public cs akw;
+			public DetailDiary diary;
 
 			public ListBox list;
 
-			public Task akx() {
-				RemoveAttachmentStateMachine machine = new RemoveAttachmentStateMachine { owner = this, ams = AsyncTaskMethodBuilder.Create(), amr = -1 };
-				machine.ams.Start(ref machine);
-				return machine.ams.Task;
+			public Task RemoveSelected() {
+				RemoveAttachmentStateMachine machine = new RemoveAttachmentStateMachine { owner = this, builder = AsyncTaskMethodBuilder.Create(), state = -1 };
+				machine.builder.Start(ref machine);
+				return machine.builder.Task;
 			}
 
 			internal sealed partial class AttachmentRemoval {
-				public cu ali;
+				public DiaryAttachmentLinks links;
 
-				public ct alj;
+				public DetailWindow window;
 
-				public cs diary;
+				public DetailDiary diary;
 
 				public Row attachment;
 
 				public Task Submit(string note) {
-					SubmitStateMachine machine = new SubmitStateMachine { removal = this, note = note, amn = AsyncTaskMethodBuilder.Create(), amm = -1 };
-					machine.amn.Start(ref machine);
-					return machine.amn.Task;
+					SubmitStateMachine machine = new SubmitStateMachine { removal = this, note = note, builder = AsyncTaskMethodBuilder.Create(), state = -1 };
+					machine.builder.Start(ref machine);
+					return machine.builder.Task;
 				}
 
 				[StructLayout(LayoutKind.Auto)]
 				internal struct SubmitStateMachine : IAsyncStateMachine {
-					public int amm;
+					public int state;
 
-					public AsyncTaskMethodBuilder amn;
+					public AsyncTaskMethodBuilder builder;
 
 					public AttachmentRemoval removal;
 
@@ -57,40 +57,40 @@ namespace Engineering.Employee {
 							TaskAwaiter waiter;
 							// State 0 means resuming after the awaited send; any other value is a
 							// first entry.
-							if(amm != 0) {
+							if(state != 0) {
 								// A blank reason stops the removal before anything is sent, and
 								// the message says nothing was submitted.
 								if(string.IsNullOrWhiteSpace(note)) {
 									throw new Exception("请填写原因，尚未提交。");
 								}
-								EmployeeForm form = removal.diary.akm;
+								EmployeeForm form = removal.diary.form;
 								waiter = form.SendWorkflow("file.remove", new { kind = "diary", id = form.Id(removal.diary.value), file = form.Id(removal.attachment.Data), note = note }).GetAwaiter();
 								if(!waiter.IsCompleted) {
-									amm = 0;
+									state = 0;
 									awaiter = waiter;
-									amn.AwaitUnsafeOnCompleted(ref waiter, ref this);
+									builder.AwaitUnsafeOnCompleted(ref waiter, ref this);
 									return;
 								}
 							} else {
 								waiter = awaiter;
 								awaiter = default(TaskAwaiter);
-								amm = -1;
+								state = -1;
 							}
 
 							waiter.GetResult();
 						} catch(Exception error) {
-							amm = -2;
-							amn.SetException(error);
+							state = -2;
+							builder.SetException(error);
 							return;
 						}
 
-						amm = -2;
-						amn.SetResult();
+						state = -2;
+						builder.SetResult();
 					}
 
 					[DebuggerHidden]
 					void IAsyncStateMachine.SetStateMachine(IAsyncStateMachine stateMachine) {
-						amn.SetStateMachine(stateMachine);
+						builder.SetStateMachine(stateMachine);
 					}
 
 				}
@@ -99,11 +99,11 @@ namespace Engineering.Employee {
 
 			[StructLayout(LayoutKind.Auto)]
 			internal struct RemoveAttachmentStateMachine : IAsyncStateMachine {
-				public int amr;
+				public int state;
 
-				public AsyncTaskMethodBuilder ams;
+				public AsyncTaskMethodBuilder builder;
 
-				public cu owner;
+				public DiaryAttachmentLinks owner;
 
 				private AttachmentRemoval removal;
 
@@ -114,95 +114,95 @@ namespace Engineering.Employee {
 						TaskAwaiter<bool> waiter;
 						// State 0 means resuming after the reason dialog; any other value is a
 						// first entry.
-						if(amr != 0) {
+						if(state != 0) {
 							removal = new AttachmentRemoval();
-							removal.ali = owner;
-							removal.alj = owner.akv;
-							removal.diary = owner.akw;
+							removal.links = owner;
+							removal.window = owner.window;
+							removal.diary = owner.diary;
 							removal.attachment = owner.list.SelectedItem as Row;
 							// The removal needs a selected attachment; nothing is prompted
 							// otherwise.
 							if(removal.attachment == null) {
 								throw new Exception("请选择附件。");
 							}
-							waiter = owner.akw.akm.SubmitText("移除本日志附件关联", "填写原因；原件和历史保留", "确认移除本次关联", removal.Submit, null).GetAwaiter();
+							waiter = owner.diary.form.SubmitText("移除本日志附件关联", "填写原因；原件和历史保留", "确认移除本次关联", removal.Submit, null).GetAwaiter();
 							if(!waiter.IsCompleted) {
-								amr = 0;
+								state = 0;
 								awaiter = waiter;
-								ams.AwaitUnsafeOnCompleted(ref waiter, ref this);
+								builder.AwaitUnsafeOnCompleted(ref waiter, ref this);
 								return;
 							}
 						} else {
 							waiter = awaiter;
 							awaiter = default(TaskAwaiter<bool>);
-							amr = -1;
+							state = -1;
 						}
 
 						// The detail window closes only when SubmitText reports success.
 						if(waiter.GetResult()) {
-							owner.akv.f.Close();
+							owner.window.f.Close();
 						}
 					} catch(Exception error) {
-						amr = -2;
-						ams.SetException(error);
+						state = -2;
+						builder.SetException(error);
 						return;
 					}
 
-					amr = -2;
-					ams.SetResult();
+					state = -2;
+					builder.SetResult();
 				}
 
 				[DebuggerHidden]
 				void IAsyncStateMachine.SetStateMachine(IAsyncStateMachine stateMachine) {
-					ams.SetStateMachine(stateMachine);
+					builder.SetStateMachine(stateMachine);
 				}
 
 			}
 
 		}
 
-		private sealed class ct {
+		private sealed class DetailWindow {
 			public ResponsiveForm f;
 		}
 
-		private sealed class cs {
-			public EmployeeForm akm;
+		private sealed class DetailDiary {
+			public EmployeeForm form;
 
 			public object value;
 		}
 
-		private sealed class cx {
-			public cu aln;
+		private sealed class VersionView {
+			public DiaryAttachmentLinks links;
 
-			public ct alo;
+			public DetailWindow window;
 
-			public cs alp;
+			public DetailDiary diary;
 
 			public string n;
 
-			public void alq(object s, EventArgs e) {
-				alp.akm.ShowDiaryDetail(alp.value, n, "");
+			public void Show(object s, EventArgs e) {
+				diary.form.ShowDiaryDetail(diary.value, n, "");
 			}
 
 		}
 
-		private sealed class cy {
-			public cx alr;
+		private sealed class VersionRestore {
+			public VersionView view;
 
-			public cu als;
+			public DiaryAttachmentLinks links;
 
-			public ct alt;
+			public DetailWindow window;
 
-			public cs alu;
+			public DetailDiary diary;
 
 			public Button restore;
 
-			public async void alv(object s, EventArgs e) {
+			public async void OnClick(object s, EventArgs e) {
 				// Disabled for the whole prompt to block a second restore.
 				restore.Enabled = false;
 				try {
-					if(await alu.akm.SubmitText("恢复日志版本", "填写原因；当前版本和原件仍保留。", "确认恢复此日志版本", SubmitRestore, null)) {
-						alt.f.Close();
+					if(await diary.form.SubmitText("恢复日志版本", "填写原因；当前版本和原件仍保留。", "确认恢复此日志版本", SubmitRestore, null)) {
+						window.f.Close();
 					}
 				} finally {
 					// Closing the detail window can dispose the button before this runs, so it is
@@ -220,7 +220,7 @@ namespace Engineering.Employee {
 				}
 				// n is converted with Convert.ToInt32, so a non-numeric value throws here and the
 				// restore is not sent.
-				await alu.akm.SendWorkflow("diary.restore", new { id = alu.akm.Id(alu.value), version = Convert.ToInt32(alr.n), note = note });
+				await diary.form.SendWorkflow("diary.restore", new { id = diary.form.Id(diary.value), version = Convert.ToInt32(view.n), note = note });
 			}
 
 		}
@@ -469,9 +469,9 @@ namespace Engineering.Employee {
 
 		[StructLayout(LayoutKind.Auto)]
 		private struct ExportDiaryStateMachine : IAsyncStateMachine {
-			public int apb;
+			public int state;
 
-			public AsyncTaskMethodBuilder apc;
+			public AsyncTaskMethodBuilder builder;
 
 			public EmployeeForm form;
 
@@ -490,7 +490,7 @@ namespace Engineering.Employee {
 			void IAsyncStateMachine.MoveNext() {
 				try {
 					TaskAwaiter<object> waiter;
-					if(apb != 0) {
+					if(state != 0) {
 						context = new ExportContext();
 						context.version = version;
 						context.submission = submission;
@@ -506,15 +506,15 @@ namespace Engineering.Employee {
 							+ (context.submission == "" ? "" : "&submission=" + Uri.EscapeDataString(context.submission));
 						waiter = form.api.Call("/api/projects/" + Uri.EscapeDataString(context.projectId) + "/diary-export-plan?" + query, null).GetAwaiter();
 						if(!waiter.IsCompleted) {
-							apb = 0;
+							state = 0;
 							awaiter = waiter;
-							apc.AwaitUnsafeOnCompleted(ref waiter, ref this);
+							builder.AwaitUnsafeOnCompleted(ref waiter, ref this);
 							return;
 						}
 					} else {
 						waiter = awaiter;
 						awaiter = default(TaskAwaiter<object>);
-						apb = -1;
+						state = -1;
 					}
 
 					// The plan is fetched before any window exists, so a failed call surfaces as
@@ -656,25 +656,25 @@ namespace Engineering.Employee {
 						}
 					}
 				} catch(Exception error) {
-					apb = -2;
-					apc.SetException(error);
+					state = -2;
+					builder.SetException(error);
 					return;
 				}
 
-				apb = -2;
-				apc.SetResult();
+				state = -2;
+				builder.SetResult();
 			}
 
 			[DebuggerHidden]
 			void IAsyncStateMachine.SetStateMachine(IAsyncStateMachine stateMachine) {
-				apc.SetStateMachine(stateMachine);
+				builder.SetStateMachine(stateMachine);
 			}
 		}
 
 		private Task ExportDiary(object diary, string version, string submission, Form owner) {
-			ExportDiaryStateMachine machine = new ExportDiaryStateMachine { form = this, diary = diary, version = version, submission = submission, owner = owner, apc = AsyncTaskMethodBuilder.Create(), apb = -1 };
-			machine.apc.Start(ref machine);
-			return machine.apc.Task;
+			ExportDiaryStateMachine machine = new ExportDiaryStateMachine { form = this, diary = diary, version = version, submission = submission, owner = owner, builder = AsyncTaskMethodBuilder.Create(), state = -1 };
+			machine.builder.Start(ref machine);
+			return machine.builder.Task;
 		}
 
 		private sealed partial class dp {

@@ -80,11 +80,11 @@ public partial class EmployeeForm : Form {
             add("查看原件", ()=>{PreviewVersion(list,f);return System.Threading.Tasks.Task.FromResult(0);});
             add("下载原件", ()=>{DownloadVersion(list,f);return System.Threading.Tasks.Task.FromResult(0);});
             // Removing a link asks for a reason, then closes the detail once the host confirms.
-            var removal = new cu { akv = new ct { f = f }, akw = new cs { akm = this, value = value }, list = list };
-            if(version=="" && submission=="" && DiaryCanEdit(value)) add("移除关联", removal.akx);
+            var removal = new DiaryAttachmentLinks { window = new DetailWindow { f = f }, diary = new DetailDiary { form = this, value = value }, list = list };
+            if(version=="" && submission=="" && DiaryCanEdit(value)) add("移除关联", removal.RemoveSelected);
             // The restore buttons are hidden for submission views but still shown inside a version
             // view.
-            foreach (var v in Values(Map(value), "versions")) { var ver=Api.Str(v,"n"); var button = new Button { Text = "查看 / 导出历史 V" + ver, AutoSize = true }; var view = new cx { aln = removal, alo = removal.akv, alp = removal.akw, n = ver }; button.Click += view.alq; body.Controls.Add(button); if (submission == "" && DiaryCanEdit(value)) { var restore = new Button { Text = "从 V"+ver+" 恢复当前内容", AutoSize=true }; restore.Click += new cy { alr = view, als = removal, alt = removal.akv, alu = removal.akw, restore = restore }.alv; body.Controls.Add(restore); } }
+            foreach (var v in Values(Map(value), "versions")) { var ver=Api.Str(v,"n"); var button = new Button { Text = "查看 / 导出历史 V" + ver, AutoSize = true }; var view = new VersionView { links = removal, window = removal.window, diary = removal.diary, n = ver }; button.Click += view.Show; body.Controls.Add(button); if (submission == "" && DiaryCanEdit(value)) { var restore = new Button { Text = "从 V"+ver+" 恢复当前内容", AutoSize=true }; restore.Click += new VersionRestore { view = view, links = removal, window = removal.window, diary = removal.diary, restore = restore }.OnClick; body.Controls.Add(restore); } }
             // Each child is set to the body width minus 42, but never below 500, and grids are 16
             // narrower. For example, a width of 900 gives 858 for fields and 842 for grids.
             // Children whose width is 0 are left alone.
