@@ -6,15 +6,15 @@ public partial class EmployeeForm{
 			var current=list.SelectedItem as Row;
 			if(current==null)throw new Exception("请先选择登记。");
 			var pending=(PendingOperation)current.Data;
-			if(bap.ban.signedInUser==null||Api.Str(bap.ban.signedInUser,"username")!=pending.account)throw new Exception("请先使用原业务账号登录后核对。");
+			if(pendingReview.form.signedInUser==null||Api.Str(pendingReview.form.signedInUser,"username")!=pending.account)throw new Exception("请先使用原业务账号登录后核对。");
 			// This call must succeed before the prompt is shown. If it throws, the catch reports
 			// the error and the local record is left as it was.
-			await bap.ban.api.Call("/api/projects",null);
+			await pendingReview.form.api.Call("/api/projects",null);
 			if(MessageBox.Show(owner,"你是否已经在原业务页面核对正式结果及历史？\r\n解除只处理本机登记，不撤销服务器操作、不自动重发；未能核实时请取消。","必须本人核对",MessageBoxButtons.OKCancel,MessageBoxIcon.Exclamation)!=DialogResult.OK)return;
 			// The journal is confirmed first, then the ledger review is resolved, and only then is
 			// the row removed. A failure partway leaves the row listed.
-			bap.journal.ConfirmManualReview(bap.ban.api,pending);
-			bap.ban.editorCommandLedger.ResolveReview(pending.project,pending.action);
+			pendingReview.journal.ConfirmManualReview(pendingReview.form.api,pending);
+			pendingReview.form.editorCommandLedger.ResolveReview(pending.project,pending.action);
 			list.Items.Remove(current);
 		}catch(Exception error){MessageBox.Show(owner,error.Message,"未解除");}
 	}

@@ -46,11 +46,11 @@ namespace Engineering.Employee {
     MessageBox.Show(context.owner,"账号："+Api.Str(Api.Obj(result)["user"],"username")+"\r\n新临时密码："+Api.Str(result,"temporaryPassword")+"\r\n请私下交给本人，首次登录须改密。","主机已创建账号");
    }
   }
-  private sealed class MemberRoleEditor { public AccountSelection selection; public AccountDialogWindow window; public AccountDialogData context; public ComboBox ps; public ComboBox us; public CheckedListBox roles; public Label roleStatus; public string[] loadedRoles; public Action load;
-   public void LoadRoles(){loadedRoles=MemberRolePreset.Roles(context.data,ps.SelectedItem==null?"":context.owner.Person(ps),us.SelectedItem==null?"":context.owner.Person(us));MemberRolePreset.Apply(roles,loadedRoles);roleStatus.Text=ps.SelectedItem==null||us.SelectedItem==null?"请选择项目与人员。":loadedRoles.Length==0?"此人员在所选项目没有已保存的成员角色。小组任职及授权另行管理。":"已从主机回填 "+loadedRoles.Length+" 项项目成员角色；小组任职及授权另行管理。";}
+  private sealed class MemberRoleEditor { public AccountSelection selection; public AccountDialogWindow window; public AccountDialogData context; public ComboBox projectCombo; public ComboBox personCombo; public CheckedListBox roles; public Label roleStatus; public string[] loadedRoles; public Action load;
+   public void LoadRoles(){loadedRoles=MemberRolePreset.Roles(context.data,projectCombo.SelectedItem==null?"":context.owner.Person(projectCombo),personCombo.SelectedItem==null?"":context.owner.Person(personCombo));MemberRolePreset.Apply(roles,loadedRoles);roleStatus.Text=projectCombo.SelectedItem==null||personCombo.SelectedItem==null?"请选择项目与人员。":loadedRoles.Length==0?"此人员在所选项目没有已保存的成员角色。小组任职及授权另行管理。":"已从主机回填 "+loadedRoles.Length+" 项项目成员角色；小组任职及授权另行管理。";}
    public void OnProjectChanged(object s,EventArgs e){load();} public void OnUserChanged(object s,EventArgs e){load();}
    public async Task SaveRoles(){
-    string projectId=context.owner.Person(ps);string userId=context.owner.Person(us);List<string> chosen=new List<string>();
+    string projectId=context.owner.Person(projectCombo);string userId=context.owner.Person(personCombo);List<string> chosen=new List<string>();
     foreach(Row row in roles.CheckedItems){chosen.Add(Convert.ToString(row.Data));}
     // An empty selection is refused because this form never removes a member.
     if(chosen.Count==0){throw new Exception("请选择至少一个角色；此处不移除成员。");}

@@ -109,7 +109,7 @@ namespace Engineering.Employee
                 Label roleStatus = new Label { AutoSize = true, MaximumSize = new Size(680, 0) };
                 // The editor reloads the saved roles of the chosen project and person from the
                 // memberships, and sends them back as the expected roles with the new set.
-                var editor = new MemberRoleEditor { context = new AccountDialogData { data = data, owner = this }, ps = projectCombo, us = personCombo, roles = roles, roleStatus = roleStatus };
+                var editor = new MemberRoleEditor { context = new AccountDialogData { data = data, owner = this }, projectCombo = projectCombo, personCombo = personCombo, roles = roles, roleStatus = roleStatus };
                 editor.load = editor.LoadRoles;
                 // The handlers are attached before the preselection below, so setting SelectedItem
                 // already runs load(). The explicit load() afterwards covers the case where

@@ -142,14 +142,14 @@ public partial class EmployeeForm : Form {
   catch(Exception error){var failure=error as ApiFailure;if(failure!=null&&failure.StatusCode==401){if(!owner.IsDisposed)owner.Close();SessionExpired();return;}status.Text="未完成："+error.Message;MessageBox.Show(owner.IsDisposed?(IWin32Window)this:owner,DisplayError(error),"操作未完成",MessageBoxButtons.OK,MessageBoxIcon.Exclamation);}
   finally{if(!button.IsDisposed)button.Enabled=true;}
  }
- sealed class PendingReview{public EmployeeForm ban;public UiPendingJournal journal;}
- PendingReview bap;
+ sealed class PendingReview{public EmployeeForm form;public UiPendingJournal journal;}
+ PendingReview pendingReview;
  /// <summary>
  /// Writes of this host whose outcome was never confirmed: each may be checked read-only in its
  /// project and, once checked by its own account, released.
  /// </summary>
  Task ReviewPendingOperations(){
-  var journal=new UiPendingJournal(api.PendingStoragePath??UiPendingJournal.DefaultPath);bap=new PendingReview{ban=this,journal=journal};
+  var journal=new UiPendingJournal(api.PendingStoragePath??UiPendingJournal.DefaultPath);pendingReview=new PendingReview{form=this,journal=journal};
   using(var form=new ResponsiveForm{Text="待核对操作（防重复提交）",Size=new Size(820,520),StartPosition=FormStartPosition.CenterParent,Font=Font}){
    var list=new ListBox{Dock=DockStyle.Fill,DisplayMember="Label"};
    foreach(var p in journal.ForHost(api))list.Items.Add(new Row{Data=p,Label=p.account+" · "+p.action+(p.project==""?"":" · 项目 "+p.project)+" · "+p.requestId});
