@@ -1,5 +1,5 @@
 // Stand-in for the engineering collaboration host server, for local runs and tests.
-// Finance receipts of stock documents, written from the client's calls (EmployeeForm.13.cs, 21.cs).
+// Finance receipts of stock documents, written from the client's calls (EmployeeForm.ReceiptsAndPublication.cs, EmployeeForm.RecordEditor.cs).
 // A warehouse keeper or manager submits a stock document (receipt.submit {source} or
 // receipt.submit_finance {document}): the receipt keeps every submitted version of the document as
 // a frozen copy {n, at, name, note, source}. A repeat with an unchanged document adds no version; a
