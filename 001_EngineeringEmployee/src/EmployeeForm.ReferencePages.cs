@@ -157,7 +157,7 @@ Dictionary<DataGridViewRow,object> mediaRecords=null;
 pageActions.Controls.Add(PlainButton("影像记录详情与删除", ()=>{var s=grid.CurrentRow; if(s==null||!mediaRecords.ContainsKey(s)) throw new Exception("请先选择一张现场影像原件。"); this.ShowRecordDetail("library",mediaRecords[s],null,null); return Task.FromResult(0);}));
 // Each linked file gets its own row. Only these rows carry a Row tag, and that tag is what lets
 // read() open or download the file.
-mediaRecords=new Dictionary<DataGridViewRow,object>(); foreach(object item in media) foreach(object id in Values(Map(item),"files")) { object file; if(fileById.TryGetValue(Scalar(id),out file)) { string file_name=Api.Str(file,"name"); int row=grid.Rows.Add(Api.Str(item,"discipline"),Api.Str(item,"name"),Api.Str(item,"creatorName"),file_name); grid.Rows[row].Tag=new Row{Data=file,Label=file_name}; mediaRecords[grid.Rows[row]]=item;} }
+mediaRecords=new Dictionary<DataGridViewRow,object>(); foreach(object item in media) foreach(object id in Values(Map(item),"files")) { object file; if(fileById.TryGetValue(Scalar(id),out file)) { string fileName=Api.Str(file,"name"); int row=grid.Rows.Add(Api.Str(item,"discipline"),Api.Str(item,"name"),Api.Str(item,"creatorName"),fileName); grid.Rows[row].Tag=new Row{Data=file,Label=fileName}; mediaRecords[grid.Rows[row]]=item;} }
 // A record with no resolvable file still gets a row so it can be opened or deleted. Its missing
 // tag makes read() refuse it.
 foreach(object item in media) { bool link=false; foreach(object id in Values(Map(item),"files")) if(fileById.ContainsKey(Scalar(id))) link=true; if(!link){int row=grid.Rows.Add(Api.Str(item,"discipline"),Api.Str(item,"name"),Api.Str(item,"creatorName"),"暂无关联原件");mediaRecords[grid.Rows[row]]=item;}}

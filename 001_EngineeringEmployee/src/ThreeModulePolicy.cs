@@ -10,8 +10,8 @@ namespace Engineering.Employee {
 /// <summary>
 /// Limits of one structured field: a name of 1 to 80 characters and a value of at most 20000.
 /// </summary>
-public static class Acceptance {
- public static void Field(string key,object value){
+public static class StructuredField {
+ public static void Check(string key,object value){
   if(string.IsNullOrEmpty(key)||key.Length>80||Convert.ToString(value??"",CultureInfo.InvariantCulture).Length>20000)throw new Exception("字段名称为空、过长或内容超过 20000 字。未提交。");
  }
 }
